@@ -1,0 +1,8 @@
+namespace MatrixController.Library.Schema
+{
+
+
+    internal class ICloneable<T>
+    {
+    }
+}

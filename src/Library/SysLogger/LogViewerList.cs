@@ -1,0 +1,410 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+using Csla;
+using Csla.Data;
+using System.Data.Common;
+using System.Data.SqlClient;
+
+using MatrixController.Library.Schema;
+using MatrixController.Library.Servers;
+using MatrixController.Library.SystemObject;
+using MatrixController.Library.Components;
+
+using MatrixController.DataAccess;
+
+
+namespace MatrixController.Library.SysLogger
+{
+    [Serializable]
+    public class LogViewerList : ReadOnlyListBase<LogViewerList, LogViewerInfo>
+    {
+        private bool mr;
+        private string ms;
+
+        public bool IsValid
+        {
+            get { return mr; }
+            set { mr = value; }
+        }
+        public string ErrorMessage
+        {
+            get { return ms; }
+            set { ms = value; }
+        }
+
+        [Serializable()]
+        public class Criteria
+        {
+            SystemObject.SystemObject mt;
+            int mu;
+            Dictionary<string, bool> mv;
+            DateTime mw;
+            DateTime mx;
+            bool my;
+            List<FilterApplication> mz;
+            int na;
+            int nb;
+            int nc;
+            bool nd;
+            FactoryMethod ne;
+
+            public MatrixController.Library.SystemObject.SystemObject SystemObject
+            {
+                get { return mt; }
+                set { mt = value; }
+            }
+
+            public int Id
+            {
+                get { return mu; }
+                set { mu = value; }
+            }
+
+            public Dictionary<string, bool> ErrorTypeParams
+            {
+                get { return mv; }
+                set { mv = value; }
+            }
+
+            public DateTime DateFrom
+            {
+                get { return mw; }
+                set { mw = value; }
+            }
+
+            public DateTime DateTo
+            {
+                get { return mx; }
+                set { mx = value; }
+            }
+
+            public bool IsFilterByDate
+            {
+                get { return my; }
+                set { my = value; }
+            }
+
+            public List<FilterApplication> FilterApplications
+            {
+                get { return mz; }
+                set { mz = value; }
+            }
+
+            public int NumCount
+            {
+                get { return na; }
+                set { na = value; }
+            }
+            public int selID
+            {
+                get { return nb; }
+                set { nb = value; }
+            }
+            public int selRange
+            {
+                get { return nc; }
+                set { nc = value; }
+            }
+
+            public bool IsNotification
+            {
+                get { return nd; }
+                internal set { nd = value; }
+            }
+
+            public FactoryMethod FactoryMethodType
+            {
+                get { return ne; }
+                set { ne = value; }
+            }
+
+            public Criteria(bool isNotification)
+                : this()
+            {
+                selID = -1;
+                selRange = 10;
+                Id = -1;
+                IsNotification = isNotification;
+
+                ErrorTypeParams = new Dictionary<string, bool>();
+                if (isNotification)
+                    ErrorTypeParams.Add("ERROR", true);
+                else
+                    ErrorTypeParams.Add("ERROR", false);
+
+                ErrorTypeParams.Add("DEBUG", false);
+                ErrorTypeParams.Add("FATAL", false);
+                ErrorTypeParams.Add("INFO", false);
+                ErrorTypeParams.Add("WARN", false);
+                ErrorTypeParams.Add("TRACE", false);
+
+
+                IsFilterByDate = false;
+            }
+
+            public Criteria()
+            {
+                FilterApplications = new List<FilterApplication>();
+            }
+
+            public enum FactoryMethod
+            {
+                Default,
+                GetLogViewerListAllManualMode,
+                GetLogViewerListErrorDetectedMarkAsUnreadLinkWithSystem,
+            }
+        }
+
+        public static LogViewerList GetLogViewerById(int id)
+        {
+            return DataPortal.Fetch<LogViewerList>(
+                new Criteria
+                {
+                    Id = id,
+                    FactoryMethodType = Criteria.FactoryMethod.Default
+                });
+        }
+
+
+
+        public static LogViewerList GetLogViewerListAllManualMode(SystemObject.SystemObject systemObject, Dictionary<string, bool> errorTypeParams, DateTime dateFrom, DateTime dateTo, List<FilterApplication> filterApplications, bool isFilterByDate, int selId, int selRange)
+        {
+            return DataPortal.Fetch<LogViewerList>(
+                new Criteria(false)
+                {
+                    ErrorTypeParams = errorTypeParams,
+                    DateFrom = dateFrom,
+                    DateTo = dateTo,
+                    FilterApplications = filterApplications,
+                    NumCount = 1500,
+                    IsFilterByDate = isFilterByDate,
+                    SystemObject = systemObject,
+                    selID = selId,
+                    selRange = selRange,
+                    FactoryMethodType = Criteria.FactoryMethod.GetLogViewerListAllManualMode
+                });
+        }
+
+        public static LogViewerList GetLogViewerListAllAutoMode(SystemObject.SystemObject systemObject, Dictionary<string, bool> errorTypeParams, List<FilterApplication> filterApplications, bool IsClear, DateTime dateTime)
+        {
+            if (IsClear)
+            {
+                return DataPortal.Fetch<LogViewerList>(
+                    new Criteria(false)
+                    {
+                        ErrorTypeParams = errorTypeParams,
+                        FilterApplications = filterApplications,
+                        NumCount = 40,
+                        IsFilterByDate = true,
+                        DateFrom = dateTime,
+                        DateTo = DateTime.Now.Date.AddDays(2),
+                        SystemObject = systemObject,
+                        FactoryMethodType = Criteria.FactoryMethod.Default
+                    });
+            }
+            else
+            {
+                return DataPortal.Fetch<LogViewerList>(
+                    new Criteria(false)
+                    {
+                        ErrorTypeParams = errorTypeParams,
+                        FilterApplications = filterApplications,
+                        NumCount = 40,
+                        IsFilterByDate = false,
+                        SystemObject = systemObject,
+                        FactoryMethodType = Criteria.FactoryMethod.Default
+                    });
+            }
+        }
+
+        public static LogViewerList GetLogViewerListErrorDetectedMarkAsUnreadLinkWithSystem()
+        {
+            return DataPortal.Fetch<LogViewerList>(
+                new Criteria(true)
+                {
+                    NumCount = 200,
+                    IsFilterByDate = false,
+                    FactoryMethodType = Criteria.FactoryMethod.GetLogViewerListErrorDetectedMarkAsUnreadLinkWithSystem
+                });
+        }
+
+        private LogViewerList()
+        {
+            // require use of factory methods
+            IsValid = true;
+            ErrorMessage = string.Empty;
+        }
+
+        private void DataPortal_Fetch(Criteria criteria)
+        {
+            RaiseListChangedEvents = false;
+            
+            if (criteria.Id > 0)
+            {
+                // Case 1: Fetch for selected Log
+                 using (var ctx = ObjectContextManager<VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
+                 {
+                     List<DataAccess.SysLogger> logs = ctx.ObjectContext.SysLoggers.Where(r => r.SysLogger_Id == criteria.Id).ToList();
+                     foreach (var log in logs)                        
+                         Add(DataPortal.FetchChild<LogViewerInfo>(log));
+                 }
+            }
+           
+            else
+            {
+                // Case 2: Fetch store Procedure
+                LogWorker logWorker = new LogWorker(criteria);
+                AddRange(logWorker.RetreiveNLog());
+            }           
+            RaiseListChangedEvents = true;
+        }
+
+        #region LogWorker
+
+        public class LogWorker
+        {
+            Criteria criteria;
+            List<LogViewerInfo> objList;
+            DateTime dateTo;
+            DateTime dateFrom;
+
+            public LogWorker(Criteria crit)
+            {
+                objList = new List<LogViewerInfo>();
+                criteria = crit;
+                if (crit.FactoryMethodType == Criteria.FactoryMethod.GetLogViewerListAllManualMode && !criteria.IsFilterByDate)
+                {
+                    dateTo = DateTime.Now.Date.AddDays(2);
+                    dateFrom = DateTime.Now.Date.Date.AddDays(-4);
+                }                    
+                else
+                {
+                    dateTo = !criteria.IsFilterByDate ? DateTime.Now.Date.AddDays(2) : criteria.DateTo;
+                    dateFrom = !criteria.IsFilterByDate ? DateTime.Now.Date.Date.AddDays(-1) : criteria.DateFrom;                    
+                }
+                 
+            }
+
+            public List<LogViewerInfo> RetreiveNLog()
+            {
+                List<LogViewerInfo> logs = new List<LogViewerInfo>();
+
+                string param = string.Empty;
+                string servers = string.Empty;
+                string from = string.Empty;
+                bool isErrorType = false;
+                
+                param += criteria.ErrorTypeParams["DEBUG"] ? ",'DEBUG'" : string.Empty;
+                param += criteria.ErrorTypeParams["ERROR"] ? ",'ERROR'" : string.Empty;
+                param += criteria.ErrorTypeParams["FATAL"] ? ",'FATAL'" : string.Empty;
+                param += criteria.ErrorTypeParams["WARN"] ? ",'WARN'" : string.Empty;
+                param += criteria.ErrorTypeParams["INFO"] ? ",'INFO'" : string.Empty;
+                param += criteria.ErrorTypeParams["TRACE"] ? ",'TRACE'" : string.Empty;
+                               
+                if (string.IsNullOrEmpty(param))
+                    return logs; //empty...
+
+                param = param.Substring(1);
+
+                try
+                {
+                    using (var ctx = ObjectContextManager<VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
+                    {
+                        List<int> serversList = new List<int>();
+                        if (criteria.FilterApplications != null)
+                        {
+                            #region Get
+
+                            foreach (FilterApplication app in criteria.FilterApplications)
+                            {
+                                if (app.Is_Checked)
+                                {
+                                    foreach (string className in app.ComponentClassNames)
+                                    {
+                                        if (className == "Error Log")
+                                            isErrorType = true;
+
+                                        else
+                                            from = string.Format("{0},'{1}'", from, className);
+                                    }
+
+                                    if (!serversList.Contains(app.Server_ID))
+                                    {
+                                        serversList.Add(app.Server_ID);
+                                        servers = string.Format("{0},{1}", servers, app.Server_ID);
+                                    }
+                                }
+                            }
+                            #endregion                            
+                        }
+
+                        if (!string.IsNullOrEmpty(from))
+                            from = from.Substring(1);
+
+                        if (!string.IsNullOrEmpty(servers))
+                            servers = servers.Substring(1);
+
+                        //procedure call for logs                       
+
+                        #region Get (SysLoggers)
+                        if (criteria.FactoryMethodType == Criteria.FactoryMethod.Default || criteria.FactoryMethodType == Criteria.FactoryMethod.GetLogViewerListAllManualMode)
+                        {
+                            var result = ctx.ObjectContext.spGetSysLogger(string.IsNullOrEmpty(servers) ? null : servers,
+                                criteria.selID,
+                                criteria.selRange,
+                                criteria.NumCount,
+                                isErrorType ? criteria.SystemObject.System_ErrorLogDB : -1,
+                                param,
+                                from,
+                                dateFrom,
+                                dateTo,
+                                criteria.IsNotification);
+
+                            foreach (DataAccess.SysLogger log in result)
+                            {
+                                DataAccess.SysLogger l = log;
+                                logs.Add(DataPortal.FetchChild<LogViewerInfo>(l, false));
+                            }
+                        }
+                        else
+                        {
+                            var result = ctx.ObjectContext.spGetSysLogger("-1",
+                                criteria.selID,
+                                criteria.selRange,
+                                criteria.NumCount,
+                                -1,
+                                param,
+                                from,
+                                dateFrom,
+                                dateTo,
+                                criteria.IsNotification);
+
+                            List<LogViewerInfo> logList = new List<LogViewerInfo>();
+                            foreach (DataAccess.SysLogger log in result)
+                            {
+                                DataAccess.SysLogger l = log;
+                                if (l.SysLogger_MarkRead == false)
+                                    logList.Add(DataPortal.FetchChild<LogViewerInfo>(l, true));
+                            }
+
+                            foreach (LogViewerInfo si in logList.Where(i => i.System_ID > 0))
+                            {
+                                logs.Add(si);
+                            }
+                        }
+                        #endregion
+                    }
+                }
+                catch (Exception)
+                {
+                }
+
+                return logs;
+            }
+        }
+            #endregion
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Net.Sockets;
+using System.Net;
+
+namespace MatrixController.Library.CommonLibrary
+{
+    public class AsyncUDPSocketListener
+    {
+        public event EventHandler Event_ReceivedData;
+
+        #region Properties
+        int PortNumber { get; set; }
+
+        bool IsRunning { get; set; }
+        #endregion
+
+        #region Constructors
+        public AsyncUDPSocketListener(int portNumber)
+        {
+            PortNumber = portNumber;
+        }
+        #endregion
+
+        #region Functions
+        public void Terminate()
+        {
+            IsRunning = false;
+        }
+
+        public void StartListening()
+        {
+            IsRunning = true;
+
+            UdpClient client = null;
+            try
+            {
+                client = new UdpClient(PortNumber);
+
+                var listenOn = new IPEndPoint(IPAddress.Any, PortNumber);
+
+                while (IsRunning)
+                {
+                    var bytes = client.Receive(ref listenOn);
+
+                    var completeMessage = Encoding.ASCII.GetString(bytes, 0, bytes.Length);
+
+                    EventHandler handler = Event_ReceivedData;
+                    if (handler != null)
+                        handler(completeMessage, null);
+                }
+            }
+            catch (Exception ex)
+            {
+                TextLogger.Trace(string.Format("StartListening ErrorMessage {0} ; Trace {1}", ex.Message, ex.StackTrace));
+                if (client != null)
+                {
+                    client.Close();
+                    client = null;
+                }
+                if (IsRunning)
+                    StartListening();
+            }
+            if (client != null)
+            client.Close();
+        }
+        #endregion
+    }
+}

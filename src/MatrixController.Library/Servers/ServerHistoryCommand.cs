@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using MatrixController.Library.VBMaster;
+
+namespace MatrixController.Library.Servers
+{
+    public class ServerHistoryCommand
+    {
+        const string path = @"c:\temp\MatrixController_HistoryConnections.xml";
+
+        public static void AddEntry(string serverName, string database, string username, string password)
+        {
+            var manager = new ServerHistoryCommand();
+            manager.Add(serverName, database, username, password);
+        }
+
+        public static List<DBSchema> GetEntries()
+        {
+            var manager = new ServerHistoryCommand();
+            return manager.GetList();
+        }
+
+        private ServerHistoryCommand()
+        {
+            // create a file if file not exists
+            if (!File.Exists(path))
+            {
+                var doc = XmlWriter.Create(path);
+                doc.WriteStartDocument();
+                doc.WriteStartElement("connections");
+                doc.WriteEndElement();
+                doc.WriteEndDocument();
+                doc.Flush();
+                doc.Close();
+            }
+        }
+
+        public void Add(string serverName, string database, string username, string password)
+        {
+            if (!File.Exists(path)) return;
+
+            if (IsContains(serverName, database, username, password)) return;
+
+            // Create the XmlDocument.
+            var doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.Load(path);
+            XmlElement elmNew = doc.CreateElement("conn");
+            elmNew.SetAttribute("ServerName", serverName);
+            elmNew.SetAttribute("Database", database);
+            elmNew.SetAttribute("Username", username);
+            elmNew.SetAttribute("Password", password);
+            doc.DocumentElement.AppendChild(elmNew);
+            doc.Save(path);
+        }
+
+        private bool IsContains(string serverName, string database, string username, string password)
+        {
+            var doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.Load(path);
+            var nodes = doc.SelectNodes("connections/conn");
+            foreach (XmlNode item in nodes)
+            {
+                if (item.Attributes["ServerName"].Value.ToLower() == serverName.ToLower()
+                    && item.Attributes["Database"].Value.ToLower() == database.ToLower()
+                    && item.Attributes["Username"].Value.ToLower() == username.ToLower()
+                    && item.Attributes["Password"].Value.ToLower() == password.ToLower())
+                    return true;
+            }
+            return false;
+        }
+
+        public List<DBSchema> GetList()
+        {
+            if (!File.Exists(path)) return new List<DBSchema>();
+            
+            var list = new List<DBSchema>();
+            var doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.Load(path);
+            var nodes = doc.SelectNodes("connections/conn");
+            foreach (XmlNode item in nodes)
+            {
+                list.Add(new DBSchema() 
+                {
+                     Server = item.Attributes["ServerName"].Value,
+                     DBName = item.Attributes["Database"].Value,
+                     Username = item.Attributes["Username"].Value,
+                     Password = item.Attributes["Password"].Value
+                });
+            }
+            return list;
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using Csla;
+using Csla.Data;
+using MatrixController.DataAccess;
+using MatrixController.Library.Enums;
+
+namespace MatrixController.Library.SysAudit
+{
+	[Serializable]
+	public class SysAuditInfo : ReadOnlyBase<SysAuditInfo>
+	{
+
+		public int SysAudit_Id { get; set; }
+		public string SysAudit_Message { get; set; }
+		public AuditResult SysAudit_Status { get; set; }
+
+		private void Child_Fetch(DataAccess.SysAudit data)
+		{
+			this.SysAudit_Id = data.SysAudit_Id;
+			this.SysAudit_Message = string.Format("ID:{0} - [{1}] [{2}] - {3}]->{4}-> {5}", data.SysAudit_Id, data.SysAudit_CrDate, data.SysAudit_CrBy, data.SysAudit_Action, data.SysAction_Description.Replace("Stopped", "Stop").Replace("Running", "Start"), ((AuditResult)data.SysAudit_Status.Value).ToString()).Replace("[]", "");
+
+		    if (data.SysAudit_Status.Value == 0)
+                this.SysAudit_Message = string.Format("{0}  {1}", this.SysAudit_Message, "Please wait...................................");
+		}
+	}
+}
