@@ -7,7 +7,7 @@ using System.Diagnostics;
 using MatrixController.Library;
 using Csla.Data;
 using MatrixController.DataAccess;
-using App_Util;
+using static MatrixController.Library.App_Util;
 using MatrixController.Library.Enums;
 using System.Xml;
 using MatrixController.Library.AppConfig;
@@ -266,7 +266,7 @@ namespace MatrixController.Library
         {
             try
             {
-                Configuration appConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                System.Configuration.Configuration appConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 return appConfig.ConnectionStrings.ConnectionStrings[key].ConnectionString;
             }
             catch (Exception)

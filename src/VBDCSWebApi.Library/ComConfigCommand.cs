@@ -6,7 +6,7 @@ using Csla.Data;
 using VBDCS_Common_Library;
 using System.Xml;
 using System.Security.Cryptography;
-using App_Util;
+using static MatrixController.Library.App_Util;
 using MatrixController.Library.VBMaster;
 using MatrixController.Library.VBDCS;
 

@@ -224,7 +224,7 @@ namespace MatrixController.Library.VBMaster
                     #region Encode_Profile
                     try
                     {
-                        List<Component> xcodeRestreamComponents = SystemComponents.Where(i => i.ServiceTypeEnum == ServiceType.XcodeRestream && i.IsInSystem).ToList();
+                        List<Components.Component> xcodeRestreamComponents = SystemComponents.Where(i => i.ServiceTypeEnum == ServiceType.XcodeRestream && i.IsInSystem).ToList();
 
                         IQueryable<EncodeProfile> encodeprofiles = from r in ctx.ObjectContext.EncodeProfiles select r;
 
@@ -266,7 +266,7 @@ namespace MatrixController.Library.VBMaster
                     #region System_Service_Setting
                     try
                     {
-                        Component loadbalancing = SystemComponents.Where(i => i.ServiceTypeEnum == ServiceType.LoadbalancingService && i.IsInSystem).SingleOrDefault();
+                        Components.Component loadbalancing = SystemComponents.Where(i => i.ServiceTypeEnum == ServiceType.LoadbalancingService && i.IsInSystem).SingleOrDefault();
                         if (loadbalancing != null)
                         {
                             IQueryable<SystemServiceSetting> system_service_setting = from r in ctx.ObjectContext.SystemServiceSettings select r;

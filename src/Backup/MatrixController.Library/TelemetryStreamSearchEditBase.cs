@@ -17,7 +17,9 @@ namespace MatrixController.Library.VBDCS
         {
             Ready,
             Process,
-            Done
+            Done,
+            Waiting = Ready,
+            Processing = Process
         };
 
         public Enum Process { get; set; }

@@ -4,11 +4,9 @@ using System.Linq;
 
 using Csla;
 using Csla.Data;
-using Csla.Serialization;
 
 using MatrixController.DataAccess;
 using MatrixController.Library.Servers;
-using MatrixController.Library.Software;
 using MatrixController.Library.SystemObject;
 
 namespace MatrixController.Library.Components

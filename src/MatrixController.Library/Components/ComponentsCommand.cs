@@ -19,7 +19,6 @@ namespace MatrixController.Library.Components
     using MatrixController.Library.Servers;
     using MatrixController.Library.SysAudit;
 
-    [Serializable]
     public partial class ComponentsCommand
     {
         #region "Methods"

@@ -6,7 +6,7 @@ using Csla;
 using Csla.Data;
 using MatrixController;
 using System.ComponentModel.DataAnnotations;
-using App_Util;
+using static MatrixController.Library.App_Util;
 using System.Security.Cryptography;
 
 namespace MatrixController.Library.DBServers

@@ -3,7 +3,7 @@ using System.Linq;
 using Csla;
 using Csla.Data;
 using MatrixController;
-using App_Util;
+using static MatrixController.Library.App_Util;
 using System.Data.SqlClient;
 
 namespace MatrixController.Library.DBServers

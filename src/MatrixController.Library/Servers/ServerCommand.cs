@@ -6,7 +6,7 @@ using System.Data.SqlClient;
 using System.Data.EntityClient;
 using MatrixController.DataAccess;
 using System.Security.Cryptography;
-using App_Util;
+using static MatrixController.Library.App_Util;
 using System.Reflection;
 using Csla.Rules;
 
@@ -281,11 +281,11 @@ namespace MatrixController.Library.Servers
             var db = new VBDCS_CONFIGEntities(connectionString);
 
 #if !DEBUG
-            AppConfig productKeyConfig = db.AppConfigs.SingleOrDefault(item => item.AppConfig_Key == "MatrixControllerVersion");
+            DataAccess.AppConfig productKeyConfig = db.AppConfigs.SingleOrDefault(item => item.AppConfig_Key == "MatrixControllerVersion");
 
             if (productKeyConfig == null)
             {
-                var conf = new AppConfig();
+                var conf = new DataAccess.AppConfig();
                 conf.AppConfig_Key = "MatrixControllerVersion";
                 conf.AppConfig_Value = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
@@ -308,11 +308,11 @@ namespace MatrixController.Library.Servers
             }
 #endif
 
-            AppConfig launchDarklyKeyConfig = db.AppConfigs.SingleOrDefault(item => item.AppConfig_Key == "PRODUCTKEY");
+            DataAccess.AppConfig launchDarklyKeyConfig = db.AppConfigs.SingleOrDefault(item => item.AppConfig_Key == "PRODUCTKEY");
 
             if (launchDarklyKeyConfig == null)
             {
-                var conf = new AppConfig();
+                var conf = new DataAccess.AppConfig();
                 conf.AppConfig_Key = "PRODUCTKEY";
                 conf.AppConfig_Value = "xxxxxxxxxxxxxxxxxxxxxxxx";
 

@@ -11,7 +11,7 @@ using MatrixController.Library.SysAudit;
 using MatrixController.Library.Enums;
 using MatrixController.Library.AppConfig;
 using System.Security.Cryptography;
-using App_Util;
+using static MatrixController.Library.App_Util;
 
 namespace MatrixController.Library.Servers
 {

@@ -5,7 +5,6 @@ using System.Text;
 using Csla;
 using Csla.Data;
 using MatrixController.DataAccess;
-using VBDCS_Common_Library.FileDeliver;
 using System.Reflection;
 
 namespace MatrixController.Library.VBDCS

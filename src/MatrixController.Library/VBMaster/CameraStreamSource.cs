@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data.Objects;
 using Csla;
+using Csla.Data;
 using MatrixController.DataAccess;
 
 namespace MatrixController.Library.VBMaster

@@ -1,7 +1,6 @@
 using System;
 using Csla;
 using Csla.Data;
-using Csla.Serialization;
 using System.Linq;
 using MatrixController.DataAccess;
 using System.Data.Objects;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Csla;
+using Csla.Data;
 using MatrixController.DataAccess;
 
 namespace MatrixController.Library.VBMaster

@@ -16,6 +16,7 @@ using MatrixController.Library.Enums;
 using MatrixController.Library.CommonLibrary;
 using MatrixController.Library.SysAudit;
 using MatrixController.Library.AppConfig;
+using ServiceType = MatrixController.Library.Enums.ServiceType;
 
 namespace MatrixController.Library.Agent
 {
@@ -174,7 +175,7 @@ namespace MatrixController.Library.Agent
                                     template.Template_Content = templateContent;
                                 else
                                 {
-                                    Template neTemplate = new Template();
+                                    DataAccess.Template neTemplate = new DataAccess.Template();
                                     neTemplate.Template_Content = templateContent;
                                     neTemplate.Template_ServerName = Environment.MachineName;
 
@@ -550,11 +551,11 @@ namespace MatrixController.Library.Agent
             {
                 try
                 {
-                    IQueryable<ExternalApplication> externalApps = from r in ctxManager.ObjectContext.ExternalApplications select r;
+                    IQueryable<DataAccess.ExternalApplication> externalApps = from r in ctxManager.ObjectContext.ExternalApplications select r;
 
                     StringBuilder sbExtApp = new StringBuilder();
 
-                    foreach (ExternalApplication e in externalApps)
+                    foreach (DataAccess.ExternalApplication e in externalApps)
                     {
                         List<Process> curProcess =
                             localProcesses.Where(i => i.ProcessName.ToLower().Trim() == e.ExternalApp_Name.ToLower().Trim()).ToList();

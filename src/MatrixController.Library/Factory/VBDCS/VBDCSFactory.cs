@@ -5,20 +5,15 @@ using System.Data.Sql;
 using System.Data.SqlClient;
 using System.Linq;
 using MatrixController.DataAccess;
+using MatrixController.Library.BRALANIX;
 using MatrixController.Library.Enums;
-using MatrixController.Library.Exceptions;
-using MatrixController.Library.Extentions;
-using MatrixController.Library.FileFormat;
-using MatrixController.Library.MatrixManager;
 using MatrixController.Library.Schema;
 using MatrixController.Library.Servers;
-using MatrixController.Library.Utility;
 using MatrixController.Library.VBDCS.Schema;
 using MatrixController.Library.VBMaster;
-using MatrixController.Library.VBMaster.Encoder.Schema;
-using MatrixController.Library.VBMaster.Segment.Schema;
 using NLog;
 using VBDCS_Common_Library;
+using ServiceType = MatrixController.Library.Enums.ServiceType;
 
 namespace MatrixController.Library.VBDCS
 {

@@ -169,7 +169,7 @@ namespace MatrixController.Library.Configuration
                     using (var ctx = ObjectContextManager<VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
                     {
                         List<string> viewList = new List<string>();
-                        Template template = (from r in ctx.ObjectContext.Templates where r.Template_ServerName.Trim().ToLower() == crit.ServerName.ToLower().Trim() select r).SingleOrDefault();
+                        DataAccess.Template template = (from r in ctx.ObjectContext.Templates where r.Template_ServerName.Trim().ToLower() == crit.ServerName.ToLower().Trim() select r).SingleOrDefault();
                         if (template != null)
                             viewList = Global.GetViewableKeys(template.Template_Content);
                         foreach (XmlNode node in list)

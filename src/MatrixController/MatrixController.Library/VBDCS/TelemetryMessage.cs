@@ -6,7 +6,6 @@ using Csla;
 using Csla.Data;
 using MatrixController.DataAccess;
 using System.Data.SqlClient;
-using MatrixController.DataAccess.Core;
 
 
 namespace MatrixController.Library.VBDCS

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Csla;
-using Csla.DataPortalClient;
 using MatrixController.DataAccess;
 using Csla.Data;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Messaging;
 
-using VBCommon.CommonLibrary;
 using MatrixController.Library.Enums;
 
 namespace MatrixController.Library.CommonLibrary.MSMQ

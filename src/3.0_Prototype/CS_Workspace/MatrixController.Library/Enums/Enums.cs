@@ -53,9 +53,14 @@ namespace MatrixController.Library.Enums
         XcodeCap = 4,
         XcodeRestream = 5,
         TelemetryService = 7,
+        VirtualLogger = 6,
+        VBController = 8,
+        LoadbalancingService = 9,
         VideoEnhancement = 10,
         Processor = 12,
-        None = 20
+        None = 20,
+        // monitored Windows services: compared with ComponentClass.ComponentTypeID (ComponentType.WINSERVICE)
+        VBMonitor = 1
     }
 
     public enum ComponentType

@@ -7,7 +7,6 @@ using Csla.Data;
 using MatrixController.DataAccess;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using MatrixController.DataAccess.Core;
 
 namespace MatrixController.Library.VBDCS
 {   

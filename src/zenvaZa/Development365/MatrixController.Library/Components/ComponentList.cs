@@ -7,7 +7,6 @@ using System.Linq;
 using System.Data.SqlClient;
 using MatrixController.DataAccess;
 #else
-using Csla.Serialization;
 #endif
 
 using Csla;
@@ -53,7 +52,7 @@ namespace MatrixController.Library.Components
 
             using (var ctx = ObjectContextManager<VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING))
             {
-                List<Component> comps = null;
+                List<DataAccess.Component> comps = null;
                 switch (crit.FactoryMethodType)
                 {
                     case Criteria.FactoryMethod.GetComponentAll:

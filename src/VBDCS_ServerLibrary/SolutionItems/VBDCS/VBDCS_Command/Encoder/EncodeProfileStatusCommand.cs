@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.Collections.Generic;
 using System.Linq;
 using Csla;
-using Csla.Security;
 using Csla.Data;
 using MatrixController.DataAccess;
 using System.Data.SqlClient;

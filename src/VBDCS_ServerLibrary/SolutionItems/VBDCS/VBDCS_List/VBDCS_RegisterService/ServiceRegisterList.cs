@@ -6,9 +6,7 @@ using System.ServiceModel;
 using System.Security.Principal;
 using System.Data.SqlClient;
 using Csla;
-using Csla.Core;
 using Csla.Data;
-using Csla.Security;
 
 namespace MatrixController.Library.VBDCS
 {

@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using Matrix.Framework.Library.CommonLibrary;
 
 namespace MatrixController.Library.CommonLibrary
 {

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Reflection;
+using MatrixController.DataAccess;
+
+namespace MatrixController.Library
+{
+    /// <summary>
+    /// Runs the database scripts that ship with the library (embedded resources under Scripts/)
+    /// </summary>
+    public static class DatabaseManager
+    {
+        /// <summary>
+        /// Creates the configuration schema where it is missing
+        /// </summary>
+        public static void GenerateDabase(string connectionString)
+        {
+            ExecuteScript(new VBDCS_CONFIGEntities(connectionString), "ConfigurationSchema.sql");
+        }
+
+        /// <summary>
+        /// Brings the configuration schema to the version of this library
+        /// </summary>
+        public static void ExecuteMatrixControllerVersionScript(string databaseName, string connectionString)
+        {
+            ExecuteScript(new VBDCS_CONFIGEntities(connectionString), "ConfigurationSchema.sql");
+        }
+
+        /// <summary>
+        /// Removes what the configuration database no longer needs
+        /// </summary>
+        public static void ExecuteHouseKeeping(string databaseName, string connectionString)
+        {
+            ExecuteScript(new VBDCS_CONFIGEntities(connectionString), "HouseKeeping.sql");
+        }
+
+        /// <summary>
+        /// Installs the Matrix Controller's own objects in a VBMaster database
+        /// </summary>
+        public static void ExecuteGalsaVoScript(string connectionString)
+        {
+            ExecuteScript(new DCS_TESTEntities(connectionString), "GalsaVo.sql");
+        }
+
+        private static void ExecuteScript(System.Data.Objects.ObjectContext context, string scriptName)
+        {
+            using (context)
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MatrixController.Library.Scripts." + scriptName))
+            using (var reader = new StreamReader(stream))
+            {
+                context.ExecuteStoreCommand(reader.ReadToEnd());
+            }
+        }
+    }
+}
