@@ -15,7 +15,7 @@ namespace MatrixController.Library
         /// </summary>
         public static void GenerateDabase(string connectionString)
         {
-            ExecuteScript(new VBDCS_CONFIGEntities(connectionString), "ConfigurationSchema.sql");
+            ExecuteScript(new VBDCS_CONFIGEntities(connectionString), "Helpers.sql", "ConfigurationSchema.sql");
         }
 
         /// <summary>
@@ -39,16 +39,27 @@ namespace MatrixController.Library
         /// </summary>
         public static void ExecuteGalsaVoScript(string connectionString)
         {
-            ExecuteScript(new DCS_TESTEntities(connectionString), "GalsaVo.sql");
+            ExecuteScript(new DCS_TESTEntities(connectionString), "Helpers.sql", "GalsaVo.sql");
         }
 
-        private static void ExecuteScript(System.Data.Objects.ObjectContext context, string scriptName)
+        private static void ExecuteScript(System.Data.Objects.ObjectContext context, params string[] scriptNames)
         {
             using (context)
+            {
+                foreach (string scriptName in scriptNames)
+                    context.ExecuteStoreCommand(GetScript(scriptName));
+            }
+        }
+
+        /// <summary>
+        /// Text of a script that ships with the library (embedded resource)
+        /// </summary>
+        private static string GetScript(string scriptName)
+        {
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MatrixController.Library.Scripts." + scriptName))
             using (var reader = new StreamReader(stream))
             {
-                context.ExecuteStoreCommand(reader.ReadToEnd());
+                return reader.ReadToEnd();
             }
         }
     }

@@ -93,6 +93,14 @@ namespace MatrixController.Library.SystemObject
             BusinessRules.CheckRules();
         }
 
+        private void DataPortal_Fetch(int id)
+        {
+            using (var ctx = ObjectContextManager<VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
+            {
+                Child_Fetch(ctx.ObjectContext.Systems.Where(r => r.System_Id == id).Single());
+            }
+        }
+
         private void Child_Fetch(MatrixController.DataAccess.System data)
         {
             System_Id = data.System_Id;

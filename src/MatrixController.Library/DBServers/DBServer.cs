@@ -92,6 +92,14 @@ namespace MatrixController.Library.DBServers
 
         #region DATA ACCESS
 
+        private void DataPortal_Fetch(int id)
+        {
+            using (var ctx = ObjectContextManager<MatrixController.DataAccess.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
+            {
+                Child_Fetch(ctx.ObjectContext.DBServers.Where(r => r.DBServer_Id == id).Single());
+            }
+        }
+
         private void Child_Fetch(MatrixController.DataAccess.DBServer data)
         {
             this.DBServer_Id = data.DBServer_Id;

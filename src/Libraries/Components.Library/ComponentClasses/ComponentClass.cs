@@ -103,6 +103,14 @@ namespace MatrixController.Library.ComponentClasses
             BusinessRules.CheckRules();
         }
 
+        private void DataPortal_Fetch(int id)
+        {
+            using (var ctx = Csla.Data.ObjectContextManager<MatrixController.DataAccess.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
+            {
+                Child_Fetch(ctx.ObjectContext.Components.Where(r => r.ComponentID == id).Single());
+            }
+        }
+
         private void Child_Fetch(MatrixController.DataAccess.Component data)
         {
             ComponentClassID = data.ComponentClassID;
