@@ -71,7 +71,7 @@ namespace MatrixController.Library.Tests
             {
                 Global.CONNECTION_CRITERIA = new Global.ConnectionCriteria
                 {
-                    ConnectionKey = "VBDCS_CONFIGEntities", Datasource = Database.Server, Database = "vbdcs_generated", Username = Database.User, Password = Database.Password
+                    ConnectionKey = "VBDCS_CONFIGEntities", Datasource = Database.Server, Database = Database.GeneratedName, Username = Database.User, Password = Database.Password
                 };
                 var cmd = ServerCommand.GenerateDatabaseIfNotExist();
                 Assert.True(cmd.IsValid, cmd.ErrorMessage);

@@ -16,8 +16,11 @@ namespace MatrixController.Library.Tests
         public const string Server = "127.0.0.1";
         public const string User = "matrix";
         public const string Password = "matrix";
-        public const string ConfigName = "vbdcs_config";
-        public const string VBMasterName = "vbmaster";
+        // MC_TEST_DB_PREFIX lets several checkouts test side by side on one PostgreSQL server
+        static readonly string Prefix = Environment.GetEnvironmentVariable("MC_TEST_DB_PREFIX") ?? "";
+        public static readonly string ConfigName = Prefix + "vbdcs_config";
+        public static readonly string GeneratedName = Prefix + "vbdcs_generated";
+        public static readonly string VBMasterName = Prefix + "vbmaster";
 
         static bool configReady;
 
