@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using MatrixController.DataAccess;
 using MatrixController.Library.Servers;
+using MatrixController.Library.VBMaster;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -39,6 +40,25 @@ namespace MatrixController.Library.Tests
                 Assert.True(cmd.IsValid, cmd.ErrorMessage);
                 configReady = true;
             }
+        }
+
+        static DBSchema vbMaster;
+
+        /// <summary>
+        /// The VBMaster database, its tables and procedures created from the script that ships with the library
+        /// </summary>
+        public static DBSchema UseVBMaster()
+        {
+            if (vbMaster == null)
+            {
+                var connStr = string.Format(Global.GetConnectionString("DCS_TESTEntities"), Server, VBMasterName, User, Password);
+                using (var ctx = new DCS_TESTEntities(connStr))
+                    foreach (var script in new[] { "Helpers.sql", "VBMasterSchema.sql" })
+                        using (var reader = new StreamReader(typeof(Global).Assembly.GetManifestResourceStream("MatrixController.Library.Scripts." + script)))
+                            ctx.ExecuteStoreCommand(reader.ReadToEnd());
+                vbMaster = new DBSchema { Server = Server, DBName = VBMasterName, Username = User, Password = Password };
+            }
+            return vbMaster;
         }
 
         /// <summary>
