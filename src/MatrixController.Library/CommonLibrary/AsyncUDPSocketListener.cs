@@ -14,6 +14,8 @@ namespace MatrixController.Library.CommonLibrary
         int PortNumber { get; set; }
 
         bool IsRunning { get; set; }
+
+        UdpClient client;
         #endregion
 
         #region Constructors
@@ -27,13 +29,15 @@ namespace MatrixController.Library.CommonLibrary
         public void Terminate()
         {
             IsRunning = false;
+            if (client != null)
+                client.Close();
         }
 
         public void StartListening()
         {
             IsRunning = true;
 
-            UdpClient client = null;
+            client = null;
             try
             {
                 client = new UdpClient(PortNumber);

@@ -112,21 +112,22 @@ INSERT INTO dbo.appconfig (appconfig_key, appconfig_value)
 SELECT k, '' FROM (VALUES ('ImportConfig'), ('NlogAddress')) AS s(k)
 WHERE NOT EXISTS (SELECT 1 FROM dbo.appconfig a WHERE a.appconfig_key = s.k);
 
--- log rows of the chosen servers (comma-separated ids, null or -1 for all), levels and applications (quoted,
--- comma-separated; no application for all, rows of the error log DB source as well), dates, unread only
--- for notifications; newest first, numCount rows, or selRange rows older than selID when paging
+-- log rows of the chosen servers (comma-separated ids, null or -1 for all) and applications (quoted,
+-- comma-separated; none for all), and the rows of the error log DB source (whatever their server), of the chosen
+-- levels and dates, unread only for notifications (never marked is unread); newest first, numCount rows, or
+-- selRange rows older than selID when paging
 CREATE OR REPLACE FUNCTION dbo.spgetsyslogger(servers text, selid integer, selrange integer, numcount integer, errorlogdb integer,
     levels text, applications text, datefrom timestamp, dateto timestamp, isnotification boolean)
 RETURNS TABLE ("SysLogger_Id" integer, "ServerNameID" integer, "ServerName" text, "Source_Id" integer, "SysLogger_Type" text,
     "SysLogger_Application" text, "SysLogger_Message" text, "SysLogger_CrDate" timestamp, "SysLogger_MarkRead" boolean) AS $$
     SELECT l.syslogger_id, l.servernameid, l.servername, l.source_id, l.syslogger_type, l.syslogger_application,
-        l.syslogger_message, l.syslogger_crdate, l.syslogger_markread
+        l.syslogger_message, l.syslogger_crdate, coalesce(l.syslogger_markread, false)
     FROM dbo.syslogger l
-    WHERE (servers IS NULL OR servers = '-1' OR l.servernameid::text = ANY (string_to_array(servers, ',')))
-      AND l.syslogger_type = ANY (string_to_array(replace(levels, '''', ''), ','))
-      AND (coalesce(applications, '') = ''
-           OR l.syslogger_application = ANY (string_to_array(replace(applications, '''', ''), ','))
+    WHERE ((servers IS NULL OR servers = '-1' OR l.servernameid::text = ANY (string_to_array(servers, ',')))
+           AND (coalesce(applications, '') = ''
+                OR l.syslogger_application = ANY (string_to_array(replace(applications, '''', ''), ',')))
            OR (errorlogdb > 0 AND l.source_id = errorlogdb))
+      AND l.syslogger_type = ANY (string_to_array(replace(levels, '''', ''), ','))
       AND (datefrom IS NULL OR l.syslogger_crdate >= datefrom)
       AND (dateto IS NULL OR l.syslogger_crdate <= dateto)
       AND (NOT coalesce(isnotification, false) OR coalesce(l.syslogger_markread, false) = false)
