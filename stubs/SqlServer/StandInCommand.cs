@@ -122,7 +122,35 @@ namespace SqlServerStandIn
             PrepareInner();
             // EF asks for SequentialAccess and may read a column more than once; Npgsql's buffered mode allows that.
             behavior &= ~CommandBehavior.SequentialAccess;
-            return Run(() => new StandInDataReader(inner.ExecuteReader(behavior)));
+            return Run(() => Buffer(inner.ExecuteReader(behavior)));
+        }
+
+        // SQL Server's MARS lets the code lazy-load while it iterates a query; PostgreSQL has one open result per
+        // connection, so every result is read to the end here and served from memory.
+        private static DbDataReader Buffer(DbDataReader reader)
+        {
+            using (reader)
+            {
+                var tables = new List<DataTable>();
+                do
+                {
+                    var table = new DataTable();
+                    for (int i = 0; i < reader.FieldCount; i++)
+                    {
+                        string name = reader.GetName(i);
+                        while (table.Columns.Contains(name)) name += "_";
+                        table.Columns.Add(name, reader.GetFieldType(i));
+                    }
+                    var values = new object[reader.FieldCount];
+                    while (reader.Read())
+                    {
+                        reader.GetValues(values);
+                        table.Rows.Add(values);
+                    }
+                    tables.Add(table);
+                } while (reader.NextResult());
+                return new StandInDataReader(new DataTableReader(tables.ToArray()), reader.RecordsAffected);
+            }
         }
 
         /// <summary>The PostgreSQL text this command runs (also what tracing prints).</summary>

@@ -14,17 +14,19 @@ namespace SqlServerStandIn
     public sealed class StandInDataReader : DbDataReader
     {
         private readonly DbDataReader inner;
+        private readonly int recordsAffected;
 
-        internal StandInDataReader(DbDataReader inner)
+        internal StandInDataReader(DbDataReader inner, int recordsAffected)
         {
             this.inner = inner;
+            this.recordsAffected = recordsAffected;
         }
 
         public override int Depth { get { return inner.Depth; } }
         public override int FieldCount { get { return inner.FieldCount; } }
         public override bool HasRows { get { return inner.HasRows; } }
         public override bool IsClosed { get { return inner.IsClosed; } }
-        public override int RecordsAffected { get { return inner.RecordsAffected; } }
+        public override int RecordsAffected { get { return recordsAffected; } }
         public override int VisibleFieldCount { get { return inner.VisibleFieldCount; } }
 
         public override object this[int ordinal] { get { return inner[ordinal]; } }

@@ -363,7 +363,7 @@ namespace MatrixController.Library.SysLogger
                                 dateTo,
                                 criteria.IsNotification);
 
-                            foreach (DataAccess.SysLogger log in result.ToList())
+                            foreach (DataAccess.SysLogger log in result)
                             {
                                 DataAccess.SysLogger l = log;
                                 logs.Add(DataPortal.FetchChild<LogViewerInfo>(l, false));
@@ -383,7 +383,7 @@ namespace MatrixController.Library.SysLogger
                                 criteria.IsNotification);
 
                             List<LogViewerInfo> logList = new List<LogViewerInfo>();
-                            foreach (DataAccess.SysLogger log in result.ToList())
+                            foreach (DataAccess.SysLogger log in result)
                             {
                                 DataAccess.SysLogger l = log;
                                 if (l.SysLogger_MarkRead == false)
