@@ -41,6 +41,24 @@ namespace MatrixController.Library.Tests
             }
         }
 
+        static bool vbmasterReady;
+
+        /// <summary>
+        /// The VBMaster database with the VBMaster product's tables (Scripts/VBMasterSchema.sql)
+        /// </summary>
+        public static VBMaster.DBSchema UseVBMaster()
+        {
+            if (!vbmasterReady)
+            {
+                using (var ctx = new DCS_TESTEntities(string.Format(Global.GetConnectionString("DCS_TESTEntities"), Server, VBMasterName, User, Password)))
+                    foreach (var script in new[] { "Helpers.sql", "VBMasterSchema.sql" })
+                        using (var reader = new StreamReader(typeof(Global).Assembly.GetManifestResourceStream("MatrixController.Library.Scripts." + script)))
+                            ctx.ExecuteStoreCommand(reader.ReadToEnd());
+                vbmasterReady = true;
+            }
+            return new VBMaster.DBSchema { Server = Server, DBName = VBMasterName, Username = User, Password = Password };
+        }
+
         /// <summary>
         /// Runs SQL on the configuration database
         /// </summary>
