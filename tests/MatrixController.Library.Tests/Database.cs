@@ -42,23 +42,22 @@ namespace MatrixController.Library.Tests
             }
         }
 
-        static DBSchema vbMaster;
+        static bool vbmasterReady;
 
         /// <summary>
-        /// The VBMaster database, its tables and procedures created from the script that ships with the library
+        /// The VBMaster database with the VBMaster product's tables (Scripts/VBMasterSchema.sql)
         /// </summary>
-        public static DBSchema UseVBMaster()
+        public static VBMaster.DBSchema UseVBMaster()
         {
-            if (vbMaster == null)
+            if (!vbmasterReady)
             {
-                var connStr = string.Format(Global.GetConnectionString("DCS_TESTEntities"), Server, VBMasterName, User, Password);
-                using (var ctx = new DCS_TESTEntities(connStr))
+                using (var ctx = new DCS_TESTEntities(string.Format(Global.GetConnectionString("DCS_TESTEntities"), Server, VBMasterName, User, Password)))
                     foreach (var script in new[] { "Helpers.sql", "VBMasterSchema.sql" })
                         using (var reader = new StreamReader(typeof(Global).Assembly.GetManifestResourceStream("MatrixController.Library.Scripts." + script)))
                             ctx.ExecuteStoreCommand(reader.ReadToEnd());
-                vbMaster = new DBSchema { Server = Server, DBName = VBMasterName, Username = User, Password = Password };
+                vbmasterReady = true;
             }
-            return vbMaster;
+            return new VBMaster.DBSchema { Server = Server, DBName = VBMasterName, Username = User, Password = Password };
         }
 
         /// <summary>
