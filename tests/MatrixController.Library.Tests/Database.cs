@@ -23,6 +23,7 @@ namespace MatrixController.Library.Tests
         public static readonly string VBMasterName = Prefix + "vbmaster";
 
         static bool configReady;
+        static MatrixController.Library.VBMaster.DBSchema vbMaster;
 
         /// <summary>
         /// Points the library at the configuration database and creates its schema the way the dashboard does
@@ -39,6 +40,24 @@ namespace MatrixController.Library.Tests
                 Assert.True(cmd.IsValid, cmd.ErrorMessage);
                 configReady = true;
             }
+        }
+
+        /// <summary>
+        /// Creates the VBMaster tables and procedures (and the Matrix Controller's own objects) in the VBMaster database
+        /// </summary>
+        public static MatrixController.Library.VBMaster.DBSchema UseVBMaster()
+        {
+            if (vbMaster == null)
+            {
+                string cs = string.Format(Global.GetConnectionString("DCS_TESTEntities"), Server, VBMasterName, User, Password);
+                using (var ctx = new DCS_TESTEntities(cs))
+                    foreach (string script in new[] { "Helpers.sql", "VBMasterSchema.sql" })
+                        using (var reader = new StreamReader(typeof(Global).Assembly.GetManifestResourceStream("MatrixController.Library.Scripts." + script)))
+                            ctx.ExecuteStoreCommand(reader.ReadToEnd());
+                DatabaseManager.ExecuteGalsaVoScript(cs);
+                vbMaster = new MatrixController.Library.VBMaster.DBSchema { Server = Server, DBName = VBMasterName, Username = User, Password = Password };
+            }
+            return vbMaster;
         }
 
         /// <summary>
