@@ -139,7 +139,8 @@ namespace SqlServerStandIn
                     {
                         string name = reader.GetName(i);
                         while (table.Columns.Contains(name)) name += "_";
-                        table.Columns.Add(name, reader.GetFieldType(i));
+                        Type type = reader.GetFieldType(i);
+                        table.Columns.Add(name, type == null || type == typeof(DBNull) ? typeof(object) : type);
                     }
                     var values = new object[reader.FieldCount];
                     while (reader.Read())

@@ -46,37 +46,22 @@ namespace MatrixController.Library.Tests
         static bool vbmasterReady;
 
         /// <summary>
-        /// The VBMaster database with the VBMaster product's tables (Scripts/VBMasterSchema.sql)
+        /// The VBMaster database: the VBMaster product's tables and procedures (Scripts/VBMasterSchema.sql)
+        /// and the Matrix Controller's own objects
         /// </summary>
         public static VBMaster.DBSchema UseVBMaster()
         {
             if (!vbmasterReady)
             {
-                using (var ctx = new DCS_TESTEntities(string.Format(Global.GetConnectionString("DCS_TESTEntities"), Server, VBMasterName, User, Password)))
+                string cs = string.Format(Global.GetConnectionString("DCS_TESTEntities"), Server, VBMasterName, User, Password);
+                using (var ctx = new DCS_TESTEntities(cs))
                     foreach (var script in new[] { "Helpers.sql", "VBMasterSchema.sql" })
                         using (var reader = new StreamReader(typeof(Global).Assembly.GetManifestResourceStream("MatrixController.Library.Scripts." + script)))
                             ctx.ExecuteStoreCommand(reader.ReadToEnd());
+                DatabaseManager.ExecuteGalsaVoScript(cs);
                 vbmasterReady = true;
             }
             return new VBMaster.DBSchema { Server = Server, DBName = VBMasterName, Username = User, Password = Password };
-        }
-
-        /// <summary>
-        /// Creates the VBMaster tables and procedures (and the Matrix Controller's own objects) in the VBMaster database
-        /// </summary>
-        public static MatrixController.Library.VBMaster.DBSchema UseVBMaster()
-        {
-            if (vbMaster == null)
-            {
-                string cs = string.Format(Global.GetConnectionString("DCS_TESTEntities"), Server, VBMasterName, User, Password);
-                using (var ctx = new DCS_TESTEntities(cs))
-                    foreach (string script in new[] { "Helpers.sql", "VBMasterSchema.sql" })
-                        using (var reader = new StreamReader(typeof(Global).Assembly.GetManifestResourceStream("MatrixController.Library.Scripts." + script)))
-                            ctx.ExecuteStoreCommand(reader.ReadToEnd());
-                DatabaseManager.ExecuteGalsaVoScript(cs);
-                vbMaster = new MatrixController.Library.VBMaster.DBSchema { Server = Server, DBName = VBMasterName, Username = User, Password = Password };
-            }
-            return vbMaster;
         }
 
         /// <summary>

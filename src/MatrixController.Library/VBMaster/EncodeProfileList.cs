@@ -45,7 +45,7 @@ namespace MatrixController.Library.VBMaster
                 {
                     ObjectSet<EncodeProfile> objectSet = ctx.ObjectContext.EncodeProfiles;
                     var r = from p in objectSet select p;
-                    foreach (EncodeProfile ep in r.ToList())
+                    foreach (EncodeProfile ep in r)
                         this.Add(DataPortal.FetchChild<EncodeProfileInfo>(ep, ctx.ObjectContext.ExecuteStoreQuery<DateTime>("select getdate()").First(), ctx));
                 }
                 catch (Exception e)
