@@ -265,6 +265,13 @@ namespace MatrixController.Library.Tests
             // a current version changes nothing: the GalsaVo script does not run again
             DatabaseUpdateCommand.ExecuteCommand(Database.UseVBMaster());
             Assert.Equal(updated, VBMasterState());
+
+            // an older version is updated and the script runs again
+            VBMasterState("UPDATE dbo.systemsettings SET settingdetail = '1.0.0.0' WHERE settingname = 'MatrixControllerVersion'");
+            DatabaseUpdateCommand.ExecuteCommand(Database.UseVBMaster());
+            var again = VBMasterState();
+            Assert.Equal(updated[0], again[0]);
+            Assert.NotEqual(updated[1], again[1]);
         }
     }
 }

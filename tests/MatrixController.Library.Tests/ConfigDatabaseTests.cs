@@ -77,7 +77,13 @@ namespace MatrixController.Library.Tests
                 Assert.True(cmd.IsValid, cmd.ErrorMessage);
                 Assert.Equal("xxxxxxxxxxxxxxxxxxxxxxxx", AppConfigCommand.GetConfigCommand("PRODUCTKEY").Value);
                 Assert.Equal(typeof(Global).Assembly.GetName().Version.ToString(), AppConfigCommand.GetConfigCommand("MatrixControllerVersion").Value);
+                // a changed version is stored again and the version and housekeeping scripts run
+                Database.ExecuteConfig("UPDATE dbo.appconfig SET appconfig_value = '1.0.0.0' WHERE appconfig_key = 'MatrixControllerVersion';" +
+                    "INSERT INTO dbo.sysaudit (sysaudit_class, sysaudit_isdeleted) VALUES ('J24', true)");
                 Assert.True(ServerCommand.GenerateDatabaseIfNotExist().IsValid);
+                Assert.Equal(typeof(Global).Assembly.GetName().Version.ToString(), AppConfigCommand.GetConfigCommand("MatrixControllerVersion").Value);
+                using (var ctx = new DataAccess.VBDCS_CONFIGEntities(Global.GETCONNECTION_STRING))
+                    Assert.Equal(0, ctx.SysAudits.Count(r => r.SysAudit_IsDeleted == true));
             }
             finally
             {
