@@ -122,7 +122,7 @@ namespace SqlServerStandIn
             PrepareInner();
             // EF asks for SequentialAccess and may read a column more than once; Npgsql's buffered mode allows that.
             behavior &= ~CommandBehavior.SequentialAccess;
-            return Run(() => new StandInDataReader(inner.ExecuteReader(behavior)));
+            return connection.OpenReader = Run(() => new StandInDataReader(inner.ExecuteReader(behavior)));
         }
 
         /// <summary>The PostgreSQL text this command runs (also what tracing prints).</summary>
@@ -160,6 +160,7 @@ namespace SqlServerStandIn
         {
             if (connection == null)
                 throw new InvalidOperationException("ExecuteReader: Connection property has not been initialized.");
+            connection.OpenReader?.Detach();
             inner.Connection = connection.Inner;
             inner.Transaction = transaction == null ? null : transaction.Inner;
             inner.CommandType = CommandType.Text;

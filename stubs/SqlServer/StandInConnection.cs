@@ -25,6 +25,9 @@ namespace SqlServerStandIn
             ConnectionString = connectionString;
         }
 
+        /// <summary>The last reader opened on this connection while open: detached (<see cref="StandInDataReader.Detach"/>) when another command runs.</summary>
+        internal StandInDataReader OpenReader { get; set; }
+
         /// <summary>The Npgsql connection underneath.</summary>
         public NpgsqlConnection Inner { get { return inner; } }
 
@@ -81,6 +84,7 @@ namespace SqlServerStandIn
 
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
+            OpenReader?.Detach();
             return new StandInTransaction(this, inner.BeginTransaction(isolationLevel));
         }
 
@@ -111,6 +115,8 @@ namespace SqlServerStandIn
 
         private void OnInnerStateChange(object sender, StateChangeEventArgs e)
         {
+            if (e.CurrentState == ConnectionState.Closed)
+                OpenReader = null; // its rows went with the connection, which another may use now
             OnStateChange(e);
         }
 

@@ -13,7 +13,8 @@ namespace SqlServerStandIn
     /// <summary>Data reader of the SQL Server stand-in.</summary>
     public sealed class StandInDataReader : DbDataReader
     {
-        private readonly DbDataReader inner;
+        private DbDataReader inner;
+        private bool onRow;
 
         internal StandInDataReader(DbDataReader inner)
         {
@@ -30,8 +31,8 @@ namespace SqlServerStandIn
         public override object this[int ordinal] { get { return inner[ordinal]; } }
         public override object this[string name] { get { return inner[name]; } }
 
-        public override bool Read() { return inner.Read(); }
-        public override bool NextResult() { return inner.NextResult(); }
+        public override bool Read() { return onRow = inner.Read(); }
+        public override bool NextResult() { onRow = false; return inner.NextResult(); }
         public override void Close() { inner.Close(); }
         public override DataTable GetSchemaTable() { return inner.GetSchemaTable(); }
         public override IEnumerator GetEnumerator() { return new DbEnumerator(this, false); }
@@ -92,6 +93,29 @@ namespace SqlServerStandIn
                     return (T)Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// SQL Server with MultipleActiveResultSets (EF's connection strings have it) runs a command while a reader is open;
+        /// PostgreSQL does not: the open reader keeps its current and remaining rows in memory and frees the connection.
+        /// </summary>
+        internal void Detach()
+        {
+            if (inner.IsClosed || inner is DataTableReader)
+                return;
+            var table = new DataTable();
+            for (int i = 0; i < inner.FieldCount; i++)
+                table.Columns.Add(table.Columns.Contains(inner.GetName(i)) ? inner.GetName(i) + "#" + i : inner.GetName(i), inner.GetFieldType(i));
+            var values = new object[inner.FieldCount];
+            for (bool row = onRow || inner.Read(); row; row = inner.Read())
+            {
+                inner.GetValues(values);
+                table.Rows.Add(values);
+            }
+            inner.Dispose();
+            inner = table.CreateDataReader();
+            if (onRow)
+                inner.Read();
         }
 
         protected override void Dispose(bool disposing)
