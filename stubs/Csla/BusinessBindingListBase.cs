@@ -23,6 +23,14 @@ namespace Csla
             base.InsertItem(index, item);
         }
 
+        /// <summary>AddNew() (a grid's new row): a child made by DataPortal.CreateChild, added to the list.</summary>
+        protected override object AddNewCore()
+        {
+            C item = DataPortal.CreateChild<C>();
+            Add(item);
+            return item;
+        }
+
         protected override void RemoveItem(int index)
         {
             C item = this[index];
