@@ -63,7 +63,7 @@ CREATE TABLE IF NOT EXISTS dbo.servername (
     serveruserid text,
     serveruserpw text,
     server_description text,
-    server_isdeleted boolean,
+    server_isdeleted boolean NOT NULL DEFAULT false,
     serveragentheartbeat timestamp
 );
 CREATE TABLE IF NOT EXISTS dbo.sysaudit (

@@ -239,7 +239,7 @@ namespace MatrixController.DataAccess
         public virtual string ServerUserID { get; set; }
         public virtual string ServerUserPW { get; set; }
         public virtual string Server_Description { get; set; }
-        public virtual bool? Server_IsDeleted { get; set; }
+        public virtual bool Server_IsDeleted { get; set; }
         public virtual DateTime? ServerAgentHeartBeat { get; set; }
         public virtual ICollection<AppProcess> AppProcesses { get; set; } = new List<AppProcess>();
         public virtual ICollection<Component> Components { get; set; } = new List<Component>();
