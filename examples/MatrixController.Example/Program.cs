@@ -1,13 +1,17 @@
 using System;
+using System.Linq;
 using MatrixController.Library;
 using MatrixController.Library.ActiveUsers;
+using MatrixController.Library.Enums;
 using MatrixController.Library.Servers;
+using MatrixController.Library.SysAudit;
 
 namespace MatrixController.Example
 {
     /// <summary>
-    /// A host of the library, as the dashboard uses it: points it at a configuration database,
-    /// creates the schema where it is missing, logs the user in, lists the servers and the licence state.
+    /// A host of the library, as the dashboard uses it: points it at a configuration database (creating the
+    /// schema where it is missing), logs the user in, writes an audit entry, prints the last audit messages
+    /// and the active users, and logs the user out.
     /// Usage: MatrixController.Example.exe server database user password
     /// </summary>
     public static class Program
@@ -32,11 +36,18 @@ namespace MatrixController.Example
             }
 
             var user = ActiveUserCommand.CommandLogin(Environment.UserName, Environment.MachineName);
-            Console.WriteLine("Logged in as {0} (session {1})", Environment.UserName, user.Id);
-            foreach (Server server in Servers.GetServers())
-                Console.WriteLine("Server {0} {1}: reachable {2}, agent running {3}", server.ServerName, server.ServerPrimaryIPAddress, server.NetworkStatus, server.IsAgentRunning);
-            Console.WriteLine("Licence: {0}", Global.LicenseKeyValidity().ErrorMessage);
+            Console.WriteLine("Logged in as {0} on {1} (session {2})", Environment.UserName, Environment.MachineName, user.Id);
+            SysAuditCommand.ExecuteCommand("MatrixController.Example", Environment.MachineName, "Login", Environment.UserName + " logged in", AuditResult.COMPLETED);
+
+            Console.WriteLine("Last audit messages:");
+            foreach (SysAuditInfo audit in SysAuditList.GetSysAuditListAll().Take(5))
+                Console.WriteLine("  {0}", audit.SysAudit_Message);
+            Console.WriteLine("Active users:");
+            foreach (ActiveUserInfo active in ActiveUserList.GetActiveUserListAll())
+                Console.WriteLine("  {0} {1} on {2}", active.ActiveUser_Id, active.ActiveUser_Name, active.ActiveUser_MachineName);
+
             ActiveUserCommand.CommandLogOut(user.Id);
+            Console.WriteLine("Logged out (session {0})", user.Id);
             return 0;
         }
     }
