@@ -1,4 +1,7 @@
 using System;
+using System.Data.Common;
+using System.Data.EntityClient;
+using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using MatrixController.DataAccess;
@@ -11,10 +14,11 @@ namespace MatrixController.Library
     public static class DatabaseManager
     {
         /// <summary>
-        /// Creates the configuration schema where it is missing
+        /// Creates the configuration database and its schema where they are missing
         /// </summary>
         public static void GenerateDabase(string connectionString)
         {
+            CreateDatabaseIfNotExist(connectionString);
             ExecuteScript(new VBDCS_CONFIGEntities(connectionString), "Helpers.sql", "ConfigurationSchema.sql");
         }
 
@@ -40,6 +44,39 @@ namespace MatrixController.Library
         public static void ExecuteGalsaVoScript(string connectionString)
         {
             ExecuteScript(new DCS_TESTEntities(connectionString), "Helpers.sql", "GalsaVo.sql");
+        }
+
+        /// <summary>
+        /// Creates the database of an entity connection string from the server's master database, through the same
+        /// provider, when the database can not be opened
+        /// </summary>
+        private static void CreateDatabaseIfNotExist(string connectionString)
+        {
+            var entityConnection = new EntityConnectionStringBuilder(connectionString);
+            DbProviderFactory factory = DbProviderFactories.GetFactory(entityConnection.Provider);
+            var builder = new SqlConnectionStringBuilder(entityConnection.ProviderConnectionString);
+            using (DbConnection connection = factory.CreateConnection())
+            {
+                connection.ConnectionString = builder.ConnectionString;
+                try
+                {
+                    connection.Open();
+                    return;
+                }
+                catch (DbException) { }
+            }
+            string databaseName = builder.InitialCatalog;
+            builder.InitialCatalog = "master";
+            using (DbConnection connection = factory.CreateConnection())
+            {
+                connection.ConnectionString = builder.ConnectionString;
+                connection.Open();
+                using (DbCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = "CREATE DATABASE [" + databaseName.Replace("]", "]]") + "]";
+                    command.ExecuteNonQuery();
+                }
+            }
         }
 
         private static void ExecuteScript(System.Data.Objects.ObjectContext context, params string[] scriptNames)

@@ -98,7 +98,8 @@ namespace MatrixController.Library.CommonLibrary
                 }
                 if (oRecv != null)
                 {
-                    oRecv.Shutdown(SocketShutdown.Both);
+                    try { oRecv.Shutdown(SocketShutdown.Both); }
+                    catch (SocketException) { } // an unconnected UDP socket: Windows accepts Shutdown, Mono throws 10057
                     oRecv.Close();
                     oRecv = null;
                 }

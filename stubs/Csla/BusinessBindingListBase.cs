@@ -48,9 +48,12 @@ namespace Csla
                 RemoveItem(Count - 1);
         }
 
-        /// <summary>Calls DataPortal_Update and returns this list.</summary>
+        /// <summary>Refuses while a child is not valid (as BusinessBase.Save does); else calls DataPortal_Update and returns this list.</summary>
         public T Save()
         {
+            foreach (C child in this)
+                if (!child.IsValid)
+                    throw new InvalidOperationException("Object is not valid and can not be saved: " + child.BrokenRulesCollection);
             DataPortal_Update();
             return (T)this;
         }

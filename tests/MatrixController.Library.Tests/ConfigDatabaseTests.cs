@@ -66,6 +66,7 @@ namespace MatrixController.Library.Tests
         [Fact]
         public void J24_GenerateDatabaseIfNotExist()
         {
+            Database.Drop(Database.GeneratedName); // the database is created where it is missing
             var previous = Global.CONNECTION_CRITERIA;
             try
             {

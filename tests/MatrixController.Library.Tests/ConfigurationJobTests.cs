@@ -98,6 +98,8 @@ namespace MatrixController.Library.Tests
             var a = list.AddNew();
             a.ServerName = tag + "a"; a.ServerPrimaryIPAddress = "127.0.0.2"; a.ServerUserID = "u"; a.ServerUserPW = "pw";
             list.Save();
+            list.AddNew(); // no ServerName: the list refuses to save, and nothing is stored
+            Assert.Throws<InvalidOperationException>(() => list.Save());
             int b = NewServer("b", "127.0.0.3"), c = NewServer("c"), system = NewSystem(null), cls = NewClass(4);
             Database.ExecuteConfig($"update dbo.servername set serveragentheartbeat = localtimestamp where servernameid = {b}");
             Link(system, NewComp(cls, b), NewComp(cls, b), NewComp(cls, c));

@@ -65,6 +65,22 @@ namespace MatrixController.Library.Tests
         }
 
         /// <summary>
+        /// Drops a database, ending its sessions, and creates it again empty where create is set; the pooled
+        /// connections of this process (SqlClient's and the stand-in's) are closed first and cleared after
+        /// </summary>
+        public static void Drop(string name, bool create = false)
+        {
+            System.Data.SqlClient.SqlConnection.ClearAllPools();
+            using (var ctx = new VBDCS_CONFIGEntities(string.Format(Global.GetConnectionString("VBDCS_CONFIGEntities"), Server, "master", User, Password)))
+            {
+                ctx.ExecuteStoreCommand("DROP DATABASE IF EXISTS [" + name + "] WITH (FORCE)");
+                if (create)
+                    ctx.ExecuteStoreCommand("CREATE DATABASE [" + name + "]");
+            }
+            Npgsql.NpgsqlConnection.ClearAllPools();
+        }
+
+        /// <summary>
         /// Runs SQL on the configuration database
         /// </summary>
         public static void ExecuteConfig(string sql, params object[] parameters)

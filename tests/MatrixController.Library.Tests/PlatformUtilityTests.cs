@@ -194,6 +194,11 @@ namespace MatrixController.Library.Tests
             receiver.ShutDown();
             Assert.Null(sender.oBroad);
             using (new UdpClient(new IPEndPoint(IPAddress.Loopback, port))) { } // the receiver's port is free again
+
+            var idle = new CoTMulticast { iPort = port, IPLocal = IPAddress.Loopback }; // a receiver that got no datagram
+            Assert.True(idle.Init(false));
+            idle.ShutDown();
+            using (new UdpClient(new IPEndPoint(IPAddress.Loopback, port))) { }
         }
 
         [Fact]

@@ -51,6 +51,13 @@ namespace MatrixController.Library.Tests
             var databases = Util.Database.GetDatabaseList(Database.Server, Database.User, Database.Password);
             Assert.Contains(Database.VBMasterName, databases);
             Assert.Contains(Database.ConfigName, databases);
+
+            // a database dropped and created again under the same name: the listener's next login to it gets a live connection
+            for (int i = 0; i < 2; i++)
+            {
+                Database.Drop(Database.GeneratedName, true);
+                Assert.Equal(InvalidDB, Assert.Throws<Exception>(() => Util.Database.CheckVBMasterErrorLogDBConnection(Database.Server, Database.GeneratedName, Database.User, Database.Password)).Message);
+            }
         }
 
         [Fact]
@@ -103,7 +110,9 @@ namespace MatrixController.Library.Tests
                 {
                     ConnectionKey = "VBDCS_CONFIGEntities", Datasource = Database.Server, Database = Database.GeneratedName, Username = Database.User, Password = Database.Password
                 };
-                Assert.True(ServerCommand.GenerateDatabaseIfNotExist().IsValid);
+                Database.Drop(Database.GeneratedName);
+                Assert.True(Check(Database.Password).IsValid); // CheckDB can not open it: it is generated
+                System.Data.SqlClient.SqlConnection.ClearAllPools(); // else SqlClient repeats the failed login for a few seconds
                 var cmd = Check(Database.Password);
                 Assert.True(cmd.IsValid, cmd.ErrorMessage);
                 Assert.Null(cmd.ErrorMessage);

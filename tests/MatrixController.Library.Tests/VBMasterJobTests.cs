@@ -195,6 +195,7 @@ namespace MatrixController.Library.Tests
             camera.Source = source;
             camera.Save();
             camera = VBMaster.CameraStreamSource.GetOne(db, VBMaster.CameraStreamSource.GetList(db).Single(c => c.Source == source).Id);
+            Assert.Equal(source, camera.Source);
             camera.Source = source + "/2";
             camera.Save();
             var found = CameraStreamSourceBase.GetCameraStreamSourceBaseBase(cfg, camera.Id);
@@ -218,6 +219,8 @@ namespace MatrixController.Library.Tests
             server.DBServer_ServerName = db.Server; server.DBServer_DBName = db.DBName; server.DBServer_Username = db.Username; server.DBServer_Password = db.Password;
             var all = SysConfigurations.GetSysConfigurationsAll(server);
             s = all.Single();
+            s.WebRootArchivePath = "";
+            Assert.Throws<InvalidOperationException>(() => all.Save()); // [Required]: nothing is stored
             s.WebRootArchivePath = "http://v"; s.FolderArchivePath = "/v"; s.CollaborationPublicIP = "127.0.0.8"; s.CollaborationPrivateIP = "10.0.0.8"; s.NumberOfChannelsPerRestreamService = 1;
             s.SystemComponents = Components.Components.GetComponentsAllWithoutSystem(system);
             all.Save();
@@ -267,13 +270,13 @@ namespace MatrixController.Library.Tests
             int source = N();
             var klv = TelemetryStreamKLV.TelemetryStreamKLV_Create(cfg);
             klv.BaseISCI = "K" + source; klv.Sa = "1.5"; klv.SaDecimal = 1.5m; klv.VT = "01";
-            klv.Save();
+            Assert.True(klv.Save());
             Assert.Equal("1.5 1.5 01", One<string>("SELECT sa || ' ' || sadecimal || ' ' || vt FROM dbo.telemetrystreamklv WHERE baseisci = {0}", klv.BaseISCI));
             foreach (string latitude in new[] { "10", "11" })
             {
                 var s = TelemetryStreamSensor.TelemetryStreamKLV_Create(cfg);
                 s.KLVStreamSourceID = source; s.Sa = latitude; s.So = "20"; s.Sl = "30"; s.Ai = "40"; s.Ih = "50"; s.Mn = "AC";
-                s.Save();
+                Assert.True(s.Save());
             }
             var m = TelemetryMessage.GetTelemetryMessage(cfg, source);
             Assert.Equal($"10 11 20 30 40 50 AC {source}", J(m[0].LATITUDE, m[1].LATITUDE, m[0].LONGITUDE, m[0].HEIGHT, m[0].SPEED, m[0].HEADING, m[0].ACADDR, m[0].KLVStreamSourceID));

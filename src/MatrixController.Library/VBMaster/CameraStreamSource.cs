@@ -50,6 +50,7 @@ namespace MatrixController.Library.VBMaster
                     .SingleOrDefault();
 
                 vCamera.Id = cameraStreamSource.SourceId;
+                vCamera.Source = cameraStreamSource.StreamSource;
             }
             return vCamera;
         }

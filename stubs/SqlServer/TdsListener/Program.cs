@@ -247,7 +247,7 @@ namespace SqlServerStandIn.Tds
             var cs = new NpgsqlConnectionStringBuilder
             {
                 Host = PgHost, Port = PgPort, Username = user, Password = password, Database = database,
-                SearchPath = "dbo,public", Timeout = 15,
+                SearchPath = "dbo,public", Timeout = 15, Pooling = false,
             };
             var c = new NpgsqlConnection(cs.ToString());
             try { c.Open(); return c; }

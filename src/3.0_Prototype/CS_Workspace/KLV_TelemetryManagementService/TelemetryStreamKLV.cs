@@ -145,6 +145,7 @@ namespace MatrixController.Library.VBDCS
 
                     ctx.ObjectContext.AddTelemetryStreamSensor(KLVStreamSourceID, datetimeNow, timeCode,
                     Mn, Sa, So, "", "", Sl, Ai, Ih, SaDecimal, SoDecimal, TaDecimal, ToDecimal, RawData);
+                    result = true;
                 }
                 catch (Exception ex)
                 {

@@ -74,6 +74,7 @@ namespace MatrixController.Library.VBDCS
             using (var mgr = ObjectContextManager<DCS_TESTEntities>.GetManager(con, false))
             {
                mgr.ObjectContext.AddTelemetryStreamKLV(BaseISCI,To, Ta, So, Sa, Sl, Sr, Se,Ih,VT,SaDecimal,SoDecimal,TaDecimal,ToDecimal);
+               result = true;
             }
 
         }
