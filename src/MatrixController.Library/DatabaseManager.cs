@@ -73,7 +73,7 @@ namespace MatrixController.Library
                 connection.Open();
                 using (DbCommand command = connection.CreateCommand())
                 {
-                    command.CommandText = "CREATE DATABASE [" + databaseName.Replace("]", "]]") + "]";
+                    command.CommandText = "CREATE DATABASE [" + databaseName + "]";
                     command.ExecuteNonQuery();
                 }
             }
