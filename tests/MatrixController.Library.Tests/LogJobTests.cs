@@ -199,6 +199,30 @@ namespace MatrixController.Library.Tests
         }
 
         [Fact]
+        public void J21_UdpListenerWaitsForABusyPort()
+        {
+            int port = FreePort(SocketType.Dgram, ProtocolType.Udp);
+            var listener = new AsyncUDPSocketListener(port);
+            var received = new List<string>();
+            listener.Event_ReceivedData += (sender, e) => { lock (received) received.Add((string)sender); };
+            Thread thread = null;
+            string[] traces;
+            using (var holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                holder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false); // another program holds the port for a while
+                holder.Bind(new IPEndPoint(IPAddress.Any, port));
+                traces = TraceToNLog(true, () => { thread = Run(listener.StartListening); Thread.Sleep(1500); });
+            }
+            Assert.InRange(traces.Count(t => t.StartsWith("Trace|StartListening ErrorMessage")), 1, 3); // it waits between attempts
+            WaitFor(() => File.ReadAllText("/proc/net/udp").Contains(":" + port.ToString("X4") + " "));
+            using (var udp = new UdpClient())
+                udp.Send(new byte[] { 65 }, 1, new IPEndPoint(IPAddress.Loopback, port));
+            WaitFor(() => { lock (received) return received.Contains("A"); });
+            listener.Terminate();
+            Assert.True(thread.Join(5000));
+        }
+
+        [Fact]
         public void TcpListener_RaisesDataOnceTheEventIsComplete()
         {
             int port = FreePort(SocketType.Stream, ProtocolType.Tcp);
@@ -257,7 +281,7 @@ namespace MatrixController.Library.Tests
         }
 
         // what the trace calls hand to NLog while the host's IS_DEBUG setting has the given value
-        static string[] TraceToNLog(bool isDebug)
+        static string[] TraceToNLog(bool isDebug, ThreadStart traced = null)
         {
             var settings = ConfigurationManager.AppSettings;
             var readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -268,8 +292,13 @@ namespace MatrixController.Library.Tests
             {
                 settings["IS_DEBUG"] = isDebug.ToString();
                 NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(memory, NLog.LogLevel.Trace);
-                TextLogger.Trace("traced");
-                VBDCSLogger.TRACE("dcs traced");
+                if (traced != null)
+                    traced();
+                else
+                {
+                    TextLogger.Trace("traced");
+                    VBDCSLogger.TRACE("dcs traced");
+                }
                 return memory.Logs.ToArray();
             }
             finally

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Net.Sockets;
 using System.Net;
+using System.Threading;
 
 namespace MatrixController.Library.CommonLibrary
 {
@@ -37,34 +38,37 @@ namespace MatrixController.Library.CommonLibrary
         {
             IsRunning = true;
 
-            client = null;
-            try
+            while (IsRunning)
             {
-                client = new UdpClient(PortNumber);
-
-                var listenOn = new IPEndPoint(IPAddress.Any, PortNumber);
-
-                while (IsRunning)
+                client = null;
+                try
                 {
-                    var bytes = client.Receive(ref listenOn);
+                    client = new UdpClient(PortNumber);
 
-                    var completeMessage = Encoding.ASCII.GetString(bytes, 0, bytes.Length);
+                    var listenOn = new IPEndPoint(IPAddress.Any, PortNumber);
 
-                    EventHandler handler = Event_ReceivedData;
-                    if (handler != null)
-                        handler(completeMessage, null);
+                    while (IsRunning)
+                    {
+                        var bytes = client.Receive(ref listenOn);
+
+                        var completeMessage = Encoding.ASCII.GetString(bytes, 0, bytes.Length);
+
+                        EventHandler handler = Event_ReceivedData;
+                        if (handler != null)
+                            handler(completeMessage, null);
+                    }
                 }
-            }
-            catch (Exception ex)
-            {
-                TextLogger.Trace(string.Format("StartListening ErrorMessage {0} ; Trace {1}", ex.Message, ex.StackTrace));
-                if (client != null)
+                catch (Exception ex)
                 {
-                    client.Close();
-                    client = null;
+                    TextLogger.Trace(string.Format("StartListening ErrorMessage {0} ; Trace {1}", ex.Message, ex.StackTrace));
+                    if (client != null)
+                    {
+                        client.Close();
+                        client = null;
+                    }
+                    if (IsRunning)
+                        Thread.Sleep(1000);
                 }
-                if (IsRunning)
-                    StartListening();
             }
             if (client != null)
             client.Close();
