@@ -223,6 +223,36 @@ namespace MatrixController.Library.Tests
         }
 
         [Fact]
+        public void J21_TcpListenerReleasesItsSockets()
+        {
+            int port = FreePort(SocketType.Stream, ProtocolType.Tcp);
+            var listener = new AsyncTCPSocketListener(IPAddress.Loopback, port);
+            var thread = Run(listener.StartListening);
+            TcpClient client = null;
+            WaitFor(() => { try { client = new TcpClient(); client.Connect(IPAddress.Loopback, port); return true; } catch (SocketException) { return false; } });
+            using (client)
+            {
+                client.Client.Shutdown(SocketShutdown.Send); // the client is done: the listener closes its side
+                client.Client.ReceiveTimeout = 5000;
+                Assert.Equal(0, client.Client.Receive(new byte[1]));
+            }
+            listener.Terminate(); // while it waits for the next connection
+            Assert.True(thread.Join(5000));
+            using (var again = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                again.Bind(new IPEndPoint(IPAddress.Loopback, port)); // the port is free again
+
+            var busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start();
+            int taken = ((IPEndPoint)busy.LocalEndpoint).Port;
+            try
+            {
+                var traces = TraceToNLog(true, new AsyncTCPSocketListener(IPAddress.Loopback, taken).StartListening);
+                Assert.Contains(traces, t => t.StartsWith("Trace|AsyncTCPSocketListener Port " + taken + ": ErrorMessage"));
+            }
+            finally { busy.Stop(); }
+        }
+
+        [Fact]
         public void TcpListener_RaisesDataOnceTheEventIsComplete()
         {
             int port = FreePort(SocketType.Stream, ProtocolType.Tcp);

@@ -32,7 +32,7 @@ namespace MatrixController.Library.CommonLibrary
         public void Terminate()
         {
             IsRunning = false;
-
+            allDone.Set();
         }
 
 
@@ -41,13 +41,14 @@ namespace MatrixController.Library.CommonLibrary
             IsRunning = true;
             // Data buffer for incoming data.  
             byte[] bytes = new Byte[1024];
+            Socket listener = null;
 
             try
             {
                 IPEndPoint localEndPoint = new IPEndPoint(IPAddress, PortNumber);
                 TextLogger.Trace(string.Format("StartListening AsyncTCPSocketListener Port {0}: {1}", IPAddress.ToString(), PortNumber));
                 // Create a TCP/IP socket.  
-                Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream,
+                listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream,
                     ProtocolType.Tcp);
                 // Bind the socket to the local endpoint and listen for incoming connections.  
                 
@@ -69,8 +70,14 @@ namespace MatrixController.Library.CommonLibrary
                     allDone.WaitOne();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                TextLogger.Trace(string.Format("AsyncTCPSocketListener Port {0}: ErrorMessage {1} ; Trace {2}", PortNumber, e.Message, e.StackTrace));
+            }
+            finally
+            {
+                if (listener != null)
+                    listener.Close();
             }
 
         }
@@ -82,7 +89,15 @@ namespace MatrixController.Library.CommonLibrary
 
             // Get the socket that handles the client request.  
             Socket listener = (Socket)ar.AsyncState;
-            Socket handler = listener.EndAccept(ar);
+            Socket handler;
+            try
+            {
+                handler = listener.EndAccept(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return; // StartListening has closed the listener
+            }
 
             // Create the state object.  
             StateObject state = new StateObject();
@@ -160,6 +175,8 @@ namespace MatrixController.Library.CommonLibrary
                     }
                 
                 }
+                else
+                    handler.Close();
                 
             }
             catch (Exception e)
