@@ -142,11 +142,15 @@ namespace MatrixController.Library.CommonLibrary
                 catch (ArgumentNullException oEx)
                 {
                     OutputDebugString("Multicast Init Error -- " + oEx.ToString());
+                    if (oBroad != null) oBroad.Close();
+                    oBroad = null;
                     return false;
                 }
                 catch (Exception oEx)
                 {
                     OutputDebugString("Multicast Init Error -- " + oEx.ToString());
+                    if (oBroad != null) oBroad.Close();
+                    oBroad = null;
                     return false;
                 }
             }
@@ -213,6 +217,8 @@ namespace MatrixController.Library.CommonLibrary
                 catch (Exception oEx)
                 {
                     OutputDebugString("Multicast Init Error -- " + oEx.ToString());
+                    if (oRecv != null) oRecv.Close();
+                    oRecv = null;
                     throw (oEx);
                 }
             }
@@ -288,8 +294,8 @@ namespace MatrixController.Library.CommonLibrary
                     {
                         OnDataRecieved(bMssg);
                     }
-                    oRecv.BeginReceiveFrom(sObj.buffer, 0, StateObject.BufferSize, 0, ref oObj.Endp, new AsyncCallback(ReadCallback), sObj);
                 }
+                oRecv.BeginReceiveFrom(sObj.buffer, 0, StateObject.BufferSize, 0, ref oObj.Endp, new AsyncCallback(ReadCallback), sObj);
             }
             catch (SocketException oEx)
             {

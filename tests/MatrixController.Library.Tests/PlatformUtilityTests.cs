@@ -189,6 +189,10 @@ namespace MatrixController.Library.Tests
             Assert.True(sender.SendData(message));
             Assert.True(got.TryTake(out var bytes, 5000));
             Assert.Equal(message, bytes);
+            using (var udp = new UdpClient())
+                udp.Send(new byte[0], 0, new IPEndPoint(IPAddress.Loopback, port)); // an empty datagram: reception goes on
+            Assert.True(sender.SendData(message));
+            Assert.True(got.TryTake(out bytes, 5000));
 
             sender.ShutDown();
             receiver.ShutDown();
