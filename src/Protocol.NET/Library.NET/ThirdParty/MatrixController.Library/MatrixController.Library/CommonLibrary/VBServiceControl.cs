@@ -58,7 +58,11 @@ namespace MatrixController.Library.CommonLibrary
 
         public bool RestartService()
         {
-            if (this.StopService()) return this.StartService();
+            if (this.StopService())
+            {
+                this.service.WaitForStatus(ServiceControllerStatus.Stopped, System.TimeSpan.FromMilliseconds(RestartTimeout));
+                return this.StartService();
+            }
             else return false;
         }
     }
