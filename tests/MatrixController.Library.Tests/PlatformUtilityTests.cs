@@ -210,7 +210,7 @@ namespace MatrixController.Library.Tests
         {
             Assert.Equal(@"FormatName:Direct=TCP:127.0.0.1\Private$\vb_player", MSMQManager.CreateQueueByIP("127.0.0.1"));
             Assert.Equal(@".\Private$\vb_player", MSMQManager.CreateQueueByLocal());
-            // Mono's AccessControlEntry throws NotImplementedException: the code turns it into false
+            // Mono's access-control entries throw NotImplementedException: the code turns it into false
             Assert.False(MSMQManager.EnsureQueueExists(MSMQManager.CreateQueueByIP("127.0.0.1")));
             Assert.False(MSMQManager.EnsureQueueExists(MSMQManager.CreateQueueByLocal()));
         }

@@ -27,8 +27,8 @@ namespace MatrixController.Library.CommonLibrary.MSMQ
                     {
 
                         AccessControlList permissions = new AccessControlList();
-                        permissions.Add(new AccessControlEntry(new Trustee("Everyone"), GenericAccessRights.All, StandardAccessRights.All, AccessControlEntryType.Allow));
-                        permissions.Add(new AccessControlEntry(new Trustee("ANONYMOUS LOGON"), GenericAccessRights.All, StandardAccessRights.All, AccessControlEntryType.Allow));
+                        permissions.Add(new MessageQueueAccessControlEntry(new Trustee("Everyone"), MessageQueueAccessRights.WriteMessage, AccessControlEntryType.Allow));
+                        permissions.Add(new MessageQueueAccessControlEntry(new Trustee("ANONYMOUS LOGON"), MessageQueueAccessRights.WriteMessage, AccessControlEntryType.Allow));
                         mqnew.SetPermissions(permissions);
                         mqnew.Label = mqnew.QueueName.ToString();
                         mqnew.UseJournalQueue = false;
@@ -80,6 +80,7 @@ namespace MatrixController.Library.CommonLibrary.MSMQ
             finally
             {
                 if (messageToSend != null) messageToSend.Dispose();
+                messageQueue.Dispose();
             }
         }
     }
