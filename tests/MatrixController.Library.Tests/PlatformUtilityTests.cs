@@ -189,6 +189,10 @@ namespace MatrixController.Library.Tests
             Assert.True(sender.SendData(message));
             Assert.True(got.TryTake(out var bytes, 5000));
             Assert.Equal(message, bytes);
+            using (var udp = new UdpClient())
+                udp.Send(new byte[0], 0, new IPEndPoint(IPAddress.Loopback, port)); // an empty datagram: reception goes on
+            Assert.True(sender.SendData(message));
+            Assert.True(got.TryTake(out bytes, 5000));
 
             sender.ShutDown();
             receiver.ShutDown();
@@ -206,7 +210,7 @@ namespace MatrixController.Library.Tests
         {
             Assert.Equal(@"FormatName:Direct=TCP:127.0.0.1\Private$\vb_player", MSMQManager.CreateQueueByIP("127.0.0.1"));
             Assert.Equal(@".\Private$\vb_player", MSMQManager.CreateQueueByLocal());
-            // Mono's AccessControlEntry throws NotImplementedException: the code turns it into false
+            // Mono's access-control entries throw NotImplementedException: the code turns it into false
             Assert.False(MSMQManager.EnsureQueueExists(MSMQManager.CreateQueueByIP("127.0.0.1")));
             Assert.False(MSMQManager.EnsureQueueExists(MSMQManager.CreateQueueByLocal()));
         }
