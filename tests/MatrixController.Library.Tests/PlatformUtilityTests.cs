@@ -111,9 +111,11 @@ namespace MatrixController.Library.Tests
             var history = @"c:\temp\MatrixController_HistoryConnections.xml";
             var existed = File.Exists(history);
             var server = "J45-" + Guid.NewGuid().ToString("N");
-            ServerHistoryCommand.AddEntry(server, "cfg", "sa", "pw");
-            ServerHistoryCommand.AddEntry(server.ToUpper(), "CFG", "sa", "pw");
-            Assert.Single(ServerHistoryCommand.GetEntries(), e => e.Server == server && e.DBName == "cfg");
+            var password = "pw" + server;
+            ServerHistoryCommand.AddEntry(server, "cfg", "sa", password);
+            ServerHistoryCommand.AddEntry(server.ToUpper(), "CFG", "sa", password);
+            Assert.Single(ServerHistoryCommand.GetEntries(), e => e.Server == server && e.DBName == "cfg" && e.Password == password);
+            Assert.DoesNotContain(password, File.ReadAllText(history)); // kept encrypted
             if (!existed) File.Delete(history);
         }
 

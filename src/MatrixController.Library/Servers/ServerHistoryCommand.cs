@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml;
 using MatrixController.Library.VBMaster;
 
@@ -27,6 +29,7 @@ namespace MatrixController.Library.Servers
             // create a file if file not exists
             if (!File.Exists(path))
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 var doc = XmlWriter.Create(path);
                 doc.WriteStartDocument();
                 doc.WriteStartElement("connections");
@@ -51,7 +54,7 @@ namespace MatrixController.Library.Servers
             elmNew.SetAttribute("ServerName", serverName);
             elmNew.SetAttribute("Database", database);
             elmNew.SetAttribute("Username", username);
-            elmNew.SetAttribute("Password", password);
+            elmNew.SetAttribute("Password", Protect(password));
             doc.DocumentElement.AppendChild(elmNew);
             doc.Save(path);
         }
@@ -67,7 +70,7 @@ namespace MatrixController.Library.Servers
                 if (item.Attributes["ServerName"].Value.ToLower() == serverName.ToLower()
                     && item.Attributes["Database"].Value.ToLower() == database.ToLower()
                     && item.Attributes["Username"].Value.ToLower() == username.ToLower()
-                    && item.Attributes["Password"].Value.ToLower() == password.ToLower())
+                    && Unprotect(item.Attributes["Password"].Value).ToLower() == password.ToLower())
                     return true;
             }
             return false;
@@ -89,10 +92,28 @@ namespace MatrixController.Library.Servers
                      Server = item.Attributes["ServerName"].Value,
                      DBName = item.Attributes["Database"].Value,
                      Username = item.Attributes["Username"].Value,
-                     Password = item.Attributes["Password"].Value
+                     Password = Unprotect(item.Attributes["Password"].Value)
                 });
             }
             return list;
+        }
+
+        // a password is kept encrypted for the current Windows user (DPAPI), never in plain text
+        private static string Protect(string password)
+        {
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+        }
+
+        private static string Unprotect(string value)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception ex) when (ex is FormatException || ex is CryptographicException)
+            {
+                return value; // an entry written in plain text before passwords were protected
+            }
         }
     }
 }
