@@ -145,6 +145,7 @@ namespace MatrixController.Library.SystemObject
                     catch (Exception ex)
                     {
                         SysAuditCommand.ExecuteCommand(GetType().FullName, System_Name, "System Management -> " + ex.Message, string.Format("{0} Command.", "UPDATE"), AuditResult.ERROR);
+                        throw;
                     }
                 }
             }
@@ -176,6 +177,7 @@ namespace MatrixController.Library.SystemObject
                 catch (Exception ex)
                 {
                     SysAuditCommand.ExecuteCommand(GetType().FullName, System_Name, "System Management -> " + ex.Message, string.Format("{0} Command.", "INSERT"), AuditResult.ERROR);
+                    throw;
                 }
             }
         }
@@ -197,6 +199,7 @@ namespace MatrixController.Library.SystemObject
                 catch (Exception ex)
                 {
                     SysAuditCommand.ExecuteCommand(GetType().FullName, System_Name, "System Management -> " + ex.Message, string.Format("{0} Command.", "DELETE"), AuditResult.ERROR);
+                    throw;
                 }
             }
         }

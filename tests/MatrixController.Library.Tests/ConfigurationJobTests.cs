@@ -115,6 +115,10 @@ namespace MatrixController.Library.Tests
             list.Save();
             Assert.Empty(Servers.Servers.GetServerById(a.ServerNameID));
             Assert.Equal(3, SysAudit.SysAuditList.GetSysAuditListAll().Count(x => x.SysAudit_Message.Contains(a.ServerName + " : Server Management]") && x.SysAudit_Status == AuditResult.COMPLETED));
+            list = Servers.Servers.GetServerById(NewServer("d"));
+            list[0].Server_Description = "edited"; // its row is deleted meanwhile: the save fails
+            Database.ExecuteConfig($"delete from dbo.servername where servernameid = {list[0].ServerNameID}");
+            Assert.ThrowsAny<Exception>(() => list.Save());
 
             int local = NewLocalServer();
             var me = Server.GetLocalServer();

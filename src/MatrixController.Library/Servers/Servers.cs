@@ -209,7 +209,8 @@ namespace MatrixController.Library.Servers
                     }
                     catch (Exception ex)
                     {
-                        SysAuditCommand.ExecuteCommand(this.GetType().FullName, server.ServerName1, "Server Management", "Execute Update Command. " + ex.Message, AuditResult.ERROR);
+                        SysAuditCommand.ExecuteCommand(this.GetType().FullName, server?.ServerName1 ?? ServerName, "Server Management", "Execute Update Command. " + ex.Message, AuditResult.ERROR);
+                        throw;
                     }
                 }
             }
@@ -238,6 +239,7 @@ namespace MatrixController.Library.Servers
                 catch (Exception ex)
                 {
                     SysAuditCommand.ExecuteCommand(this.GetType().FullName, server.ServerName1, "Server Management", "Execute Insert Command. " + ex.Message, AuditResult.ERROR);
+                    throw;
                 }
             }
         }
@@ -257,6 +259,7 @@ namespace MatrixController.Library.Servers
                 catch (Exception ex)
                 {
                     SysAuditCommand.ExecuteCommand(this.GetType().FullName, server.ServerName1, "Server Management", "Execute Delete Command. " + ex.Message, AuditResult.ERROR);
+                    throw;
                 }
             }
         }
