@@ -296,6 +296,8 @@ namespace MatrixController.Library.Tests
             }
             ExecuteProccess();
             Assert.DoesNotContain(ProcessList.GetVBDCSProcessesAll(), p => p.ProcessID == process.Id);
+            Link(system, NewComp(NewClass(11), local)); // a service type with no known applications: the list fails instead of coming back short
+            Assert.Throws<KeyNotFoundException>(() => ProcessList.GetVBDCSProcessesBySystem(Sys.GetSystemObject(system)));
         }
 
         [Fact]

@@ -74,7 +74,7 @@ namespace MatrixController.Library.Processes
                                 Add(DataPortal.FetchChild<ProcessInfo>(data));
                             }
                         }
-                        catch (Exception) { }
+                        catch (Exception) { throw; }
                     }
                     else
                     {
@@ -102,7 +102,7 @@ namespace MatrixController.Library.Processes
                                 }
                             }
                         }
-                        catch (Exception) { }
+                        catch (Exception) { throw; }
                     }
                 }
             }
