@@ -134,6 +134,9 @@ namespace MatrixController.Library.Tests
             address.Value = "udp://127.0.0.1:4000";
             AppConfigCommand.SaveConfigCommand(address);
             var director = NewDirector(server, out var system);
+            // a Director whose only system is deleted gets no log configuration; the rest of the command goes on
+            NewComponent(server, NewClass((byte)ComponentType.WINSERVICE, 0), c => { c.Component_IsInstalled = true; c.Component_LogConfigApplied = false; },
+                Db(ctx => { var y = new DataAccess.System { System_Name = "agt", System_IsDeleted = true }; ctx.AddToSystems(y); return y; }));
             var loggerConfig = Path.Combine(dir, "logger", "VirtualLogger.config");
             var logger = NewComponent(server, NewClass(VirtualLogger, VirtualLogger), c =>
             {

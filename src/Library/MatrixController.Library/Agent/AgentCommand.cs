@@ -237,7 +237,7 @@ namespace MatrixController.Library.Agent
                                                     "Agent -> " +this.GetType().FullName,
                                                     locServer.ServerName1,
                                                     component.ComponentClass.ComponentServiceName,
-                                                    ((ServiceControllerStatus)component.Component_ServiceStatus).ToString() + "-" + ex.Message,
+                                                    ((ServiceControllerStatus?)component.Component_ServiceStatus).ToString() + "-" + ex.Message,
                                                     AuditResult.ERROR);
 
                                                 component.Component_ServiceRequest = null;
@@ -255,7 +255,7 @@ namespace MatrixController.Library.Agent
                                                     "Agent -> " +this.GetType().FullName,
                                                     locServer.ServerName1,
                                                     component.ComponentClass.ComponentServiceName,
-                                                    ((ServiceControllerStatus)component.Component_ServiceStatus).ToString() + "-" + ex.Message,
+                                                    ((ServiceControllerStatus?)component.Component_ServiceStatus).ToString() + "-" + ex.Message,
                                                     AuditResult.ERROR);
 
                                                 component.Component_ServiceRequest = null;
@@ -273,7 +273,7 @@ namespace MatrixController.Library.Agent
 
                             foreach (Component agent in lstUpdateComponents)
                             {
-                                if (agent.Component_LogConfigApplied == false && agent.SystemComponents.Count() > 0)
+                                if (agent.Component_LogConfigApplied == false && agent.SystemComponents.Count(i => i.System.System_IsDeleted != true) > 0)
                                 {
                                     SystemComponent curSystemComponent =
                                         agent.SystemComponents
@@ -334,7 +334,7 @@ namespace MatrixController.Library.Agent
                                     string newLocation =
                                         string.Format("{0}_{1}",
                                             virtualLoggerComponent.Component_Location,
-                                            DateTime.Now.ToString("MM_dd_yy_hh_mm_ss"));
+                                            DateTime.Now.ToString("MM_dd_yy_HH_mm_ss"));
 
                                     if (!Directory.Exists(Path.GetDirectoryName(virtualLoggerComponent.Component_Location)))
                                         Directory.CreateDirectory(Path.GetDirectoryName(virtualLoggerComponent.Component_Location));
