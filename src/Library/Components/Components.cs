@@ -94,7 +94,7 @@ namespace MatrixController.Library.Components
 
             for (int index = 0; index < DeletedList.Count(); index++)
             {
-                Child_Update();
+                Child_Update(System_Id);
             }
             DeletedList.Clear();
 

@@ -68,6 +68,8 @@ namespace MatrixController.Library.Components
             catch (Exception ex)
             {
                 SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "ExecuteCommandAllComponents", string.Format("{0} Command. " + ex.Message, this.ServiceRequest), Enums.AuditResult.ERROR);
+                this.ErrorMessage = ex.Message;
+                this.IsSuccessfull = false;
             }
         }
 
@@ -97,6 +99,7 @@ namespace MatrixController.Library.Components
                 }
 
                 ctx.ObjectContext.SaveChanges();
+                this.ServiceRequest = ServiceControllerStatus.Running;
                 CheckServiceStatus(ctx, components);
 
                 SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "RestartAllComponents", string.Format("{0} Command.", "RESTART"), Enums.AuditResult.COMPLETED);
@@ -104,6 +107,8 @@ namespace MatrixController.Library.Components
             catch (Exception ex)
             {
                 SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "RestartAllComponents", string.Format("{0} Command." + ex.Message, "RESTART"), Enums.AuditResult.ERROR);
+                this.ErrorMessage = ex.Message;
+                this.IsSuccessfull = false;
             }
         }
 
