@@ -200,6 +200,10 @@ namespace MatrixController.Library.Tests
             camera.Save();
             var found = CameraStreamSourceBase.GetCameraStreamSourceBaseBase(cfg, camera.Id);
             Assert.Equal($"{camera.Id} 1 {source}/2", J(found.SourceId, found.StreamAddress, found.StreamSource));
+            var listed = VBMaster.CameraStreamSource.GetList(db).Single(c => c.Id == camera.Id); // an item of the list saves too
+            listed.Source = source + "/3";
+            listed.Save();
+            Assert.Equal(source + "/3", VBMaster.CameraStreamSource.GetOne(db, camera.Id).Source);
             camera.Delete();
             Assert.DoesNotContain(VBMaster.CameraStreamSource.GetList(db), c => c.Id == camera.Id);
         }

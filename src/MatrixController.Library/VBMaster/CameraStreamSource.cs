@@ -73,7 +73,7 @@ namespace MatrixController.Library.VBMaster
                 var dt = cameraStreamSources.Select(item => item).ToList();
                 foreach (var item in dt)
                 {
-                    CameraStreamSource vCamera = new CameraStreamSource();
+                    CameraStreamSource vCamera = new CameraStreamSource(db);
                     vCamera.Source = item.StreamSource;
                     vCamera.Id = item.SourceId;
                     vCameraList.Add(vCamera);
