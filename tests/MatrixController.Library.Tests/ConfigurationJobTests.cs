@@ -325,11 +325,13 @@ namespace MatrixController.Library.Tests
             string file = Path.Combine(Path.GetTempPath(), tag + ".xml");
             Database.ExecuteConfig($"update dbo.componentclass set componentservicename = '{tag}C' where componentclassid = {NewClass(4)}");
             File.WriteAllText(file, $"<DASHBOARD><ComponentClass><Components Name='{tag}A' Executable='A.exe' DisplayName='A' ComponentServiceType='4'/>"
-                + $"<Components Name='{tag}B' Executable='B.exe' DisplayName='B' ComponentType='3'/><Components Name='{tag}C' Executable='C.exe' DisplayName='C' ComponentServiceType='2'/></ComponentClass></DASHBOARD>");
+                + $"<Components Name='{tag}B' Executable='B.exe' DisplayName='B' ComponentType='3'/><Components Name='{tag}C' Executable='C.exe' DisplayName='C' ComponentServiceType='2'/>"
+                + $"<Components Name='{tag}D' Executable='D.exe' DisplayName='D' ComponentType='2' ComponentServiceType='5'/></ComponentClass></DASHBOARD>");
             Assert.True(PreloadDataCommand.CommandExecute(file).IsValid);
-            Assert.True(PreloadDataCommand.CommandExecute(file).IsValid); // B is found now: its service type becomes 20
+            Assert.Equal("5", Get<string>($"select concat(componentservicetype) from dbo.componentclass where componentservicename = '{tag}D'")); // a new class with a type keeps its service type
+            Assert.True(PreloadDataCommand.CommandExecute(file).IsValid); // B is found now: it keeps service type 20
             File.Delete(file);
-            Assert.Equal("A.exe|A|1|4 B.exe|B|3|20 C.exe|C|1|2", Get<string>("select string_agg(concat_ws('|', componentclassname, componentclassdisplayname, componenttypeid, "
+            Assert.Equal("A.exe|A|1|4 B.exe|B|3|20 C.exe|C|1|2 D.exe|D|2|5", Get<string>("select string_agg(concat_ws('|', componentclassname, componentclassdisplayname, componenttypeid, "
                 + $"componentservicetype), ' ' order by componentservicename) from dbo.componentclass where componentservicename like '{tag}%'"));
             Assert.Single(AppConfigCommand.GetConfigCommand("ImportConfig").Value.Split(';'), tag + ".xml");
         }

@@ -64,7 +64,8 @@ namespace MatrixController.Library.PreloadData
                                     ComponentClassName = node.Attributes["Executable"].Value,
                                     ComponentClassDisplayName = node.Attributes["DisplayName"].Value,
                                     ComponentTypeID = byte.Parse(node.Attributes["ComponentType"].Value),
-                                    ComponentServiceName = componentClassName
+                                    ComponentServiceName = componentClassName,
+                                    ComponentServiceType = componentType,
                                 });
                         }
                         else
