@@ -128,6 +128,12 @@ namespace MatrixController.Library.Tests
             Assert.DoesNotContain(Missions.GetTargetFolderAll(db), x => x.Channel_ProductName == t);
             MissionCommand.CheckConstrains(db);
             Assert.Equal(2L, One<long>("SELECT count(*) FROM information_schema.table_constraints WHERE constraint_type = 'PRIMARY KEY' AND table_name LIKE 'streamlogproducts%'"));
+            Directory.CreateDirectory(dir + "/s"); // the last file of a folder that holds a subfolder: the folder stays
+            File.WriteAllText(a, "");
+            cmd.DirectoryFiles = new List<string> { a };
+            cmd.DeleteDirectoryFile();
+            Assert.True(!File.Exists(a) && Directory.Exists(dir + "/s"));
+            Directory.Delete(dir, true);
         }
 
         [Fact]

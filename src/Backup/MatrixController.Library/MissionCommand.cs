@@ -136,7 +136,7 @@ namespace MatrixController.Library.VBMaster
             {
                 File.Delete(path);
 
-                if (Directory.GetFiles(Path.GetDirectoryName(path)).Count() == 0)
+                if (Directory.GetFileSystemEntries(Path.GetDirectoryName(path)).Count() == 0)
                     Directory.Delete(Path.GetDirectoryName(path));
             }
         }
