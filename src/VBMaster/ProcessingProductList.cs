@@ -50,6 +50,7 @@ namespace MatrixController.Library.VBMaster
             }
             catch (Exception)
             {
+                throw;
             }
 
             this.RaiseListChangedEvents = true;

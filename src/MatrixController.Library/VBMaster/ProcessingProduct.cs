@@ -84,6 +84,7 @@ namespace MatrixController.Library.VBMaster
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }
