@@ -257,8 +257,10 @@ namespace MatrixController.Library.Tests
             Assert.Equal($"S 3 9 2020 {o.StreamLogRawID}", J(o.ISCI, o.OFFSET, o.FormatIDKey, o.PRODUCTDATE.Year, StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(cfg, status).Single().StreamLogRawID));
             o.PROCESSED = status + 1;
             Assert.True(one.Save());
-            Assert.Null(StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(cfg, status));
+            Assert.Empty(StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(cfg, status));
             Assert.Equal(o.StreamLogRawID, StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(cfg, status + 1).Single().StreamLogRawID);
+            Assert.ThrowsAny<Exception>(() => StreamLogRawBase.GetOneStreamLogRawBase(GoneCfg(), o.StreamLogRawID));
+            Assert.ThrowsAny<Exception>(() => StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(GoneCfg(), status));
         }
 
         [Fact]

@@ -183,9 +183,8 @@ namespace MatrixController.Library.VBMaster
 
                             listStreamLogRaw.Add(streamLogRawObjectTmp); 
 
-                            ListStreamLogRawProperty = listStreamLogRaw;
-
                         }
+                        ListStreamLogRawProperty = listStreamLogRaw;
                     }
                     else
                     {
@@ -216,6 +215,7 @@ namespace MatrixController.Library.VBMaster
             }
             catch (Exception ex)
             {
+                throw;
             }
 
         }
@@ -233,7 +233,7 @@ namespace MatrixController.Library.VBMaster
                         if (streamLogRaw != null)
                             streamLogRaw.PROCESSED = StreamLogRawProperty.PROCESSED;
                         ctxMgr.ObjectContext.SaveChanges();
-                        result = true;
+                        result = streamLogRaw != null;
                     }catch(Exception ex){
                          ErrorMessage = String.Format("{0} - {1}", ex.Message, ex.StackTrace);
                         result = false;
@@ -243,7 +243,8 @@ namespace MatrixController.Library.VBMaster
             }
             catch (Exception ex)
             {
-               
+                ErrorMessage = String.Format("{0} - {1}", ex.Message, ex.StackTrace);
+                result = false;
             }
         }
 
