@@ -79,6 +79,8 @@ namespace MatrixController.Library.VBMaster
                             processCompleted = true;
                         }
                     }
+                    else
+                        processCompleted = true;
                 }
                 catch(Exception ex)
                 {

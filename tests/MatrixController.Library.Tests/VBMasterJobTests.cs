@@ -159,10 +159,12 @@ namespace MatrixController.Library.Tests
         [Fact]
         public void J29_EncodeProfiles()
         {
-            int ch = N(), p = Profile(ch), cam = Profile(N(), Camera("rtsp://c").ToString()), past = Profile(N(), "", -1);
+            int ch = N(), p = Profile(ch), cam = Profile(N(), Camera("rtsp://c").ToString()), past = Profile(N(), "", -1), zero = Profile(N(), "0");
             var list = EncodeProfileList.GetEncodeProfileListAll(db);
             var i = list.Single(x => x.EncodeProfileInfo_ID == p);
             Assert.Equal("udp://@239.0.0.1:5000 239.0.0.1 5000 True True rtsp://c", J(i.CompleteStreamURL, i.AlternativeStreamURL_IP, i.AlternativeStreamURL_Port, i.IsRecording, i.IsStreaming, list.Single(x => x.EncodeProfileInfo_ID == cam).CompleteStreamURL));
+            var z = list.Single(x => x.EncodeProfileInfo_ID == zero); // source 0: no camera, the profile's own stream
+            Assert.Equal("udp://@239.0.0.1:5000 239.0.0.1 5000", J(z.CompleteStreamURL, z.AlternativeStreamURL_IP, z.AlternativeStreamURL_Port));
             var b = EncodeProfileBase.GetOneEncodeProfileBase(cfg, ch);
             b.EncodeProfileObjectProperty.StreamStatus = false;
             Assert.True(b.EncodeProfileObjectProperty.ID == p && b.Save());
