@@ -197,6 +197,7 @@ namespace MatrixController.Library.Tests
             var k = EncodeProfileKLV.GetEncodeProfileKLV(cfg, p).Single();
             var a = EncodeProfileAudio.GetEncodeProfileAudioBase(cfg, p).Single();
             var s = VBDCS.KLVStreamSource.GetKLVStreamSource(cfg, type.ToUpper()).Single();
+            Assert.ThrowsAny<Exception>(() => EncodeProfileKLV.GetEncodeProfileKLV(GoneCfg(), p));
             Assert.Equal($"k 1 kr 2 {p} a 3 ar 4 {p} k 1 False True", J(k.Source_IP, k.Source_Port, k.Restream_IP, k.Restream_Port, k.EncodeProfileID, a.Source_IP, a.Source_Port, a.Restream_IP, a.Restream_Port, a.EncodeProfileID, s.Source_IP, s.Source_Port, s.Capture, s.Production));
         }
 
@@ -226,6 +227,7 @@ namespace MatrixController.Library.Tests
         {
             WebRoots();
             var s = SysConfigurations.GetSysConfigurationsAll(db).Single();
+            Assert.ThrowsAny<Exception>(() => SysConfigurations.GetSysConfigurationsAll(Gone()));
             Assert.Equal(@"/p http://a http://d /d\ /a\", J(WebRootCommand.ProductionFolderFormatCommand(cfg), WebRootCommand.GetWebRootByFormat(cfg, "ARCHIVE").WebRoot, s.WebRootDefaultPath, s.FolderDefaultPath, s.FolderArchivePath));
             Exec("DELETE FROM dbo.encodeprofile; DELETE FROM dbo.systemservicesettings; DELETE FROM dbo.webvideosettings; DELETE FROM dbo.systemsettings; INSERT INTO dbo.webvideosettings (webroot) VALUES ('x'); " +
                 "INSERT INTO dbo.systemsettings (settingname) VALUES ('ProductDestPath'), ('CollaborationPublicIP'), ('CollaborationPrivateIP')");

@@ -51,6 +51,7 @@ namespace MatrixController.Library.VBMaster
                 catch (Exception e)
                 {
                     MatrixController.Library.CommonLibrary.TextLogger.Trace(e.Message + e.StackTrace);
+                    throw;
                 }
             }
             this.RaiseListChangedEvents = true;

@@ -136,6 +136,7 @@ namespace MatrixController.Library.BRALANIX
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }

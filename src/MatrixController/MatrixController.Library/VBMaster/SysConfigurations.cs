@@ -77,6 +77,7 @@ namespace MatrixController.Library.VBMaster
             }
             catch (Exception ex)
             {
+                throw;
             }
             this.RaiseListChangedEvents = true;
         }
