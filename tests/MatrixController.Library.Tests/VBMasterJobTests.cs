@@ -41,6 +41,9 @@ namespace MatrixController.Library.Tests
         static T[] Q<T>(string sql, params object[] p) { using (var c = Ctx()) return c.ExecuteStoreQuery<T>(sql, p).ToArray(); }
         static T One<T>(string sql, params object[] p) => Q<T>(sql, p).Single();
         static void Exec(string sql, params object[] p) { using (var c = Ctx()) c.ExecuteStoreCommand(sql, p); }
+        // a VBMaster database that is not there: its jobs fail, they do not look empty
+        static DBSchema Gone() { var v = Database.UseVBMaster(); return new DBSchema { Server = v.Server, DBName = v.DBName + "_gone", Username = v.Username, Password = v.Password }; }
+        static Dictionary<string, string> GoneCfg() => new Dictionary<string, string> { { "VBMaster", Gone().GetConnectionString() } };
         static string At(int h) => DateTime.Now.AddHours(h).ToString("yyyy-MM-dd HH:mm:ss");
 
         // an encode profile of the channel, recording from hours - 48 to hours from now
@@ -128,6 +131,12 @@ namespace MatrixController.Library.Tests
             Assert.DoesNotContain(Missions.GetTargetFolderAll(db), x => x.Channel_ProductName == t);
             MissionCommand.CheckConstrains(db);
             Assert.Equal(2L, One<long>("SELECT count(*) FROM information_schema.table_constraints WHERE constraint_type = 'PRIMARY KEY' AND table_name LIKE 'streamlogproducts%'"));
+            Directory.CreateDirectory(dir + "/s"); // the last file of a folder that holds a subfolder: the folder stays
+            File.WriteAllText(a, "");
+            cmd.DirectoryFiles = new List<string> { a };
+            cmd.DeleteDirectoryFile();
+            Assert.True(!File.Exists(a) && Directory.Exists(dir + "/s"));
+            Directory.Delete(dir, true);
         }
 
         [Fact]
@@ -143,15 +152,19 @@ namespace MatrixController.Library.Tests
                 ProcessingProductCommand.ReprocessCommand(db, id);
             Assert.Equal("3 1 3 1 3 1", J(Q<int>("(SELECT processedstatus FROM dbo.processingproducts WHERE processingproductid IN ({0}, {1}, {2}, {3}) ORDER BY processingproductid) " +
                 "UNION ALL (SELECT status FROM dbo.processingproductsaudit WHERE status > 0 AND processingproductid IN ({0}, {2}) ORDER BY 1 DESC)", p, old, three, done).Cast<object>().ToArray()));
+            Assert.ThrowsAny<Exception>(() => ProcessingProductList.GetProcessingProductListAll(Gone()));
+            Assert.ThrowsAny<Exception>(() => ProcessingProductCommand.ReprocessCommand(Gone(), p));
         }
 
         [Fact]
         public void J29_EncodeProfiles()
         {
-            int ch = N(), p = Profile(ch), cam = Profile(N(), Camera("rtsp://c").ToString()), past = Profile(N(), "", -1);
+            int ch = N(), p = Profile(ch), cam = Profile(N(), Camera("rtsp://c").ToString()), past = Profile(N(), "", -1), zero = Profile(N(), "0");
             var list = EncodeProfileList.GetEncodeProfileListAll(db);
             var i = list.Single(x => x.EncodeProfileInfo_ID == p);
             Assert.Equal("udp://@239.0.0.1:5000 239.0.0.1 5000 True True rtsp://c", J(i.CompleteStreamURL, i.AlternativeStreamURL_IP, i.AlternativeStreamURL_Port, i.IsRecording, i.IsStreaming, list.Single(x => x.EncodeProfileInfo_ID == cam).CompleteStreamURL));
+            var z = list.Single(x => x.EncodeProfileInfo_ID == zero); // source 0: no camera, the profile's own stream
+            Assert.Equal("udp://@239.0.0.1:5000 239.0.0.1 5000", J(z.CompleteStreamURL, z.AlternativeStreamURL_IP, z.AlternativeStreamURL_Port));
             var b = EncodeProfileBase.GetOneEncodeProfileBase(cfg, ch);
             b.EncodeProfileObjectProperty.StreamStatus = false;
             Assert.True(b.EncodeProfileObjectProperty.ID == p && b.Save());
@@ -184,6 +197,7 @@ namespace MatrixController.Library.Tests
             var k = EncodeProfileKLV.GetEncodeProfileKLV(cfg, p).Single();
             var a = EncodeProfileAudio.GetEncodeProfileAudioBase(cfg, p).Single();
             var s = VBDCS.KLVStreamSource.GetKLVStreamSource(cfg, type.ToUpper()).Single();
+            Assert.ThrowsAny<Exception>(() => EncodeProfileKLV.GetEncodeProfileKLV(GoneCfg(), p));
             Assert.Equal($"k 1 kr 2 {p} a 3 ar 4 {p} k 1 False True", J(k.Source_IP, k.Source_Port, k.Restream_IP, k.Restream_Port, k.EncodeProfileID, a.Source_IP, a.Source_Port, a.Restream_IP, a.Restream_Port, a.EncodeProfileID, s.Source_IP, s.Source_Port, s.Capture, s.Production));
         }
 
@@ -200,6 +214,10 @@ namespace MatrixController.Library.Tests
             camera.Save();
             var found = CameraStreamSourceBase.GetCameraStreamSourceBaseBase(cfg, camera.Id);
             Assert.Equal($"{camera.Id} 1 {source}/2", J(found.SourceId, found.StreamAddress, found.StreamSource));
+            var listed = VBMaster.CameraStreamSource.GetList(db).Single(c => c.Id == camera.Id); // an item of the list saves too
+            listed.Source = source + "/3";
+            listed.Save();
+            Assert.Equal(source + "/3", VBMaster.CameraStreamSource.GetOne(db, camera.Id).Source);
             camera.Delete();
             Assert.DoesNotContain(VBMaster.CameraStreamSource.GetList(db), c => c.Id == camera.Id);
         }
@@ -209,6 +227,7 @@ namespace MatrixController.Library.Tests
         {
             WebRoots();
             var s = SysConfigurations.GetSysConfigurationsAll(db).Single();
+            Assert.ThrowsAny<Exception>(() => SysConfigurations.GetSysConfigurationsAll(Gone()));
             Assert.Equal(@"/p http://a http://d /d\ /a\", J(WebRootCommand.ProductionFolderFormatCommand(cfg), WebRootCommand.GetWebRootByFormat(cfg, "ARCHIVE").WebRoot, s.WebRootDefaultPath, s.FolderDefaultPath, s.FolderArchivePath));
             Exec("DELETE FROM dbo.encodeprofile; DELETE FROM dbo.systemservicesettings; DELETE FROM dbo.webvideosettings; DELETE FROM dbo.systemsettings; INSERT INTO dbo.webvideosettings (webroot) VALUES ('x'); " +
                 "INSERT INTO dbo.systemsettings (settingname) VALUES ('ProductDestPath'), ('CollaborationPublicIP'), ('CollaborationPrivateIP')");
@@ -242,8 +261,10 @@ namespace MatrixController.Library.Tests
             Assert.Equal($"S 3 9 2020 {o.StreamLogRawID}", J(o.ISCI, o.OFFSET, o.FormatIDKey, o.PRODUCTDATE.Year, StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(cfg, status).Single().StreamLogRawID));
             o.PROCESSED = status + 1;
             Assert.True(one.Save());
-            Assert.Null(StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(cfg, status));
+            Assert.Empty(StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(cfg, status));
             Assert.Equal(o.StreamLogRawID, StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(cfg, status + 1).Single().StreamLogRawID);
+            Assert.ThrowsAny<Exception>(() => StreamLogRawBase.GetOneStreamLogRawBase(GoneCfg(), o.StreamLogRawID));
+            Assert.ThrowsAny<Exception>(() => StreamLogRawBase.GetListStreamLogRawBaseByProcessStatus(GoneCfg(), status));
         }
 
         [Fact]
