@@ -272,6 +272,11 @@ namespace MatrixController.Library.Tests
             var again = VBMasterState();
             Assert.Equal(updated[0], again[0]);
             Assert.NotEqual(updated[1], again[1]);
+
+            // a database that cannot be opened is reported, not taken as updated
+            var missing = Database.UseVBMaster();
+            missing.DBName += "_missing";
+            Assert.ThrowsAny<Exception>(() => DatabaseUpdateCommand.ExecuteCommand(missing));
         }
     }
 }

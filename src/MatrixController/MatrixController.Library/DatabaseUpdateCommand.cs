@@ -65,6 +65,11 @@ namespace MatrixController.Library
             }
             catch (Exception)
             {
+                throw;
+            }
+            finally
+            {
+                ctxManager.Dispose();
             }
 
 
