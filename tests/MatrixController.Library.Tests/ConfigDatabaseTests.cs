@@ -52,6 +52,9 @@ namespace MatrixController.Library.Tests
             Assert.Contains("second", list[0].SysAudit_Message);
             Assert.Contains("first Stop", list[1].SysAudit_Message);
             Assert.True(list[0].SysAudit_Id > list[1].SysAudit_Id);
+            // a row whose status is not set yet reads as EXECUTE
+            Database.ExecuteConfig("INSERT INTO dbo.sysaudit (sysaudit_class, sysaction_description, sysaudit_isdeleted) VALUES ('J03', 'third', false)");
+            Assert.Equal(AuditResult.EXECUTE, SysAuditList.GetSysAuditListAll()[0].SysAudit_Status);
 
             SysAuditCommand.ClearCommand();
             Assert.Empty(SysAuditList.GetSysAuditListAll());

@@ -123,7 +123,7 @@ namespace MatrixController.Library.SysAudit
                         }
                         ctx.ObjectContext.SaveChanges();
                     }
-                    catch (Exception) { }
+                    catch (Exception) { throw; }
                 }
             }
         }
