@@ -23,6 +23,9 @@ namespace MatrixController.Library.Tests
             Assert.False(defaults["VBMaster"].IsViewable);
             Assert.Equal("4", App_Util.getConfigValue(Template, "NumberOfChannelsToProcess"));
             Assert.Equal(string.Empty, App_Util.getConfigValue(Template, "Old"));
+            // a value keeps its case and its '=' and ends at its closing quote
+            Assert.Equal(@"D:\Logs", App_Util.getConfigValue("<appSettings><add key=\"LogPath\" value=\"D:\\Logs\" /></appSettings>", "LogPath"));
+            Assert.Equal("server=db1;database=vb", App_Util.getConfigValue(Template.Replace("\"x\"", "\"server=db1;database=vb\""), "VBMaster"));
         }
 
         [Fact]

@@ -86,7 +86,8 @@ namespace MatrixController.Library.Tests
 
                 Assert.True(Util.CheckFileExist(file));
                 Assert.False(Util.CheckFileExist(@"\\127.0.0.1\share\a.txt"));
-                // PingServer takes IPv4 addresses only: a server name never answers
+                Assert.False(Util.CheckFileExist(@"\\localhost\share\a.txt"));
+                // a server name that does not resolve never answers
                 Assert.Equal(@"Unable to access Network path: \\nohost", Assert.Throws<Exception>(() => Util.CheckFileExist(@"\\nohost\share\a.txt")).Message);
 
                 Util.Directory.Copy(src, dst);
@@ -171,6 +172,12 @@ namespace MatrixController.Library.Tests
             Assert.Equal("0.0.0.0", Util.Services.GetServiceVersion("NoSuchServiceJ47"));
             Assert.Null(Util.Services.GetExecutablePathForService("NoSuchServiceJ47", RegistryView.Registry64, false));
             Assert.Equal("serviceName", Assert.Throws<ArgumentException>(() => Util.Services.GetExecutablePathForService("NoSuchServiceJ47", RegistryView.Registry32, true)).ParamName);
+
+            // Mono keeps the registry in files: an unquoted image path with arguments gives the program alone
+            string name = "J47_" + Guid.NewGuid().ToString("N"), key = @"SYSTEM\CurrentControlSet\Services\" + name;
+            using (var service = Registry.LocalMachine.CreateSubKey(key)) service.SetValue("ImagePath", @"C:\Program Files\VideoBank\svc.exe -k net");
+            try { Assert.Equal(@"C:\Program Files\VideoBank\svc.exe", Util.Services.GetExecutablePathForService(name, RegistryView.Registry32, true)); }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(key); }
         }
 
         [Fact]

@@ -75,14 +75,14 @@ namespace MatrixController.Library
             if (contentXML == null) return string.Empty;
             int pos = 0;
             key = key.ToLower();
-            string content = contentXML.ToLower();
+            string content = contentXML;
             string checkingSubstring = content;
             try
             {
                 //Check if commented
                 while (true)
                 {
-                    pos = checkingSubstring.IndexOf(string.Format("key=\"{0}\"", key));
+                    pos = checkingSubstring.ToLower().IndexOf(string.Format("key=\"{0}\"", key));
                     string ss = checkingSubstring.Substring(pos - 7).Trim();
                     if (ss.StartsWith("-"))
                     {
@@ -97,7 +97,7 @@ namespace MatrixController.Library
                 }
 
                 int subLength = checkingSubstring.IndexOf("/>");
-                string value = checkingSubstring.Substring(0, subLength).Replace(string.Format("key=\"{0}\"", key), "").Trim().Split('=')[1].Replace("\"", "");
+                string value = checkingSubstring.Substring(0, subLength).Substring(string.Format("key=\"{0}\"", key).Length).Trim().Split('"')[1];
                 return value;
 
             }
@@ -184,7 +184,7 @@ namespace MatrixController.Library
                 try
                 {
                     string selectQuery = string.Format("select * from Win32_Process WHERE ProcessId='{0}'", processId);
-                    ManagementObjectCollection processes = ServerProcessCollection(serverIPAddress, userName, passWord,
+                    ManagementObjectCollection processes = ManagementObjectCollectionSearcher(serverIPAddress, userName, passWord,
                         selectQuery);
 
                     foreach (ManagementObject process in processes)
@@ -615,7 +615,8 @@ namespace MatrixController.Library
                     }
                     catch (Exception)
                     {
-                        return false;
+                        index = -1; // a server name, which Ping resolves
+                        break;
                     }
                 }
 
@@ -625,7 +626,7 @@ namespace MatrixController.Library
                     IPAddress ipAddress = new IPAddress(ip);
                     try
                     {
-                        if (ping.Send(ipAddress, 1500, new byte[] { 0, 1, 2, 3 }).Status == IPStatus.Success)
+                        if ((index < 0 ? ping.Send(serverIP, 1500, new byte[] { 0, 1, 2, 3 }) : ping.Send(ipAddress, 1500, new byte[] { 0, 1, 2, 3 })).Status == IPStatus.Success)
                             isReplySuccess = true;
                         else
                             isReplySuccess = false;
@@ -737,6 +738,10 @@ namespace MatrixController.Library
                 if (value.StartsWith("\""))
                 {
                     value = Regex.Match(value, "\"([^\"]+)\"").Groups[1].Value;
+                }
+                else
+                {
+                    value = Regex.Replace(value, @"(\.exe)\s.*$", "$1", RegexOptions.IgnoreCase);
                 }
 
                 return Environment.ExpandEnvironmentVariables(value);
