@@ -400,6 +400,7 @@ namespace MatrixController.Library.SysLogger
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
                 return logs;

@@ -88,7 +88,7 @@ namespace MatrixController.Library.AppConfig
                 if (Id > 0)
                 {
                     var config = ctx.ObjectContext.AppConfigs.Where(r => r.AppConfig_Id == Id).SingleOrDefault();
-                    config.AppConfig_Value = Value.Trim();
+                    config.AppConfig_Value = string.IsNullOrEmpty(Value) ? Value : Value.Trim();
                     ctx.ObjectContext.SaveChanges();
                 }
                 else

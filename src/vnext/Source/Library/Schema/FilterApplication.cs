@@ -73,7 +73,7 @@ namespace MatrixController.Library.Schema
                            Server_ID = Server_ID,
                            ServerName = ServerName,
                            Is_Checked = Is_Checked,
-                           ComponentClassNames = ComponentClassNames
+                           ComponentClassNames = ComponentClassNames == null ? null : new List<string>(ComponentClassNames)
                        };
         }
     }
