@@ -269,7 +269,14 @@ namespace MatrixController.Library
                 Process[] processes = Process.GetProcesses();
                 foreach (Process process in processes)
                 {
-                    if (process.ProcessName.Trim().ToLower() == processName.Trim().ToLower()) return true;
+                    try
+                    {
+                        if (process.ProcessName.Trim().ToLower() == processName.Trim().ToLower()) return true;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // the process has exited since the list was taken
+                    }
                 }
 
                 return false;
