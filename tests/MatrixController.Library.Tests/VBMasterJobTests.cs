@@ -52,6 +52,9 @@ namespace MatrixController.Library.Tests
             "INSERT INTO dbo.virtualloggerclient (machineip, isactive, encodeprofile_id, restreamerprofile_id) SELECT 'ip', true, {0}, id FROM r RETURNING id", profile);
         static void WebRoots() => Exec("DELETE FROM dbo.webroots; INSERT INTO dbo.webroots (webformat, webroot, folderpath) VALUES ('DEFAULT', 'http://d', '/d'), ('PRODUCT', 'http://p', {0}), ('ARCHIVE', 'http://a', '/a\\')", "/p" + Environment.NewLine);
         static void ClearEdits() => Exec("DELETE FROM dbo.telemetrystreamsearch_edits");
+        // a configuration whose VBMaster database does not exist: the job fails with the connection error
+        Dictionary<string, string> Gone() => new Dictionary<string, string> { { "VBMaster", new DBSchema { Server = db.Server, DBName = db.DBName + "_gone", Username = db.Username, Password = db.Password }.GetConnectionString() } };
+        static void Fails(Action job) => Assert.Throws<System.Data.EntityException>(job);
 
         // a new server with one installed component per service type in a new system, whose Director holds the settings; returns the system id
         static int MakeSystem(string ip, string name, Dictionary<string, string> settings, params ServiceType[] types)
@@ -170,6 +173,11 @@ namespace MatrixController.Library.Tests
             EncodeProfileStatusCommand.SetStreamingStatusCommand(cfg, new Dictionary<int, bool> { { p, true } });
             EncodeProfileStatusCommand.SetImageStatusCommand(cfg, new Dictionary<int, bool> { { q, true } });
             Assert.Equal("falsetrue truefalse", flags());
+            int late = Profile(N());    // no status row yet: the rest of the batch is saved
+            EncodeProfileStatusCommand.SetStreamingStatusCommand(cfg, new Dictionary<int, bool> { { late, true }, { q, true } });
+            EncodeProfileStatusCommand.SetImageStatusCommand(cfg, new Dictionary<int, bool> { { late, true }, { p, true } });
+            Assert.Equal("truetrue truetrue", flags());
+            Fails(() => EncodeProfileStatusCommand.CloseChannelStatus(Gone()));
             EncodeProfileStatusCommand.CloseChannelStatus(cfg);
             Assert.Equal(0L, One<long>("SELECT count(*) FROM dbo.encodeprofilestatus"));
         }

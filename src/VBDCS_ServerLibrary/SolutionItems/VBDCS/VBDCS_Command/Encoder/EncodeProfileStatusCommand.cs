@@ -90,7 +90,7 @@ namespace MatrixController.Library.VBDCS
             {
                 using (var ctx = ObjectContextManager<DCS_TESTEntities>.GetManager(connectionString, false))
                 {
-                    //when multiple services start at the very beginning, they try to clear and reset when it is not needed. try catch but should handle this at service level.
+                    //when multiple services start at the very beginning, they try to clear and reset when it is not needed. the error goes on to the service, which should handle this.
                     
                     List<DataAccess.EncodeProfileStatu> allEncodeProfileStatusInDB = null;
 
@@ -128,7 +128,8 @@ namespace MatrixController.Library.VBDCS
                                               where r.EncodeProfile_Id == item.Key
                                               select r).SingleOrDefault();
 
-                                record.EncodeProfileStatus_IsStreaming = item.Value;
+                                if (record != null)
+                                    record.EncodeProfileStatus_IsStreaming = item.Value;
                             }
 
                             ctx.ObjectContext.SaveChanges();
@@ -142,7 +143,8 @@ namespace MatrixController.Library.VBDCS
                                               where r.EncodeProfile_Id == item.Key
                                               select r).SingleOrDefault();
 
-                                record.EncodeProfileStatus_IsImageEnable = item.Value;
+                                if (record != null)
+                                    record.EncodeProfileStatus_IsImageEnable = item.Value;
 
                             }
 
@@ -165,6 +167,7 @@ namespace MatrixController.Library.VBDCS
             }
             catch (Exception)
             {
+                throw;
             }
         }
         #endregion
