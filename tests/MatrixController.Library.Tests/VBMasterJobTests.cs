@@ -311,6 +311,8 @@ namespace MatrixController.Library.Tests
             var c = VirtualLoggerClientList.GetOneVirtualLoggerClient(cfg, id);
             Assert.Equal($"{id} ip True {ch} VLC 9 True", J(c.ID, c.Machine_IP, c.IsActive, c.Channel_Number, c.Profile_Name, c.Profile_Port, c.Profile_Id > 0));
             Assert.Null(VirtualLoggerClientList.GetOneVirtualLoggerClient(cfg, -1));
+            var bare = VirtualLoggerClientList.GetOneVirtualLoggerClient(cfg, One<int>("INSERT INTO dbo.virtualloggerclient (machineip) VALUES ('bare') RETURNING id"));   // no profiles
+            Assert.Equal("bare 0 0 True", J(bare.Machine_IP, bare.Channel_Number, bare.Profile_Id, bare.Profile_Name == null));
         }
 
         [Fact]

@@ -82,14 +82,18 @@ namespace MatrixController.Library.VBDCS
         {
             ID = data.Id;
             Profile_Id = data.RestreamerProfile_Id.GetValueOrDefault(0);
-            Profile_Name = data.RestreamerProfile.Name;
-            Profile_SendCommand = data.RestreamerProfile.SendCommand;
-            Profile_Port = data.RestreamerProfile.Port;
-            Profile_ReceivedCommand = data.RestreamerProfile.RecievedCommand;
-            Profile_Description = data.RestreamerProfile.Description;
+            if (data.RestreamerProfile != null)
+            {
+                Profile_Name = data.RestreamerProfile.Name;
+                Profile_SendCommand = data.RestreamerProfile.SendCommand;
+                Profile_Port = data.RestreamerProfile.Port;
+                Profile_ReceivedCommand = data.RestreamerProfile.RecievedCommand;
+                Profile_Description = data.RestreamerProfile.Description;
+            }
             Machine_IP = data.MachineIP;
             IsActive = data.IsActive.GetValueOrDefault(false);
-            Channel_Number = data.EncodeProfile.Channel.GetValueOrDefault(0);
+            if (data.EncodeProfile != null)
+                Channel_Number = data.EncodeProfile.Channel.GetValueOrDefault(0);
         }
         #endregion
 
