@@ -376,6 +376,7 @@ namespace MatrixController.Library.Tests
             F.RegisterCollaborationSupportApplication();
             App_Util.Network.GetLocalListIP().ForEach(DeleteServers);
             Assert.Equal(new object[4], new object[] { F.GetLocalServer(), F.GetConfiguration(D), F.GetChannelInfo(D), F.GetVirtualLoggerClient(D, 1) });
+            Assert.Equal(new object[5], new object[] { F.GetOneChannelInfoByChannelNumber(D, 1), F.GetServiceInfoOneByServiceType(D), F.GetEncodeProfileAudioBase(D, 1), F.GetEncodeProfileKLV(D, 1), F.GetEncodeProfileListByChannelNumber(D, 1) });
         }
 
         [Fact]

@@ -26,6 +26,8 @@ namespace MatrixController.Library.VBDCS
         public static ServiceRegisterInfo GetServiceInfoOneByServiceType(ServiceType serviceType)
         {
             var configuration = GetConfiguration(serviceType);
+            if (configuration == null)
+                return null;
             ServiceRegisterList serviceInfoList = ServiceRegisterList.GetServiceRegisterListAll(configuration);
             Server localServer = Server.GetLocalServer();
             if (localServer.IsServerAvailable)
@@ -64,7 +66,9 @@ namespace MatrixController.Library.VBDCS
         public static DCSChannelInfo GetOneChannelInfoByChannelNumber(ServiceType serviceType, int channelNumber)
         {
             var channelList = GetChannelInfo(serviceType);
-            return channelList.Where(i => i.ChannelNumber == channelNumber).SingleOrDefault();
+            if (channelList != null)
+                return channelList.Where(i => i.ChannelNumber == channelNumber).SingleOrDefault();
+            return null;
         }
 
         public static List<DCSChannelInfo> GetChannelInfo(ServiceType serviceType)
@@ -86,18 +90,24 @@ namespace MatrixController.Library.VBDCS
         public static List<EncodeProfileAudio> GetEncodeProfileAudioBase(ServiceType serviceType, int encodeprofileID)
         {
             var configuration = GetConfiguration(serviceType);
-            return EncodeProfileAudio.GetEncodeProfileAudioBase(configuration, encodeprofileID);
+            if (configuration != null)
+                return EncodeProfileAudio.GetEncodeProfileAudioBase(configuration, encodeprofileID);
+            return null;
         }
 
         public static List<EncodeProfileKLV> GetEncodeProfileKLV(ServiceType serviceType, int encodeprofileID)
         {
             var configuration = GetConfiguration(serviceType);
-            return EncodeProfileKLV.GetEncodeProfileKLV(configuration, encodeprofileID);
+            if (configuration != null)
+                return EncodeProfileKLV.GetEncodeProfileKLV(configuration, encodeprofileID);
+            return null;
         }
 
         public static LkEncodeProfileInfo GetEncodeProfileListByChannelNumber(ServiceType serviceType, int channelNumber)
         {
             var configuration = GetConfiguration(serviceType);
+            if (configuration == null)
+                return null;
             LkEncodeProfileList lkEncodeProfileList = LkEncodeProfileList.GetLkEncodeProfileListAll(configuration);
             return lkEncodeProfileList.Where(i => i.Channel == channelNumber).SingleOrDefault();
         }
@@ -294,7 +304,9 @@ namespace MatrixController.Library.VBDCS
         public static LkEncodeProfileList GetChannelInfoWithoutConfig(ServiceType serviceType)
         {
             var dbSchema = GetDBSchemaWithoutConfig(serviceType);
-            return Library.VBDCS.LkEncodeProfileList.GetLkEncodeProfileListAll(dbSchema.GetConnectionString());
+            if (dbSchema != null)
+                return Library.VBDCS.LkEncodeProfileList.GetLkEncodeProfileListAll(dbSchema.GetConnectionString());
+            return null;
         }
 
         public static void InsertScrubbingImage(ServiceType serviceType, int encodeProfileId, string imagePath)
