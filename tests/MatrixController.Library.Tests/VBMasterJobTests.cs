@@ -160,6 +160,7 @@ namespace MatrixController.Library.Tests
             Assert.True(b.EncodeProfileObjectProperty.ID == p && b.Save());
             Assert.Equal("Stopped", One<string>("SELECT streamstatus FROM dbo.encodeprofile WHERE id = {0}", p));
             Assert.Equal(new[] { true, false }, LkEncodeProfileList.GetLkEncodeProfileListAll(cfg).Where(x => x.ID == p || x.ID == past).Select(x => x.IsRecording));
+            Fails(() => EncodeProfileBase.GetOneEncodeProfileBase(Gone(), ch));
         }
 
         [Fact]
@@ -193,6 +194,7 @@ namespace MatrixController.Library.Tests
             var a = EncodeProfileAudio.GetEncodeProfileAudioBase(cfg, p).Single();
             var s = VBDCS.KLVStreamSource.GetKLVStreamSource(cfg, type.ToUpper()).Single();
             Assert.Equal($"k 1 kr 2 {p} a 3 ar 4 {p} k 1 False True", J(k.Source_IP, k.Source_Port, k.Restream_IP, k.Restream_Port, k.EncodeProfileID, a.Source_IP, a.Source_Port, a.Restream_IP, a.Restream_Port, a.EncodeProfileID, s.Source_IP, s.Source_Port, s.Capture, s.Production));
+            Fails(() => VBDCS.KLVStreamSource.GetKLVStreamSource(Gone(), type));
         }
 
         [Fact]
@@ -270,6 +272,7 @@ namespace MatrixController.Library.Tests
             edit.Process = TelemetryStreamSearchEditBase.Enum.Done;
             edit.Save();
             Assert.Empty(TelemetryStreamSearchEditList.GetTelemetryStreamSearchEditByOne(cfg));
+            Fails(() => TelemetryStreamSearchEditBase.GetOneTelemetryStreamSearchEditBase(Gone(), later));
         }
 
         [Fact]
@@ -289,6 +292,7 @@ namespace MatrixController.Library.Tests
             var m = TelemetryMessage.GetTelemetryMessage(cfg, source);
             Assert.Equal($"10 11 20 30 40 50 AC {source}", J(m[0].LATITUDE, m[1].LATITUDE, m[0].LONGITUDE, m[0].HEIGHT, m[0].SPEED, m[0].HEADING, m[0].ACADDR, m[0].KLVStreamSourceID));
             Assert.Matches(@"^\d\d:\d\d:\d\d:\d\d$", m[0].TIME_HR);
+            Fails(() => TelemetryMessage.GetTelemetryMessage(Gone(), source));
         }
 
         [Fact]

@@ -81,7 +81,7 @@ namespace MatrixController.Library.VBDCS
             }
             catch (Exception ex)
             {
-               
+                throw;
             }
         }
         void DataPortal_Update()
@@ -103,13 +103,13 @@ namespace MatrixController.Library.VBDCS
                         }
                         catch (Exception ex)
                         {
-                          
+                            throw;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                   
+                    throw;
                 }
         }
     }

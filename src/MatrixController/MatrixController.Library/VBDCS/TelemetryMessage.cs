@@ -87,7 +87,7 @@ namespace MatrixController.Library.VBDCS
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
     }

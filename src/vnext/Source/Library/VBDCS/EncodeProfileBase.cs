@@ -67,6 +67,7 @@ namespace MatrixController.Library.VBDCS
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -84,7 +85,7 @@ namespace MatrixController.Library.VBDCS
                         if (encodeProfile != null) encodeProfile.StreamStatus = EncodeProfileObjectProperty.StreamStatus ? "Streaming" : "Stopped";
 
                         ctx.ObjectContext.SaveChanges();
-                        result = true;
+                        result = encodeProfile != null;
                     }
                     catch (Exception e)
                     {
@@ -94,7 +95,7 @@ namespace MatrixController.Library.VBDCS
             }
             catch (Exception e)
             {
-
+                result = false;
             }
         }
         #endregion

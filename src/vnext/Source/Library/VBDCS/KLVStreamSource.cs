@@ -69,6 +69,7 @@ namespace MatrixController.Library.VBDCS
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }
