@@ -38,7 +38,7 @@ namespace MatrixController.Library.VBDCS
                         ctx.ObjectContext.SaveChanges();
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
             }
         }
 
@@ -56,7 +56,7 @@ namespace MatrixController.Library.VBDCS
                         ctx.ObjectContext.SaveChanges();
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
             }
         }
 
@@ -93,7 +93,7 @@ namespace MatrixController.Library.VBDCS
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
             this.RaiseListChangedEvents = true;
         }
