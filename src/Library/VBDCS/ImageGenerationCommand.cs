@@ -115,7 +115,7 @@ namespace MatrixController.Library.VBDCS
                 }
             }
             catch (Exception)
-            {}
+            { throw; }
         }
         #endregion
 

@@ -139,7 +139,7 @@ namespace MatrixController.Library.VBDCS
                     DateTime datetimeNow = ctx.ObjectContext.ExecuteStoreQuery<DateTime>("select getdate()").First();
 
                     decimal msecDec = datetimeNow.Millisecond / 1000m;
-                    decimal ff = msecDec * 30;
+                    decimal ff = Math.Floor(msecDec * 30);
                     string hmsec = datetimeNow.ToString("HH:mm:ss");
                     string timeCode = hmsec + ":" + ff.ToString("00");
 
