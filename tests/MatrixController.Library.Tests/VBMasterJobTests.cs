@@ -55,8 +55,7 @@ namespace MatrixController.Library.Tests
             "INSERT INTO dbo.virtualloggerclient (machineip, isactive, encodeprofile_id, restreamerprofile_id) SELECT 'ip', true, {0}, id FROM r RETURNING id", profile);
         static void WebRoots() => Exec("DELETE FROM dbo.webroots; INSERT INTO dbo.webroots (webformat, webroot, folderpath) VALUES ('DEFAULT', 'http://d', '/d'), ('PRODUCT', 'http://p', {0}), ('ARCHIVE', 'http://a', '/a\\')", "/p" + Environment.NewLine);
         static void ClearEdits() => Exec("DELETE FROM dbo.telemetrystreamsearch_edits");
-        // a configuration whose VBMaster database does not exist: the job fails with the connection error
-        Dictionary<string, string> Gone() => new Dictionary<string, string> { { "VBMaster", new DBSchema { Server = db.Server, DBName = db.DBName + "_gone", Username = db.Username, Password = db.Password }.GetConnectionString() } };
+        // a job on a VBMaster database that is not there fails with the connection error
         static void Fails(Action job) => Assert.Throws<System.Data.EntityException>(job);
 
         // a new server with one installed component per service type in a new system, whose Director holds the settings; returns the system id
@@ -173,7 +172,7 @@ namespace MatrixController.Library.Tests
             Assert.True(b.EncodeProfileObjectProperty.ID == p && b.Save());
             Assert.Equal("Stopped", One<string>("SELECT streamstatus FROM dbo.encodeprofile WHERE id = {0}", p));
             Assert.Equal(new[] { true, false }, LkEncodeProfileList.GetLkEncodeProfileListAll(cfg).Where(x => x.ID == p || x.ID == past).Select(x => x.IsRecording));
-            Fails(() => EncodeProfileBase.GetOneEncodeProfileBase(Gone(), ch));
+            Fails(() => EncodeProfileBase.GetOneEncodeProfileBase(GoneCfg(), ch));
         }
 
         [Fact]
@@ -191,7 +190,7 @@ namespace MatrixController.Library.Tests
             EncodeProfileStatusCommand.SetStreamingStatusCommand(cfg, new Dictionary<int, bool> { { late, true }, { q, true } });
             EncodeProfileStatusCommand.SetImageStatusCommand(cfg, new Dictionary<int, bool> { { late, true }, { p, true } });
             Assert.Equal("truetrue truetrue", flags());
-            Fails(() => EncodeProfileStatusCommand.CloseChannelStatus(Gone()));
+            Fails(() => EncodeProfileStatusCommand.CloseChannelStatus(GoneCfg()));
             EncodeProfileStatusCommand.CloseChannelStatus(cfg);
             Assert.Equal(0L, One<long>("SELECT count(*) FROM dbo.encodeprofilestatus"));
         }
@@ -208,7 +207,7 @@ namespace MatrixController.Library.Tests
             var s = VBDCS.KLVStreamSource.GetKLVStreamSource(cfg, type.ToUpper()).Single();
             Assert.ThrowsAny<Exception>(() => EncodeProfileKLV.GetEncodeProfileKLV(GoneCfg(), p));
             Assert.Equal($"k 1 kr 2 {p} a 3 ar 4 {p} k 1 False True", J(k.Source_IP, k.Source_Port, k.Restream_IP, k.Restream_Port, k.EncodeProfileID, a.Source_IP, a.Source_Port, a.Restream_IP, a.Restream_Port, a.EncodeProfileID, s.Source_IP, s.Source_Port, s.Capture, s.Production));
-            Fails(() => VBDCS.KLVStreamSource.GetKLVStreamSource(Gone(), type));
+            Fails(() => VBDCS.KLVStreamSource.GetKLVStreamSource(GoneCfg(), type));
         }
 
         [Fact]
@@ -293,7 +292,7 @@ namespace MatrixController.Library.Tests
             edit.Process = TelemetryStreamSearchEditBase.Enum.Done;
             edit.Save();
             Assert.Empty(TelemetryStreamSearchEditList.GetTelemetryStreamSearchEditByOne(cfg));
-            Fails(() => TelemetryStreamSearchEditBase.GetOneTelemetryStreamSearchEditBase(Gone(), later));
+            Fails(() => TelemetryStreamSearchEditBase.GetOneTelemetryStreamSearchEditBase(GoneCfg(), later));
         }
 
         [Fact]
@@ -313,7 +312,7 @@ namespace MatrixController.Library.Tests
             var m = TelemetryMessage.GetTelemetryMessage(cfg, source);
             Assert.Equal($"10 11 20 30 40 50 AC {source}", J(m[0].LATITUDE, m[1].LATITUDE, m[0].LONGITUDE, m[0].HEIGHT, m[0].SPEED, m[0].HEADING, m[0].ACADDR, m[0].KLVStreamSourceID));
             Assert.Matches(@"^\d\d:\d\d:\d\d:\d\d$", m[0].TIME_HR);
-            Fails(() => TelemetryMessage.GetTelemetryMessage(Gone(), source));
+            Fails(() => TelemetryMessage.GetTelemetryMessage(GoneCfg(), source));
         }
 
         [Fact]
