@@ -326,7 +326,7 @@ namespace MatrixController.Library
                     }
                 }                
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
             return ret;
         }

@@ -85,15 +85,18 @@ namespace MatrixController.Library.VBDCS
                             nTotalInboundTelemetry++;
                     }
 
-                    NumberOfTelemetryPerInbound = nTotalInboundTelemetry / nTotalInboundProfiles;
-                    if (nTotalInboundTelemetry % nTotalInboundProfiles > 0)
-                        NumberOfTelemetryPerInbound++;
-
+                    if (nTotalInboundProfiles > 0)
+                    {
+                        NumberOfTelemetryPerInbound = nTotalInboundTelemetry / nTotalInboundProfiles;
+                        if (nTotalInboundTelemetry % nTotalInboundProfiles > 0)
+                            NumberOfTelemetryPerInbound++;
+                    }
 
                 }
             }
             catch (Exception)
             {
+                throw;
             }
                     
             int nTotalServicesInSystem = int.Parse(ReadNewParameter(crit.DictionaryConfiguration, "TotalNumberOfServicesInTheSystem"));
