@@ -277,9 +277,7 @@ namespace MatrixController.Library.Tests
             Assert.NotEqual(updated[1], again[1]);
 
             // a database that cannot be opened is reported, not taken as updated
-            var missing = Database.UseVBMaster();
-            missing.DBName += "_missing";
-            Assert.ThrowsAny<Exception>(() => DatabaseUpdateCommand.ExecuteCommand(missing));
+            Assert.ThrowsAny<Exception>(() => DatabaseUpdateCommand.ExecuteCommand(Database.MissingVBMaster()));
         }
     }
 }

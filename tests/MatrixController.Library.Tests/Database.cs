@@ -24,7 +24,6 @@ namespace MatrixController.Library.Tests
         public static readonly string VBMasterName = Prefix + "vbmaster";
 
         static bool configReady;
-        static MatrixController.Library.VBMaster.DBSchema vbMaster;
 
         /// <summary>
         /// Points the library at the configuration database and creates its schema the way the dashboard does
@@ -62,6 +61,16 @@ namespace MatrixController.Library.Tests
                 vbmasterReady = true;
             }
             return new VBMaster.DBSchema { Server = Server, DBName = VBMasterName, Username = User, Password = Password };
+        }
+
+        /// <summary>
+        /// A VBMaster database that is not there: the jobs on it fail, they do not look empty
+        /// </summary>
+        public static VBMaster.DBSchema MissingVBMaster()
+        {
+            var missing = UseVBMaster();
+            missing.DBName += "_gone";
+            return missing;
         }
 
         /// <summary>

@@ -41,9 +41,7 @@ namespace MatrixController.Library.Tests
         static T[] Q<T>(string sql, params object[] p) { using (var c = Ctx()) return c.ExecuteStoreQuery<T>(sql, p).ToArray(); }
         static T One<T>(string sql, params object[] p) => Q<T>(sql, p).Single();
         static void Exec(string sql, params object[] p) { using (var c = Ctx()) c.ExecuteStoreCommand(sql, p); }
-        // a VBMaster database that is not there: its jobs fail, they do not look empty
-        static DBSchema Gone() { var v = Database.UseVBMaster(); return new DBSchema { Server = v.Server, DBName = v.DBName + "_gone", Username = v.Username, Password = v.Password }; }
-        static Dictionary<string, string> GoneCfg() => new Dictionary<string, string> { { "VBMaster", Gone().GetConnectionString() } };
+        static Dictionary<string, string> GoneCfg() => new Dictionary<string, string> { { "VBMaster", Database.MissingVBMaster().GetConnectionString() } };
         static string At(int h) => DateTime.Now.AddHours(h).ToString("yyyy-MM-dd HH:mm:ss");
 
         // an encode profile of the channel, recording from hours - 48 to hours from now
@@ -154,8 +152,8 @@ namespace MatrixController.Library.Tests
                 ProcessingProductCommand.ReprocessCommand(db, id);
             Assert.Equal("3 1 3 1 3 1", J(Q<int>("(SELECT processedstatus FROM dbo.processingproducts WHERE processingproductid IN ({0}, {1}, {2}, {3}) ORDER BY processingproductid) " +
                 "UNION ALL (SELECT status FROM dbo.processingproductsaudit WHERE status > 0 AND processingproductid IN ({0}, {2}) ORDER BY 1 DESC)", p, old, three, done).Cast<object>().ToArray()));
-            Assert.ThrowsAny<Exception>(() => ProcessingProductList.GetProcessingProductListAll(Gone()));
-            Assert.ThrowsAny<Exception>(() => ProcessingProductCommand.ReprocessCommand(Gone(), p));
+            Assert.ThrowsAny<Exception>(() => ProcessingProductList.GetProcessingProductListAll(Database.MissingVBMaster()));
+            Assert.ThrowsAny<Exception>(() => ProcessingProductCommand.ReprocessCommand(Database.MissingVBMaster(), p));
         }
 
         [Fact]
@@ -236,7 +234,7 @@ namespace MatrixController.Library.Tests
         {
             WebRoots();
             var s = SysConfigurations.GetSysConfigurationsAll(db).Single();
-            Assert.ThrowsAny<Exception>(() => SysConfigurations.GetSysConfigurationsAll(Gone()));
+            Assert.ThrowsAny<Exception>(() => SysConfigurations.GetSysConfigurationsAll(Database.MissingVBMaster()));
             Assert.Equal(@"/p http://a http://d /d\ /a\", J(WebRootCommand.ProductionFolderFormatCommand(cfg), WebRootCommand.GetWebRootByFormat(cfg, "ARCHIVE").WebRoot, s.WebRootDefaultPath, s.FolderDefaultPath, s.FolderArchivePath));
             Exec("DELETE FROM dbo.encodeprofile; DELETE FROM dbo.systemservicesettings; DELETE FROM dbo.webvideosettings; DELETE FROM dbo.systemsettings; INSERT INTO dbo.webvideosettings (webroot) VALUES ('x'); " +
                 "INSERT INTO dbo.systemsettings (settingname) VALUES ('ProductDestPath'), ('CollaborationPublicIP'), ('CollaborationPrivateIP')");
