@@ -2,343 +2,264 @@ namespace MatrixController.Library.Components
 {
     using System;
     using System.Collections.Generic;
-    using System.Linq;
-    using System.Text;
     using System.Xml;
     using System.ServiceProcess;
     using System.Data.Objects;
-    using System.Security.Cryptography;
     using Enums = MatrixController.Library.Enums;
     using System.Xml.Serialization;
     using MatrixController.Library.Schema;
     using Faasd = MatrixController.DataAccess;
     using Csla;
-    using Csla.Data;
     using Util = App_Util;
     using MatrixController.Library.SystemObject;
     using MatrixController.Library.Servers;
     using MatrixController.Library.SysAudit;
 
-    public partial class ComponentsCommand
+    [Serializable]
+    public partial class ComponentsCommand : CommandBase<ComponentsCommand>
     {
-        #region "Methods"
-
-        private ComponentsCommand()
+        public enum FactoryType : int
         {
-            this.FactoryTypeMethods = FactoryType.Default;
-            this.IsSuccessfull = true;
-            this.System_Id = -1;
+            Default = 0,
+            ResetServices = 1,
+            ResetServiceStatusByServer = 2,
+            ResetServiceStatusBySystem = 3,
+            IsLocalAgentInstalledCommand = 4,
+            ExecuteCommandAllComponents = 5,
+            RestartAllComponents = 6,
+            GetComponent = 7,
+            GenerateConfiguration = 8
         }
 
-        protected void DataPortal_Update()
+        #region "Properties"
+
+        int _componentID;
+        int ComponentID
         {
-            if (this.FactoryTypeMethods == FactoryType.GetComponent)
-            {
-                using (var ctx = ObjectContextManager<Faasd.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
-                {
-                    var db = ctx.ObjectContext.Components.Where(r => r.ComponentID == this.ComponentID).SingleOrDefault();
-                    db.Component_Configuration = this.Component_Configuration;
-                    ctx.ObjectContext.SaveChanges();
-                }
-            }
+            get { return this._componentID; }
+            set { this._componentID = value; }
+        }
+        ServiceControllerStatus _serviceRequest;
+
+        ServiceControllerStatus ServiceRequest
+        {
+            get { return this._serviceRequest; }
+            set { this._serviceRequest = value; }
+        }
+        bool _isSuccessfull = false;
+        public bool IsSuccessfull
+        {
+            get { return this._isSuccessfull; }
+            set { this._isSuccessfull = value; }
+        }
+        string _errorMessage;
+        public string ErrorMessage
+        {
+            get { return this._errorMessage; }
+            set { this._errorMessage = value; }
+        }
+        Server _currentServer;
+        public Server CurrentServer
+        {
+            get { return this._currentServer; }
+            set { this._currentServer = value; }
+        }
+        int _system_Id = -1;
+        public int System_Id
+        {
+            get { return this._system_Id; }
+            set { this._system_Id = value; }
+        }
+        FactoryType _factoryTypeMethods = FactoryType.Default;
+        public FactoryType FactoryTypeMethods
+        {
+            get { return this._factoryTypeMethods; }
+            set { this._factoryTypeMethods = value; }
+        }
+        string _component_Configuration;
+        public string Component_Configuration
+        {
+            get { return this._component_Configuration; }
+            set { this._component_Configuration = value; }
+        }
+        SystemObject _systemObject;
+        public SystemObject SystemObject
+        {
+            get { return this._systemObject; }
+            set { this._systemObject = value; }
         }
 
-        private void ExecuteCommandAllComponents(ObjectContextManager<Faasd.VBDCS_CONFIGEntities> ctx)
+        string _template_Content;
+
+        /// <summary>
+        /// Template Content (valid XML)
+        /// </summary>
+        public string Template_Content
         {
-            try
-            {
-                short status = this.ServiceRequest == ServiceControllerStatus.Running ? (short)1 : (short)4;
-                SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "ExecuteCommandAllComponents", string.Format("{0} Command.", this.ServiceRequest), Enums.AuditResult.EXECUTE);
-                IQueryable<Faasd.Component> components = ctx.ObjectContext.SystemComponents.Where(r =>  r.System_Id == this.SystemObject.System_Id &&
-                                                                                    r.Component.ServerName.Server_IsDeleted == false &&
-                                                                                    r.Component.Component_IsInstalled == true &&
-                                                                                    r.Component.Component_ServiceStatus == (int)status).Select(r => r.Component);
-
-                foreach (var item in components)
-                {
-                    item.Component_ServiceRequest = (short)this.ServiceRequest;
-                }
-
-                ctx.ObjectContext.SaveChanges();
-
-                CheckServiceStatus(ctx, components);
-
-                SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "ExecuteCommandAllComponents", string.Format("{0} Command.", this.ServiceRequest), Enums.AuditResult.COMPLETED);
-            }
-            catch (Exception ex)
-            {
-                SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "ExecuteCommandAllComponents", string.Format("{0} Command. " + ex.Message, this.ServiceRequest), Enums.AuditResult.ERROR);
-                this.ErrorMessage = ex.Message;
-                this.IsSuccessfull = false;
-            }
+            get { return this._template_Content; }
+            set { this._template_Content = value; }
         }
-
-        private void RestartAllComponents(ObjectContextManager<Faasd.VBDCS_CONFIGEntities> ctx)
+        bool _isLocalAgentInstalled;
+        bool IsLocalAgentInstalled
         {
-            try
-            {
-                SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "RestartAllComponents", string.Format("{0} Command.", "RESTART"), Enums.AuditResult.EXECUTE);
-                IQueryable<Faasd.Component> components = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == this.SystemObject.System_Id && r.Component.ServerName.Server_IsDeleted == false && r.Component.Component_IsInstalled == true).Select(r => r.Component);
-                List<Faasd.Component> virtualComponent = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == this.SystemObject.System_Id && r.Component.ServerName.Server_IsDeleted == false && r.Component.Component_IsInstalled == true && r.Component.Component_ServiceStatus == (int)ServiceControllerStatus.Running).Select(r => r.Component).ToList();
-
-                foreach (var item in components)
-                {
-                    if (virtualComponent.Count(r  => r.ComponentID == item.ComponentID) > 0)
-                        item.Component_ServiceRequest = (short)ServiceControllerStatus.Stopped;
-                }
-                ctx.ObjectContext.SaveChanges();
-                CheckServiceStatus(ctx, components);
-
-                foreach (var item in components)
-                {
-                    if (virtualComponent.Count(r => r.ComponentID == item.ComponentID) > 0)
-                    {
-                        if (!item.ComponentClass.ComponentClassName.Contains("VBDCS_Director_"))
-                            item.Component_ServiceRequest = (short)ServiceControllerStatus.Running;
-                    }
-                }
-
-                ctx.ObjectContext.SaveChanges();
-                this.ServiceRequest = ServiceControllerStatus.Running;
-                CheckServiceStatus(ctx, components);
-
-                SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "RestartAllComponents", string.Format("{0} Command.", "RESTART"), Enums.AuditResult.COMPLETED);
-            }
-            catch (Exception ex)
-            {
-                SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "RestartAllComponents", string.Format("{0} Command." + ex.Message, "RESTART"), Enums.AuditResult.ERROR);
-                this.ErrorMessage = ex.Message;
-                this.IsSuccessfull = false;
-            }
+            get { return this._isLocalAgentInstalled; }
+            set { this._isLocalAgentInstalled = value; }
         }
-
-        private void CheckServiceStatus(ObjectContextManager<Faasd.VBDCS_CONFIGEntities> ctx, IQueryable<Faasd.Component> components)
+        ComponentList _componentList;
+        ComponentList ComponentList
         {
-            if (ServiceRequest == ServiceControllerStatus.Running)
-            {
-                do
-                {
-                    ctx.ObjectContext.Refresh(RefreshMode.StoreWins, components);
-                } while (components.Where(i => i.Component_ServiceStatus.Value == (int)ServiceControllerStatus.Stopped && i.Component_ServiceStatus != i.Component_ServiceRequest).Count() > 0);
-            }
-            else
-            {
-                do
-                {
-                    ctx.ObjectContext.Refresh(RefreshMode.StoreWins, components);
-                } while (components.Where(i => i.Component_ServiceStatus.Value == (int)ServiceControllerStatus.Running && i.Component_ServiceStatus != i.Component_ServiceRequest).Count() > 0);
-            }
+            get { return this._componentList; }
+            set { this._componentList = value; }
         }
-
-        protected override void DataPortal_Execute()
+        int _dbServerID;
+        int DBServerID
         {
-            using (var ctx = ObjectContextManager<Faasd.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
-            {
-                switch (FactoryTypeMethods)
-                {
-                    case FactoryType.GenerateConfiguration:
-                        var srvr = ctx.ObjectContext.DBServers.Where(r => r.DBServer_Id == DBServerID).SingleOrDefault();
-                        var dir = CurComponents.Where(i => i.ServiceTypeEnum == Enums.ServiceType.Director).SingleOrDefault();
-                        if (dir != null)
-                        {
-                            var template = ctx.ObjectContext.Templates.Where(r => r.Template_ServerName.Trim().ToLower() == dir.ServerName.ToLower().Trim()).SingleOrDefault();
-                            if (template != null)
-                            {
-                                Template_Content = template.Template_Content;
-                                Component_Configuration = GenerateConfigurationCommand(dir.Component_Configuration, srvr, template.Template_Content);
-                            }
-                        }
-                        break;
-
-                    case FactoryType.GetComponent:
-
-                        var data = ctx.ObjectContext.Components.Where(r => r.ComponentID == this.ComponentID).SingleOrDefault();
-                        this.ComponentID = data.ComponentID;
-                        this.Component_Configuration = data.Component_Configuration;
-                        break;
-
-                    case FactoryType.ExecuteCommandAllComponents:
-                        this.ExecuteCommandAllComponents(ctx);
-                        break;
-
-                    case FactoryType.RestartAllComponents:
-                        this.RestartAllComponents(ctx);
-                        break;
-
-                    case FactoryType.IsLocalAgentInstalledCommand:
-                        this.IsLocalAgentInstalled = ctx.ObjectContext.Components.Where(r => r.ServerName.ServerNameID == this.CurrentServer.ServerNameID && r.Component_IsInstalled == true).Count() > 0;
-                        break;
-
-                    case FactoryType.ResetServices:
-
-                        var components = ctx.ObjectContext.Components.Select(r => r).ToList();                       
-
-                        foreach (var item in components)
-                        {
-                            item.Component_ServiceStatus = null;
-                            item.Component_ServiceRequest = null;
-                        }
-
-                        ctx.ObjectContext.SaveChanges();
-                        break;
-
-                    case FactoryType.ResetServiceStatusByServer:
-                    case FactoryType.ResetServiceStatusBySystem:
-
-                        IQueryable<Faasd.Component> systemComponents;
-
-                        if (this.System_Id > 0)
-                            systemComponents = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == this.System_Id).Select(r => r.Component);
-                        else
-                            systemComponents = ctx.ObjectContext.Components.Where(r => r.ServerNameID == this.CurrentServer.ServerNameID && r.ComponentClass.ComponentTypeID == 1);
-
-                        foreach (var item in systemComponents)
-                        {
-                            item.Component_ServiceStatus = null;
-                            item.Component_ServiceRequest = null;
-                        }
-
-                        ctx.ObjectContext.SaveChanges();
-
-                        bool isWaiting;
-
-                        do
-                        {
-                            isWaiting = false;
-                            ctx.ObjectContext.Refresh(RefreshMode.StoreWins, systemComponents);
-                            foreach (var item in systemComponents)
-                            {
-                                if (Util.Network.PingServer(item.ServerName.ServerPrimaryIPAddress) && !item.Component_ServiceStatus.HasValue && item.Component_IsInstalled.GetValueOrDefault())
-                                {
-                                    isWaiting = true;
-                                    break;
-                                }
-                            }
-
-                        } while (isWaiting);
-                        break;
-
-                    default:
-
-                        var srvc = ctx.ObjectContext.Components.First(i => i.ComponentID == this.ComponentID);
-                        try
-                        {
-                            if (srvc.Component_ServiceStatus.Value != (int)this.ServiceRequest)
-                            {
-                                SysAuditCommand.ExecuteCommand(this.GetType().FullName, srvc.ServerName.ServerName1, srvc.ComponentClass.ComponentServiceName, string.Format("{0} Command.", this.ServiceRequest.ToString()), Enums.AuditResult.EXECUTE);
-                                srvc.Component_ServiceRequest = (short)this.ServiceRequest;
-                                ctx.ObjectContext.SaveChanges();
-                                while (true)
-                                {
-                                    ctx.ObjectContext.Refresh(RefreshMode.StoreWins, srvc);
-                                    if (srvc.Component_ServiceStatus != srvc.Component_ServiceRequest && ((int?)srvc.Component_ServiceRequest).HasValue)
-                                        continue;
-                                    else
-                                        break;
-                                }
-                                srvc.Component_ServiceRequest = null;
-                                ctx.ObjectContext.SaveChanges();
-
-                                SysAuditCommand.ExecuteCommand(this.GetType().FullName, srvc.ServerName.ServerName1, srvc.ComponentClass.ComponentServiceName, string.Format("{0} Command.", this.ServiceRequest.ToString()), Enums.AuditResult.COMPLETED);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            SysAuditCommand.ExecuteCommand(this.GetType().FullName, srvc.ServerName.ServerName1, srvc.ComponentClass.ComponentServiceName, string.Format("{0} Command: {1}", this.ServiceRequest.ToString(), ex.Message), Enums.AuditResult.ERROR);
-                            this.ErrorMessage = ex.Message;
-                            this.IsSuccessfull = false;
-                        }
-                        break;
-                }
-            }
+            get { return this._dbServerID; }
+            set { this._dbServerID = value; }
         }
-
-        private string GenerateConfigurationCommand(string currentConfiguration, Faasd.DBServer dbserver, string configTemplate)
+        int _numberChannel;
+        int NumberChannel
         {
-            string XMLConfig;
-
-            if (string.IsNullOrEmpty(configTemplate))
-                XMLConfig = string.Empty;
-            else
-            {
-                ConfigurationManager curConfigManager = new ConfigurationManager(currentConfiguration);
-
-                Dictionary<string, Config> configs;
-                try
-                {
-                    configs = Global.ConfigDefaultValue(configTemplate);
-                }
-                catch (Exception ex)
-                {
-                    XMLConfig = "XML Parsing Errror: " + string.Format(ex.Message);
-                    return XMLConfig;
-                }
-
-                StringBuilder sb;
-                XmlWriter xtw;
-                sb = new StringBuilder();
-                xtw = XmlWriter.Create(sb);
-                xtw.WriteStartDocument();
-                xtw.WriteStartElement("configuration");
-                xtw.WriteStartElement("appSettings");
-
-                Config config;
-                foreach (var item in configs)
-                {
-                    xtw.WriteStartElement("add");
-                    xtw.WriteAttributeString("key", item.Key);
-                    config = (Config)item.Value;
-
-                    switch (item.Key)
-                    {
-                        case "VBMaster": xtw.WriteAttributeString("value", string.Format((string)config.Value, dbserver.DBServer_Username, Util.CypherUtility.Decrypt<TripleDESCryptoServiceProvider>(dbserver.DBServer_Password, Global.SALT, Global.SALT), dbserver.DBServer_ServerName, dbserver.DBServer_DBName)); break;
-                        case "NumberOfChannelsToProcess": xtw.WriteAttributeString("value", this.NumberChannel.ToString()); break;
-                        case "TotalNumberOfServicesInTheSystem": xtw.WriteAttributeString("value", this.CurComponents.Count().ToString()); break;
-                        case "NumberOfTranscodeCaptureServices": xtw.WriteAttributeString("value", (this.CurComponents.Where(i => i.IsInSystem == true && i.ServiceTypeEnum == Enums.ServiceType.XcodeCap)).Count().ToString()); break;
-                        case "NumberOfRestreamServices": xtw.WriteAttributeString("value", (this.CurComponents.Where(i => i.IsInSystem == true && i.ServiceTypeEnum == Enums.ServiceType.XcodeRestream)).Count().ToString()); break;
-                        case "NumberOfTelemetryServices": xtw.WriteAttributeString("value", (this.CurComponents.Where(i => i.IsInSystem == true && i.ServiceTypeEnum == Enums.ServiceType.TelemetryService)).Count().ToString()); break;
-                        case "NumberOfRawCaptureServices": xtw.WriteAttributeString("value", (this.CurComponents.Where(i => i.IsInSystem == true && i.ServiceTypeEnum == Enums.ServiceType.StreamRawCapture)).Count().ToString()); break;
-                        case "NumberOfPGServices": xtw.WriteAttributeString("value", (this.CurComponents.Where(i => i.IsInSystem == true && i.ServiceTypeEnum == Enums.ServiceType.ProdGen)).Count().ToString()); break;
-                        default:
-                            {
-                                if (curConfigManager.IsValid && !string.IsNullOrEmpty(curConfigManager[item.Key]) && config.IsViewable == true)
-                                    xtw.WriteAttributeString("value", curConfigManager[item.Key]);
-                                else
-                                    xtw.WriteAttributeString("value", config.Value);
-                            }
-                            break;
-                    }
-
-                    xtw.WriteEndElement();
-                }
-
-                int ix = 0;
-                foreach (Component o in this.CurComponents.OrderBy(i => i.ServiceTypeEnum))
-                {
-                    xtw.WriteStartElement("add");
-                    xtw.WriteAttributeString("key", string.Format("ServiceUniqueSystemID_{0}", ix));
-                    xtw.WriteAttributeString("value", ix.ToString());
-                    xtw.WriteEndElement();
-                    xtw.WriteStartElement("add");
-                    xtw.WriteAttributeString("key", string.Format("ServiceType_{0}", ix));
-                    xtw.WriteAttributeString("value", ((int)o.ServiceTypeEnum).ToString());
-                    xtw.WriteEndElement();
-                    xtw.WriteStartElement("add");
-                    xtw.WriteAttributeString("key", string.Format("ServiceServerName_{0}", ix));
-                    xtw.WriteAttributeString("value", o.ServerName);
-                    xtw.WriteEndElement();
-                    ix++;
-                }
-
-                xtw.WriteEndElement();
-                xtw.WriteEndDocument();
-                xtw.Flush();
-
-                XMLConfig = sb.ToString().Replace("utf-16", "utf-8");
-            }
-
-            return XMLConfig;
+            get { return this._numberChannel; }
+            set { this._numberChannel = value; }
+        }
+        List<Component> _curComponents;
+        List<Component> CurComponents
+        {
+            get { return this._curComponents; }
+            set { this._curComponents = value; }
         }
         #endregion
+        #region "Public Methods"
+        public static string ResolveComponentName(Faasd.Component data)
+        {
+            string newName;
+            if (data.ComponentClass.ComponentServiceType.Value == 10)
+                newName = string.Format("{0} ({1})", data.ComponentClass.ComponentClassDisplayName, (Enums.EnhancementPlatform)data.Component_Mode.GetValueOrDefault());
+            else
+                newName = data.ComponentClass.ComponentClassDisplayName;
+
+            return newName;
+        }
+        public static ComponentsCommand GenerateConfiguration(SystemObject systemObject, List<Component> components, int dbServerId, int numberChannels)
+        {
+            return DataPortal.Execute(new ComponentsCommand() { DBServerID = dbServerId, CurComponents = components, NumberChannel = numberChannels, SystemObject = systemObject, FactoryTypeMethods = FactoryType.GenerateConfiguration });
+        }
+
+        public static ComponentsCommand StartComponents(int id)
+        {
+            ComponentsCommand cmd = new ComponentsCommand { ComponentID = id, ServiceRequest = ServiceControllerStatus.Running };
+            cmd = DataPortal.Execute(cmd);
+
+            return cmd;
+        }
+        public static ComponentsCommand StopComponents(int id)
+        {
+            ComponentsCommand cmd = new ComponentsCommand { ComponentID = id, ServiceRequest = ServiceControllerStatus.Stopped };
+            cmd = DataPortal.Execute(cmd);
+
+            return cmd;
+        }
+        public static ComponentsCommand ResetServices()
+        {
+            ComponentsCommand cmd = new ComponentsCommand { FactoryTypeMethods = FactoryType.ResetServices };
+            cmd = DataPortal.Execute(cmd);
+
+            return cmd;
+        }
+        public static ComponentsCommand ResetServiceStatusByServer(Server server)
+        {
+            ComponentsCommand cmd = new ComponentsCommand { CurrentServer = server, FactoryTypeMethods = FactoryType.ResetServiceStatusByServer };
+            cmd = DataPortal.Execute(cmd);
+
+            return cmd;
+        }
+        public static bool IsLocalAgentInstalledCommand(Server server)
+        {
+            ComponentsCommand cmd = new ComponentsCommand { CurrentServer = server, FactoryTypeMethods = FactoryType.IsLocalAgentInstalledCommand };
+            cmd = DataPortal.Execute(cmd);
+
+            return cmd.IsLocalAgentInstalled;
+        }
+
+        public static ComponentsCommand ExecuteCommandAllComponents(SystemObject systemObject, ServiceControllerStatus sc)
+        {
+            ComponentsCommand cmd = new ComponentsCommand { SystemObject = systemObject, FactoryTypeMethods = FactoryType.ExecuteCommandAllComponents, ServiceRequest = sc };
+            cmd = DataPortal.Execute(cmd);
+
+            return cmd;
+        }
+
+        public static ComponentsCommand RestartAllComponents(SystemObject systemObject)
+        {
+            ComponentsCommand cmd = new ComponentsCommand { FactoryTypeMethods = FactoryType.RestartAllComponents, SystemObject = systemObject };
+            cmd = DataPortal.Execute(cmd);
+
+            return cmd;
+        }
+
+        public static ComponentsCommand GetComponent(int id)
+        {
+            return DataPortal.Execute(new ComponentsCommand()
+            {
+                FactoryTypeMethods = FactoryType.GetComponent,
+                ComponentID = id
+            });
+        }
+        #endregion
+
+        #region "Methods"
+        public void Save()
+        {
+            DataPortal_Update();
+        }
+
+        #endregion
+        public class ConfigurationManager
+        {
+            bool _isValid;
+            public bool IsValid
+            {
+                get { return this._isValid; }
+                set { this._isValid = value; }
+            }
+            public ConfigurationManager(string configurationString)
+            {
+                try
+                {
+                    if (string.IsNullOrEmpty(configurationString))
+                        throw new Exception("previous config is empty.");
+
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(configurationString);
+                    XmlNodeList nodes = doc.SelectNodes("configuration/appSettings/add");
+                    foreach (XmlNode node in nodes)
+                    {
+                        var oldKey = node.Attributes["key"].Value;
+                        var oldValue = node.Attributes["value"].Value;
+                        _innerDictionary.Add(oldKey.Trim(), oldValue.Trim());
+                    }
+
+                    IsValid = true;
+                }
+                catch (Exception)
+                {
+                    IsValid = false;
+                }
+            }
+
+            private Dictionary<string, string> _innerDictionary = new Dictionary<string, string>();
+
+            public string this[string key]
+            {
+                get
+                {
+                    if (_innerDictionary.ContainsKey(key))
+                        return _innerDictionary[key];
+                    else
+                        return null;
+                }
+            }
+        }
     }
 }
