@@ -75,8 +75,7 @@ namespace MatrixController.Library
             if (contentXML == null) return string.Empty;
             int pos = 0;
             key = key.ToLower();
-            string content = contentXML;
-            string checkingSubstring = content;
+            string checkingSubstring = contentXML;
             try
             {
                 //Check if commented
@@ -97,8 +96,7 @@ namespace MatrixController.Library
                 }
 
                 int subLength = checkingSubstring.IndexOf("/>");
-                string value = checkingSubstring.Substring(0, subLength).Substring(string.Format("key=\"{0}\"", key).Length).Trim().Split('"')[1];
-                return value;
+                return checkingSubstring.Substring(0, subLength).Substring(string.Format("key=\"{0}\"", key).Length).Trim().Split('"')[1];
 
             }
             catch (Exception)
@@ -236,9 +234,9 @@ namespace MatrixController.Library
 
                 SelectQuery query = new SelectQuery(selectQuery);
 
-                using (ManagementObjectSearcher query1 = new ManagementObjectSearcher(scope, query))
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
                 {
-                    mCollection = query1.Get();
+                    mCollection = searcher.Get();
                 }
 
                 return mCollection;
@@ -506,10 +504,9 @@ namespace MatrixController.Library
             #region Methods
             public static void BindControl(System.Windows.Forms.Panel panel, System.Windows.Forms.UserControl usercontrol)
             {
-                System.Windows.Forms.UserControl ctl = usercontrol;
-                ctl.Dock = DockStyle.Fill;
+                usercontrol.Dock = DockStyle.Fill;
                 panel.Controls.Clear();
-                panel.Controls.Add(ctl);
+                panel.Controls.Add(usercontrol);
             }
 
             public static void UnbindBindingSource(BindingSource source, bool cancel, bool isRoot)
@@ -678,7 +675,7 @@ namespace MatrixController.Library
         {
             public static Enums.StartupState ServicesStatus(string servicenameStr)
             {
-                Enums.StartupState service = Enums.StartupState.Unknown;
+                Enums.StartupState state = Enums.StartupState.Unknown;
                 try
                 {
                     System.Security.PermissionSet perm =
@@ -690,11 +687,12 @@ namespace MatrixController.Library
                     foreach (ManagementObject mObj in moCol)
                     {
                         if (mObj["StartMode"].ToString() == "Disabled")
-                            service = Enums.StartupState.Disabled;
+                            state = Enums.StartupState.Disabled;
                         else
-                            service = Enums.StartupState.Enabled;
+                            state = Enums.StartupState.Enabled;
                     }
-                    return service;
+                    return state;
+
                 }
                 catch (System.Security.SecurityException)
                 {

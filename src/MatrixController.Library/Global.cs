@@ -56,11 +56,11 @@ namespace MatrixController.Library
         public static void Terminate_Timeline_Process()
         {
             Process currentProcess;
-            foreach (int tid in TIMELINEPROCESS)
+            foreach (int pid in TIMELINEPROCESS)
             {
                 try
                 {
-                    currentProcess = Process.GetProcessById(tid);
+                    currentProcess = Process.GetProcessById(pid);
                     currentProcess.Refresh();
                     currentProcess.Kill();
                 }
@@ -285,32 +285,31 @@ namespace MatrixController.Library
 
         public static ServerName getLocalServer(ObjectContextManager<VBDCS_CONFIGEntities> ctx)
         {
-            ServerName output;
             var ipAddresses = Network.GetLocalListIP();
 
-            output = ctx.ObjectContext.ServerNames.Where(r => ipAddresses.Contains(r.ServerPrimaryIPAddress) && r.Server_IsDeleted == false).ToList().FirstOrDefault();
-            return output;
+            return ctx.ObjectContext.ServerNames.Where(r => ipAddresses.Contains(r.ServerPrimaryIPAddress) && r.Server_IsDeleted == false).ToList().FirstOrDefault();
         }
 
-        public static List<string> GetEditableKeys(string xmlTemplatePath)
+        public static List<string> GetEditableKeys(string templateXml)
         {
-            return GetValueForAllKeys(xmlTemplatePath, "IsEditable", false);
+            return GetValueForAllKeys(templateXml, "IsEditable", false);
         }
-        public static List<string> GetViewableKeys(string xmlTemplatePath)
+        public static List<string> GetViewableKeys(string templateXml)
         {
-            return GetValueForAllKeys(xmlTemplatePath, "IsViewable", true);
+            return GetValueForAllKeys(templateXml, "IsViewable", true);
         }
 
-        public static List<string> GetValueForAllKeys(string xmlTemplatePath, string attributeName, bool defaultValue)
+        public static List<string> GetValueForAllKeys(string templateXml, string attributeName, bool defaultValue)
         {
             List<string> ret = new List<string>();
             XmlDocument doc = new XmlDocument();
             try
             {
-                doc.LoadXml(xmlTemplatePath);
-                var row = doc.SelectNodes("configuration/appSettings/add");
+                doc.LoadXml(templateXml);
+                var addNodes = doc.SelectNodes("configuration/appSettings/add");
 
-                foreach (XmlNode xmlNode in row)
+                foreach (XmlNode xmlNode in addNodes)
+
                 {
                     string key = xmlNode.Attributes["key"].Value;
 
@@ -331,14 +330,15 @@ namespace MatrixController.Library
             return ret;
         }
 
-        public static Dictionary<string, Config> ConfigDefaultValue(string xmlTemplatePath)
+        public static Dictionary<string, Config> ConfigDefaultValue(string templateXml)
         {
             Dictionary<string, Config> ret = new Dictionary<string, Config>();
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(xmlTemplatePath);
-            var row = doc.SelectNodes("configuration/appSettings/add");
+            doc.LoadXml(templateXml);
+            var addNodes = doc.SelectNodes("configuration/appSettings/add");
             Config data;
-            foreach (XmlNode xmlNode in row)
+            foreach (XmlNode xmlNode in addNodes)
+
             {
                 data = new Config();
                 data.IsEditable = false;

@@ -175,11 +175,11 @@ namespace MatrixController.Library.Agent
                                     template.Template_Content = templateContent;
                                 else
                                 {
-                                    DataAccess.Template neTemplate = new DataAccess.Template();
-                                    neTemplate.Template_Content = templateContent;
-                                    neTemplate.Template_ServerName = Environment.MachineName;
+                                    DataAccess.Template newTemplate = new DataAccess.Template();
+                                    newTemplate.Template_Content = templateContent;
+                                    newTemplate.Template_ServerName = Environment.MachineName;
 
-                                    ctxManager.ObjectContext.Templates.AddObject(neTemplate);
+                                    ctxManager.ObjectContext.Templates.AddObject(newTemplate);
                                 }
 
                                 ctxManager.ObjectContext.SaveChanges();
@@ -191,16 +191,14 @@ namespace MatrixController.Library.Agent
                                                          where
                                                              agent.ServerName.ServerPrimaryIPAddress == locServer.ServerPrimaryIPAddress
                                                              && agent.ServerName.Server_IsDeleted == false
-                                                             && agent.ComponentClass.ComponentTypeID == (int)ServiceType.VBMonitor
+                                                             && agent.ComponentClass.ComponentTypeID == (int)ComponentType.WINSERVICE
                                                          select agent;
 
                             foreach (Component agent in allInstalledComponents.ToList())
                             {
-                                Component deletingAgent = agent;
-
-                                deletingAgent.Component_IsInstalled = false;
-                                deletingAgent.Component_ServiceStatus = null;
-                                deletingAgent.Component_ServiceRequest = null;                                
+                                agent.Component_IsInstalled = false;
+                                agent.Component_ServiceStatus = null;
+                                agent.Component_ServiceRequest = null;                                
                             }
 
                             ctxManager.ObjectContext.SaveChanges();
@@ -216,7 +214,7 @@ namespace MatrixController.Library.Agent
                             List<Component> lstUpdateComponents = services.ToList();
 
                             foreach (Component component in lstUpdateComponents
-                                .Where(i => i.ComponentClass.ComponentTypeID == (int)ServiceType.VBMonitor))
+                                .Where(i => i.ComponentClass.ComponentTypeID == (int)ComponentType.WINSERVICE))
                             {
                                 VBServiceControl serviceRunner = new VBServiceControl(component.ComponentClass.ComponentServiceName);
 
@@ -378,7 +376,7 @@ namespace MatrixController.Library.Agent
                             var loadedServices = from agent in ctxManager.ObjectContext.Components
                                                  where
                                                      agent.ServerName.ServerPrimaryIPAddress == locServer.ServerPrimaryIPAddress
-                                                     && agent.ComponentClass.ComponentTypeID == (int)ServiceType.VBMonitor
+                                                     && agent.ComponentClass.ComponentTypeID == (int)ComponentType.WINSERVICE
                                                      && agent.ServerName.Server_IsDeleted == false
                                                  select agent;
 
@@ -386,19 +384,17 @@ namespace MatrixController.Library.Agent
                             {                              
                                 try
                                 {
-                                    Component updComponent = component;
+                                    component.Component_IsInstalled = CheckServiceStatus(installedServices, component.ComponentClass.ComponentServiceName);
 
-                                    updComponent.Component_IsInstalled = CheckServiceStatus(installedServices, updComponent.ComponentClass.ComponentServiceName);
-
-                                    if (updComponent.Component_IsInstalled == true)
+                                    if (component.Component_IsInstalled == true)
                                     {
-                                        updComponent.Component_ServiceStatus =
-                                            (short)(new VBServiceControl(updComponent.ComponentClass.ComponentServiceName)).ServiceStatus();
+                                        component.Component_ServiceStatus =
+                                            (short)(new VBServiceControl(component.ComponentClass.ComponentServiceName)).ServiceStatus();
                                     }
                                     else
-                                        updComponent.Component_ServiceStatus = null;
+                                        component.Component_ServiceStatus = null;
                                     
-                                    TextLogger.Trace(string.Format("{0} - {1}", updComponent.ComponentClass.ComponentServiceName , updComponent.Component_ServiceStatus));
+                                    TextLogger.Trace(string.Format("{0} - {1}", component.ComponentClass.ComponentServiceName , component.Component_ServiceStatus));
 
                                     ctxManager.ObjectContext.SaveChanges();
                                 }
@@ -459,13 +455,13 @@ namespace MatrixController.Library.Agent
             {
                 Component registeredComponent = (from agent in ctx.ObjectContext.Components
                                                  where
-                                                     (int)agent.ComponentClassID == (int)componentClass.ComponentClassID
+                                                     agent.ComponentClassID == componentClass.ComponentClassID
                                                      && agent.ServerNameID == server.ServerNameID
                                                  select agent).SingleOrDefault();
 
                 string compVersion = "";
 
-                if (componentClass.ComponentTypeID == (int)ServiceType.VBMonitor)
+                if (componentClass.ComponentTypeID == (int)ComponentType.WINSERVICE)
                     compVersion = App_Util.Services.GetServiceVersion(componentClass.ComponentServiceName);
 
                 if (registeredComponent == null)
@@ -477,13 +473,14 @@ namespace MatrixController.Library.Agent
                     if(componentClass.ComponentTypeID == (int)ServiceType.VirtualLogger ||
                        componentClass.ComponentTypeID == (int)ServiceType.VBController)
                     {
-                        newComponent.Component_ServiceStatus = (short)-1;
-                        newComponent.Component_ServiceRequest = (short)-1;
+                        newComponent.Component_ServiceStatus = -1;
+                        newComponent.Component_ServiceRequest = -1;
                     }
 
                     newComponent.ComponentVersion = compVersion;
                     newComponent.ComponentClassID = componentClass.ComponentClassID;
-                    newComponent.ServerNameID = (int)server.ServerNameID;
+                    newComponent.ServerNameID = server.ServerNameID;
+
 
                     ctx.ObjectContext.AddToComponents(newComponent);
                 }

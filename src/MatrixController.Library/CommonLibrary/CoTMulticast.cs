@@ -33,8 +33,7 @@ namespace MatrixController.Library.CommonLibrary
 
         public static void OutputDebugString(string sIn)
         {
-            string sTmp = "CotMulticast " + DateTime.Now.ToShortTimeString() + ":" + DateTime.Now.Millisecond + "--" + sIn;
-            OutputDebugStr(sTmp);
+            OutputDebugStr("CotMulticast " + DateTime.Now.ToShortTimeString() + ":" + DateTime.Now.Millisecond + "--" + sIn);
         }
 
         public Socket oBroad = null;
@@ -79,10 +78,8 @@ namespace MatrixController.Library.CommonLibrary
 		*/
 		public CoTMulticast()
 		{
-            Assembly oMe;
+            OutputDebugString("CotMulticast(" + Assembly.GetExecutingAssembly().FullName + ")");            
 
-            oMe = System.Reflection.Assembly.GetExecutingAssembly();                        
-            OutputDebugString("CotMulticast(" + oMe.FullName + ")");            
 		}
 
         public void ShutDown()

@@ -121,7 +121,7 @@ namespace MatrixController.Library.ComponentClasses
             ComponentVersion = data.ComponentVersion;
             ComponentType = (ComponentType)data.ComponentClass.ComponentTypeID;
             ComponentTypeDisplay = new ComponentTypeWrapper(ComponentType).ToString();
-            Component_IsInstalled = (bool)data.Component_IsInstalled.GetValueOrDefault(false);
+            Component_IsInstalled = data.Component_IsInstalled.GetValueOrDefault(false);
             ComponentLocation = data.Component_Location;
             Component_Mode = data.Component_Mode.GetValueOrDefault(0);
             ComponentConfiguration = data.Component_Configuration;

@@ -43,7 +43,7 @@ namespace MatrixController.Library.Components
 
         public static ComponentList GetComponentWindowsServiceByServer(Server server)
         {
-            return DataPortal.Fetch<ComponentList>(new Criteria() { Server = server, FactoryMethodType = Criteria.FactoryMethod.GetComponentWindowsServerByServer });
+            return DataPortal.Fetch<ComponentList>(new Criteria() { Server = server, FactoryMethodType = Criteria.FactoryMethod.GetComponentWindowsServiceByServer });
         }
 
         private void DataPortal_Fetch(Criteria crit)
@@ -60,7 +60,7 @@ namespace MatrixController.Library.Components
                                 .Where(r => r.ServerName.Server_IsDeleted == false && r.Component_IsInstalled == true)
                                 .ToList();
                         break;
-                    case Criteria.FactoryMethod.GetComponentWindowsServerByServer:
+                    case Criteria.FactoryMethod.GetComponentWindowsServiceByServer:
                         comps = ctx.ObjectContext.Components
                                 .Where(r => r.ServerNameID == crit.Server.ServerNameID && r.Component_IsInstalled == true && (ComponentType)r.ComponentClass.ComponentTypeID == ComponentType.WINSERVICE)
                                 .ToList();
@@ -128,7 +128,7 @@ namespace MatrixController.Library.Components
                 public enum FactoryMethod
                 {
                     GetComponentListAllByServer,
-                    GetComponentWindowsServerByServer,
+                    GetComponentWindowsServiceByServer,
                     GetComponentWindowsServiceBySystem,
                     GetComponentAll,
                     GetComponentListAllBySystem,

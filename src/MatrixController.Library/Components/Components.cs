@@ -19,12 +19,12 @@ namespace MatrixController.Library.Components
         [Serializable]
         private class Criteria
         {
-            int ni;
+            int _system_Id;
 
             public int System_Id
             {
-                get { return ni; }
-                set { ni = value; }
+                get { return _system_Id; }
+                set { _system_Id = value; }
             }
 
             public Criteria() { }
@@ -36,11 +36,11 @@ namespace MatrixController.Library.Components
         }
         #endregion
 
-        int nh;
+        int _system_Id;
         private int System_Id
         {
-            get { return nh; }
-            set { nh = value; }
+            get { return _system_Id; }
+            set { _system_Id = value; }
         }
 
         public Components()
@@ -72,8 +72,8 @@ namespace MatrixController.Library.Components
         }
 
         /// <summary>
-        /// find out if the board is already associated to another system
-        /// exception is if the board is already associated to the same system.
+        /// find out if the component is already associated to another system
+        /// exception is if the component is already associated to the same system.
         /// this is excepted because of the implementation of Save AND RETURN
         /// </summary>
         /// <param name="ctx"></param>
@@ -82,10 +82,11 @@ namespace MatrixController.Library.Components
         /// <returns></returns>
         private bool IsAlreadyAssociated(ObjectContextManager<VBDCS_CONFIGEntities> ctx, int componentId, int exceptSystemId)
         {
-            DataAccess.SystemComponent systemBoard = ctx.ObjectContext.SystemComponents
+            DataAccess.SystemComponent systemComponent = ctx.ObjectContext.SystemComponents
                 .Where(r => r.ComponentID == componentId && r.System_Id != exceptSystemId && r.System.System_IsDeleted == false)
                 .SingleOrDefault();
-            return systemBoard == null ? false : true;
+            return systemComponent == null ? false : true;
+
         }
 
         protected override void DataPortal_Update()

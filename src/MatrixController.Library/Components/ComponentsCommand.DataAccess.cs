@@ -11,7 +11,7 @@ namespace MatrixController.Library.Components
     using Enums = MatrixController.Library.Enums;
     using System.Xml.Serialization;
     using MatrixController.Library.Schema;
-    using Faasd = MatrixController.DataAccess;
+    using DataAccess = MatrixController.DataAccess;
     using Csla;
     using Csla.Data;
     using Util = App_Util;
@@ -34,7 +34,7 @@ namespace MatrixController.Library.Components
         {
             if (this.FactoryTypeMethods == FactoryType.GetComponent)
             {
-                using (var ctx = ObjectContextManager<Faasd.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
+                using (var ctx = ObjectContextManager<DataAccess.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
                 {
                     var db = ctx.ObjectContext.Components.Where(r => r.ComponentID == this.ComponentID).SingleOrDefault();
                     db.Component_Configuration = this.Component_Configuration;
@@ -43,13 +43,13 @@ namespace MatrixController.Library.Components
             }
         }
 
-        private void ExecuteCommandAllComponents(ObjectContextManager<Faasd.VBDCS_CONFIGEntities> ctx)
+        private void ExecuteCommandAllComponents(ObjectContextManager<DataAccess.VBDCS_CONFIGEntities> ctx)
         {
             try
             {
-                short status = this.ServiceRequest == ServiceControllerStatus.Running ? (short)1 : (short)4;
+                short status = this.ServiceRequest == ServiceControllerStatus.Running ? (short)ServiceControllerStatus.Stopped : (short)ServiceControllerStatus.Running;
                 SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "ExecuteCommandAllComponents", string.Format("{0} Command.", this.ServiceRequest), Enums.AuditResult.EXECUTE);
-                IQueryable<Faasd.Component> components = ctx.ObjectContext.SystemComponents.Where(r =>  r.System_Id == this.SystemObject.System_Id &&
+                IQueryable<DataAccess.Component> components = ctx.ObjectContext.SystemComponents.Where(r =>  r.System_Id == this.SystemObject.System_Id &&
                                                                                     r.Component.ServerName.Server_IsDeleted == false &&
                                                                                     r.Component.Component_IsInstalled == true &&
                                                                                     r.Component.Component_ServiceStatus == (int)status).Select(r => r.Component);
@@ -73,17 +73,17 @@ namespace MatrixController.Library.Components
             }
         }
 
-        private void RestartAllComponents(ObjectContextManager<Faasd.VBDCS_CONFIGEntities> ctx)
+        private void RestartAllComponents(ObjectContextManager<DataAccess.VBDCS_CONFIGEntities> ctx)
         {
             try
             {
                 SysAuditCommand.ExecuteCommand(this.GetType().FullName, string.Format("System [{0}] - Services", this.SystemObject.System_Name), "RestartAllComponents", string.Format("{0} Command.", "RESTART"), Enums.AuditResult.EXECUTE);
-                IQueryable<Faasd.Component> components = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == this.SystemObject.System_Id && r.Component.ServerName.Server_IsDeleted == false && r.Component.Component_IsInstalled == true).Select(r => r.Component);
-                List<Faasd.Component> virtualComponent = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == this.SystemObject.System_Id && r.Component.ServerName.Server_IsDeleted == false && r.Component.Component_IsInstalled == true && r.Component.Component_ServiceStatus == (int)ServiceControllerStatus.Running).Select(r => r.Component).ToList();
+                IQueryable<DataAccess.Component> components = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == this.SystemObject.System_Id && r.Component.ServerName.Server_IsDeleted == false && r.Component.Component_IsInstalled == true).Select(r => r.Component);
+                List<DataAccess.Component> runningComponents = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == this.SystemObject.System_Id && r.Component.ServerName.Server_IsDeleted == false && r.Component.Component_IsInstalled == true && r.Component.Component_ServiceStatus == (int)ServiceControllerStatus.Running).Select(r => r.Component).ToList();
 
                 foreach (var item in components)
                 {
-                    if (virtualComponent.Count(r  => r.ComponentID == item.ComponentID) > 0)
+                    if (runningComponents.Count(r  => r.ComponentID == item.ComponentID) > 0)
                         item.Component_ServiceRequest = (short)ServiceControllerStatus.Stopped;
                 }
                 ctx.ObjectContext.SaveChanges();
@@ -91,7 +91,7 @@ namespace MatrixController.Library.Components
 
                 foreach (var item in components)
                 {
-                    if (virtualComponent.Count(r => r.ComponentID == item.ComponentID) > 0)
+                    if (runningComponents.Count(r => r.ComponentID == item.ComponentID) > 0)
                     {
                         if (!item.ComponentClass.ComponentClassName.Contains("VBDCS_Director_"))
                             item.Component_ServiceRequest = (short)ServiceControllerStatus.Running;
@@ -112,7 +112,7 @@ namespace MatrixController.Library.Components
             }
         }
 
-        private void CheckServiceStatus(ObjectContextManager<Faasd.VBDCS_CONFIGEntities> ctx, IQueryable<Faasd.Component> components)
+        private void CheckServiceStatus(ObjectContextManager<DataAccess.VBDCS_CONFIGEntities> ctx, IQueryable<DataAccess.Component> components)
         {
             if (ServiceRequest == ServiceControllerStatus.Running)
             {
@@ -132,7 +132,7 @@ namespace MatrixController.Library.Components
 
         protected override void DataPortal_Execute()
         {
-            using (var ctx = ObjectContextManager<Faasd.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
+            using (var ctx = ObjectContextManager<DataAccess.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
             {
                 switch (FactoryTypeMethods)
                 {
@@ -185,12 +185,12 @@ namespace MatrixController.Library.Components
                     case FactoryType.ResetServiceStatusByServer:
                     case FactoryType.ResetServiceStatusBySystem:
 
-                        IQueryable<Faasd.Component> systemComponents;
+                        IQueryable<DataAccess.Component> systemComponents;
 
                         if (this.System_Id > 0)
                             systemComponents = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == this.System_Id).Select(r => r.Component);
                         else
-                            systemComponents = ctx.ObjectContext.Components.Where(r => r.ServerNameID == this.CurrentServer.ServerNameID && r.ComponentClass.ComponentTypeID == 1);
+                            systemComponents = ctx.ObjectContext.Components.Where(r => r.ServerNameID == this.CurrentServer.ServerNameID && r.ComponentClass.ComponentTypeID == (int)Enums.ComponentType.WINSERVICE);
 
                         foreach (var item in systemComponents)
                         {
@@ -231,7 +231,7 @@ namespace MatrixController.Library.Components
                                 while (true)
                                 {
                                     ctx.ObjectContext.Refresh(RefreshMode.StoreWins, srvc);
-                                    if (srvc.Component_ServiceStatus != srvc.Component_ServiceRequest && ((int?)srvc.Component_ServiceRequest).HasValue)
+                                    if (srvc.Component_ServiceStatus != srvc.Component_ServiceRequest && srvc.Component_ServiceRequest.HasValue)
                                         continue;
                                     else
                                         break;
@@ -253,7 +253,7 @@ namespace MatrixController.Library.Components
             }
         }
 
-        private string GenerateConfigurationCommand(string currentConfiguration, Faasd.DBServer dbserver, string configTemplate)
+        private string GenerateConfigurationCommand(string currentConfiguration, DataAccess.DBServer dbserver, string configTemplate)
         {
             string XMLConfig;
 
@@ -270,8 +270,7 @@ namespace MatrixController.Library.Components
                 }
                 catch (Exception ex)
                 {
-                    XMLConfig = "XML Parsing Errror: " + string.Format(ex.Message);
-                    return XMLConfig;
+                    return "XML Parsing Errror: " + string.Format(ex.Message);
                 }
 
                 StringBuilder sb;
@@ -287,11 +286,12 @@ namespace MatrixController.Library.Components
                 {
                     xtw.WriteStartElement("add");
                     xtw.WriteAttributeString("key", item.Key);
-                    config = (Config)item.Value;
+                    config = item.Value;
 
                     switch (item.Key)
                     {
-                        case "VBMaster": xtw.WriteAttributeString("value", string.Format((string)config.Value, dbserver.DBServer_Username, Util.CypherUtility.Decrypt<TripleDESCryptoServiceProvider>(dbserver.DBServer_Password, Global.SALT, Global.SALT), dbserver.DBServer_ServerName, dbserver.DBServer_DBName)); break;
+                        case "VBMaster": xtw.WriteAttributeString("value", string.Format(config.Value,
+ dbserver.DBServer_Username, Util.CypherUtility.Decrypt<TripleDESCryptoServiceProvider>(dbserver.DBServer_Password, Global.SALT, Global.SALT), dbserver.DBServer_ServerName, dbserver.DBServer_DBName)); break;
                         case "NumberOfChannelsToProcess": xtw.WriteAttributeString("value", this.NumberChannel.ToString()); break;
                         case "TotalNumberOfServicesInTheSystem": xtw.WriteAttributeString("value", this.CurComponents.Count().ToString()); break;
                         case "NumberOfTranscodeCaptureServices": xtw.WriteAttributeString("value", (this.CurComponents.Where(i => i.IsInSystem == true && i.ServiceTypeEnum == Enums.ServiceType.XcodeCap)).Count().ToString()); break;

@@ -8,7 +8,7 @@ namespace MatrixController.Library.Components
     using Enums = MatrixController.Library.Enums;
     using System.Xml.Serialization;
     using MatrixController.Library.Schema;
-    using Faasd = MatrixController.DataAccess;
+    using DataAccess = MatrixController.DataAccess;
     using Csla;
     using Util = App_Util;
     using MatrixController.Library.SystemObject;
@@ -131,10 +131,11 @@ namespace MatrixController.Library.Components
         }
         #endregion
         #region "Public Methods"
-        public static string ResolveComponentName(Faasd.Component data)
+        public static string ResolveComponentName(DataAccess.Component data)
         {
             string newName;
-            if (data.ComponentClass.ComponentServiceType.Value == 10)
+            if (data.ComponentClass.ComponentServiceType.Value == (int)Enums.ServiceType.VideoEnhancement)
+
                 newName = string.Format("{0} ({1})", data.ComponentClass.ComponentClassDisplayName, (Enums.EnhancementPlatform)data.Component_Mode.GetValueOrDefault());
             else
                 newName = data.ComponentClass.ComponentClassDisplayName;

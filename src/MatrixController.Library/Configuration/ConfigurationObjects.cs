@@ -62,16 +62,16 @@ namespace MatrixController.Library.Configuration
                 }
             }
 
-            private List<string> m_valueList;
-            public List<string> valueList
+            private List<string> m_editableKeys;
+            public List<string> EditableKeys
             {
                 get
                 {
-                    return m_valueList;
+                    return m_editableKeys;
                 }
                 set
                 {
-                    m_valueList = value;
+                    m_editableKeys = value;
                 }
             }
 
@@ -88,17 +88,17 @@ namespace MatrixController.Library.Configuration
                 }
             }
 
-            private string m_Server;
+            private string m_ServerName;
 
             public string ServerName
             {
                 get
                 {
-                    return m_Server;
+                    return m_ServerName;
                 }
                 set
                 {
-                    m_Server = value;
+                    m_ServerName = value;
                 }
             }
         	
@@ -117,7 +117,7 @@ namespace MatrixController.Library.Configuration
         {
             Criteria crit = new Criteria();
             crit.ConfigurationString = configString;
-            crit.valueList = editableList; crit.FactoryMethodType =Criteria.FactoryMethodEnum.GetConfigurationEditableList;
+            crit.EditableKeys = editableList; crit.FactoryMethodType =Criteria.FactoryMethodEnum.GetConfigurationEditableList;
             return DataPortal.Fetch<ConfigurationObjects>(crit);
             
         }
@@ -152,7 +152,7 @@ namespace MatrixController.Library.Configuration
                         string key = node.Attributes["key"].Value;
                         string value = node.Attributes["value"].Value;
                         bool status;
-                        if (crit.valueList.Contains(key))
+                        if (crit.EditableKeys.Contains(key))
                         {
                             status = true;
                         }

@@ -58,9 +58,8 @@ namespace MatrixController.Library.Enums
         LoadbalancingService = 9,
         VideoEnhancement = 10,
         Processor = 12,
-        None = 20,
-        // monitored Windows services: compared with ComponentClass.ComponentTypeID (ComponentType.WINSERVICE)
-        VBMonitor = 1
+        None = 20
+
     }
 
     public enum ComponentType

@@ -43,9 +43,9 @@ namespace MatrixController.Library.PreloadData
                     {
                         string componentClassName = node.Attributes["Name"].Value;
                         var componentClass = ctx.ObjectContext.ComponentClasses.Where(r => r.ComponentServiceName == componentClassName).SingleOrDefault();
-                        byte? componentType = (byte?)20;
+                        byte? componentServiceType = (byte)Enums.ServiceType.None;
                         if(node.Attributes["ComponentServiceType"] != null)
-                            componentType = byte.Parse(node.Attributes["ComponentServiceType"].Value);
+                            componentServiceType = byte.Parse(node.Attributes["ComponentServiceType"].Value);
 
                         if (componentClass == null)
                         {
@@ -54,9 +54,9 @@ namespace MatrixController.Library.PreloadData
                                 {
                                     ComponentClassName = node.Attributes["Executable"].Value,
                                     ComponentClassDisplayName = node.Attributes["DisplayName"].Value,
-                                    ComponentTypeID = 1,
+                                    ComponentTypeID = (byte)Enums.ComponentType.WINSERVICE,
                                     ComponentServiceName = componentClassName,
-                                    ComponentServiceType = componentType,
+                                    ComponentServiceType = componentServiceType,
                                 });
                             else
                                 ctx.ObjectContext.ComponentClasses.AddObject(new MatrixController.DataAccess.ComponentClass()
@@ -65,14 +65,15 @@ namespace MatrixController.Library.PreloadData
                                     ComponentClassDisplayName = node.Attributes["DisplayName"].Value,
                                     ComponentTypeID = byte.Parse(node.Attributes["ComponentType"].Value),
                                     ComponentServiceName = componentClassName,
-                                    ComponentServiceType = componentType,
+                                    ComponentServiceType = componentServiceType,
                                 });
                         }
                         else
                         {
 
-                            componentClass.ComponentTypeID = node.Attributes["ComponentType"] == null ? (byte)1 : byte.Parse(node.Attributes["ComponentType"].Value);
-                            componentClass.ComponentServiceType = componentType;
+                            componentClass.ComponentTypeID = node.Attributes["ComponentType"] == null ? (byte)Enums.ComponentType.WINSERVICE : byte.Parse(node.Attributes["ComponentType"].Value);
+                            componentClass.ComponentServiceType = componentServiceType;
+
                             componentClass.ComponentClassName = node.Attributes["Executable"].Value;
                             componentClass.ComponentClassDisplayName = node.Attributes["DisplayName"].Value;
                         }

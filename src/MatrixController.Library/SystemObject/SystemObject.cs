@@ -107,8 +107,8 @@ namespace MatrixController.Library.SystemObject
             System_Name = data.System_Name;
             System_Description = data.System_Description;
             System_ErrorLogDB = data.System_ErrorLogDB.GetValueOrDefault(-1);
-            System_LogFileLevel = (ErrorLevel)data.System_LogFileLevel.GetValueOrDefault((short)2);
-            System_LogViewerLevel = (ErrorLevel)data.System_LogViewerLevel.GetValueOrDefault((short)2);
+            System_LogFileLevel = (ErrorLevel)data.System_LogFileLevel.GetValueOrDefault((short)ErrorLevel.INFO);
+            System_LogViewerLevel = (ErrorLevel)data.System_LogViewerLevel.GetValueOrDefault((short)ErrorLevel.INFO);
             DBServer_IsAvailable = data.DBServer == null ? false : true;
             if (DBServer_IsAvailable)
             {
@@ -191,7 +191,7 @@ namespace MatrixController.Library.SystemObject
                 data.System_IsDeleted = true;
                 try
                 {
-                    var eshare = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == System_Id && r.Component.ComponentClass.ComponentServiceType == 0).FirstOrDefault();
+                    var eshare = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == System_Id && r.Component.ComponentClass.ComponentServiceType == (int)ServiceType.Director).FirstOrDefault();
                     if (eshare != null) eshare.Component.Component_Configuration = null;
                     ctx.ObjectContext.SaveChanges();
                     SysAuditCommand.ExecuteCommand(GetType().FullName, System_Name, "System Management", string.Format("{0} Command.", "DELETE"), AuditResult.COMPLETED);

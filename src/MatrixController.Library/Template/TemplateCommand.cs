@@ -15,19 +15,19 @@ namespace MatrixController.Library.Template
 	{
 		#region Business Methods
 
-		string nn;
-		List<string> no;
+		string _serverName;
+		List<string> _viewableKeys;
 
 		private string ServerName
 		{
-			get { return nn; }
-			set { nn = value; }
+			get { return _serverName; }
+			set { _serverName = value; }
 		}
 
 		private List<string> ViewableKeys
 		{
-			get { return no; }
-			set { no = value; }
+			get { return _viewableKeys; }
+			set { _viewableKeys = value; }
 		}
 		#endregion
 

@@ -23,8 +23,7 @@ namespace MatrixController.Library.VBDCS
             CameraStreamSourceBase item = new CameraStreamSourceBase();
 
             /* Send in our connection builder so we can fetch from DCS_TEST */
-            SqlConnectionStringBuilder CS = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            item.SqlConnectionString = CS;
+            item.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
 
             /* SourceId is our Primary Key */
             item.DataPortal_Fetch(new Criteria() { SourceId = sourceId });

@@ -43,11 +43,11 @@ namespace MatrixController.Library.VBDCS
             set { _key = value; }
         }
 
-        Enums.ServiceType _serverType;
-        private Enums.ServiceType ServerType
+        Enums.ServiceType _componentServiceType;
+        private Enums.ServiceType ComponentServiceType
         {
-            get { return _serverType; }
-            set { _serverType = value; }
+            get { return _componentServiceType; }
+            set { _componentServiceType = value; }
         }
 
         FactoryType _factoryTypeMethod;
@@ -76,14 +76,14 @@ namespace MatrixController.Library.VBDCS
             return GetConfigurationsCommand(localServer, Enums.ServiceType.Director);
         }
 
-        public static Dictionary<String, String> GetConfigurationsCommand(Servers.Server localServer, Enums.ServiceType serverType)
+        public static Dictionary<String, String> GetConfigurationsCommand(Servers.Server localServer, Enums.ServiceType serviceType)
         {
 
             ConfigurationCommand command = DataPortal.Execute<ConfigurationCommand>(
                  new ConfigurationCommand()
                  {
                      Server = localServer,
-                     ServerType = serverType,
+                     ComponentServiceType = serviceType,
                      FactoryTypeMethod = FactoryType.Default
                  });
 
@@ -96,9 +96,9 @@ namespace MatrixController.Library.VBDCS
         /// Retrieves sql server schema
         /// </summary>
         /// <param name="localServer"></param>
-        /// <param name="serverType"></param>
+        /// <param name="serviceType"></param>
         /// <returns></returns>
-        public static DBSchema GetDBSchema(Servers.Server localServer, Enums.ServiceType serverType)
+        public static DBSchema GetDBSchema(Servers.Server localServer, Enums.ServiceType serviceType)
         {
 
             //get DBSchema Object
@@ -106,7 +106,7 @@ namespace MatrixController.Library.VBDCS
                  new ConfigurationCommand()
                  {
                      Server = localServer,
-                     ServerType = serverType,
+                     ComponentServiceType = serviceType,
                      FactoryTypeMethod = FactoryType.DBSchema
                  });
 
@@ -133,14 +133,15 @@ namespace MatrixController.Library.VBDCS
 
             using (var ctx = ObjectContextManager<DataAccess.VBDCS_CONFIGEntities>.GetManager(Global.GETCONNECTION_STRING, false))
             {
-                DataAccess.SystemComponent sysComponent = ctx.ObjectContext.SystemComponents.Where(r => (r.Component.ComponentClass.ComponentServiceType == (Byte)ServerType
+                DataAccess.SystemComponent sysComponent = ctx.ObjectContext.SystemComponents.Where(r => (r.Component.ComponentClass.ComponentServiceType == (Byte)ComponentServiceType
                     && r.Component.ServerNameID == Server.ServerNameID)).SingleOrDefault();
                 if (sysComponent != null)
                 {
                     if (FactoryTypeMethod == FactoryType.Default)
                     {
                         var component = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == sysComponent.System_Id
-                            && r.Component.ComponentClass.ComponentServiceType == 0).SingleOrDefault();
+                            && r.Component.ComponentClass.ComponentServiceType == (int)Enums.ServiceType.Director).SingleOrDefault();
+
                         if (component != null)
                         {
                             if (!String.IsNullOrEmpty(component.Component.Component_Configuration))

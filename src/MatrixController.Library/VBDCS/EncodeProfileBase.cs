@@ -24,8 +24,7 @@ namespace MatrixController.Library.VBDCS
         public static EncodeProfileBase GetOneEncodeProfileBase(Dictionary<string, string> configuration, int channelNumber)
         {
             EncodeProfileBase child = new EncodeProfileBase();
-            SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            child.SqlConnectionString = sqlBuilder;
+            child.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
            child.DataPortal_Fetch(new Criteria { ChannelNumber = channelNumber });
             return child;
         }

@@ -27,8 +27,8 @@ namespace MatrixController.Library.VBDCS
 
         private string _strConnectString;
         private FactoryMethod _selectedFactoryMethod;
-        private Dictionary<int, bool> _dicStreamingStatus; //key:ioBuildingID, value: Streaming Status
-        private Dictionary<int, bool> _dicImageStatus; //key:ioBuildingID, value: Image Status
+        private Dictionary<int, bool> _dicStreamingStatus; //key:EncodeProfile_Id, value: Streaming Status
+        private Dictionary<int, bool> _dicImageStatus; //key:EncodeProfile_Id, value: Image Status
         
 
         private string ConnectString { get { return _strConnectString; } set { _strConnectString = value; } }
@@ -81,10 +81,10 @@ namespace MatrixController.Library.VBDCS
         #region Server-side methods
         protected override void DataPortal_Execute()
         {
-            SqlConnectionStringBuilder sqlBuilding = new SqlConnectionStringBuilder(ConnectString);
+            SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder(ConnectString);
             string connectionString = string.Format(Global.GetConnectionString("DCS_TESTEntities"),
-                                                            sqlBuilding.DataSource, sqlBuilding.InitialCatalog,
-                                                            sqlBuilding.UserID, sqlBuilding.Password);
+                                                            sqlBuilder.DataSource, sqlBuilder.InitialCatalog,
+                                                            sqlBuilder.UserID, sqlBuilder.Password);
 
             try
             {
@@ -101,8 +101,7 @@ namespace MatrixController.Library.VBDCS
                             allEncodeProfileStatusInDB = (from r in ctx.ObjectContext.EncodeProfileStatus select r).ToList();
                             foreach (var item in allEncodeProfileStatusInDB)
                             {
-                                DataAccess.EncodeProfileStatu statusToRemove = item;
-                                ctx.ObjectContext.EncodeProfileStatus.DeleteObject(statusToRemove);
+                                ctx.ObjectContext.EncodeProfileStatus.DeleteObject(item);
                             }
                             ctx.ObjectContext.SaveChanges();
 
@@ -155,8 +154,7 @@ namespace MatrixController.Library.VBDCS
                             allEncodeProfileStatusInDB = (from r in ctx.ObjectContext.EncodeProfileStatus select r).ToList();
                             foreach (var item in allEncodeProfileStatusInDB)
                             {
-                                DataAccess.EncodeProfileStatu statusToRemove = item;
-                                ctx.ObjectContext.EncodeProfileStatus.DeleteObject(statusToRemove);
+                                ctx.ObjectContext.EncodeProfileStatus.DeleteObject(item);
                             }
                             ctx.ObjectContext.SaveChanges();
 

@@ -18,32 +18,32 @@ namespace MatrixController.Library.VBDCS
 
         #region Business Methods
 
-        int nj;
-        string nk;
+        int _channelId;
+        string _imageFileName;
 
-        FactoryType nm;
-        string nl;
+        FactoryType _factoryType;
+        string _connectString;
 
         public int ChannelId
         {
-            get { return nj; }
-            set { nj = value; }
+            get { return _channelId; }
+            set { _channelId = value; }
         }
         public string ImageFileName
         {
-            get { return nk; }
-            set { nk = value; }
+            get { return _imageFileName; }
+            set { _imageFileName = value; }
         }
 
         private string ConnectString
         {
-            get { return nl; }
-            set { nl = value; }
+            get { return _connectString; }
+            set { _connectString = value; }
         }
         private FactoryType FactoryTypeProperty
         {
-            get { return nm; }
-            set { nm = value; }
+            get { return _factoryType; }
+            set { _factoryType = value; }
         }
         #endregion
 

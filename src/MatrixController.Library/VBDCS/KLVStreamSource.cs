@@ -31,8 +31,7 @@ namespace MatrixController.Library.VBDCS
       public static List<KLVStreamSource> GetKLVStreamSource(Dictionary<string, string> configuration , string klvType)
       {
           KLVStreamSource child = new KLVStreamSource();
-          SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-          child.SqlConnectionString = sqlBuilder;
+          child.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
           child.DataPortal_Fetch(new Criteria { KlvType = klvType });
           return child.Result;
       }

@@ -71,18 +71,18 @@ namespace MatrixController.Library.VBDCS
             {
                 if (pi.GetValue(this, null) != null)
                 {
-                    var propo = pi.GetValue(this, null).ToString();
-                    var sPropo = string.Empty;
+                    var value = pi.GetValue(this, null).ToString();
+                    var result = string.Empty;
                     try
                     {
-                        double dPropo = double.Parse(propo);
-                        sPropo = Math.Round(dPropo, 2).ToString();
+                        double number = double.Parse(value);
+                        result = Math.Round(number, 2).ToString();
                     }
                     catch (Exception)
                     {
-                        sPropo = propo;
+                        result = value;
                     }
-                    sb.AppendLine(string.Format("{0}={1}", pi.Name, sPropo));
+                    sb.AppendLine(string.Format("{0}={1}", pi.Name, result));
                 }
             }
             return sb.ToString();

@@ -62,13 +62,13 @@ namespace MatrixController.Library.VBDCS
             int channelsPerService = 0;
             int startFrom = 0;
 
-            string myKey = string.Format("{0}{1}", PartialServiceUniqueSystemIDParamName, index);
+            string serviceIdKey = string.Format("{0}{1}", PartialServiceUniqueSystemIDParamName, index);
             string typeKey = string.Format("{0}{1}", PartialServiceTypeParamName, index);
             string hostKey = string.Format("{0}{1}", PartialServiceServerNameParamName, index);
 
             string serverName = ReadNewParameter(OperatingParams, hostKey);
 
-            ServiceID = ReadNewParameterInt(OperatingParams, myKey);
+            ServiceID = ReadNewParameterInt(OperatingParams, serviceIdKey);
             ServiceType = ReadNewParameterInt(OperatingParams, typeKey);
 
             string serverIP = string.Empty;
@@ -196,40 +196,40 @@ namespace MatrixController.Library.VBDCS
         {
 
 
-            var pos = new StringBuilder();
+            var sb = new StringBuilder();
 
 
             foreach (var propInfo in this.GetType().GetProperties())
             {
                 if (propInfo.GetValue(this, null) != null)
                 {
-                    string value1 = propInfo.GetValue(this, null).ToString();
+                    string value = propInfo.GetValue(this, null).ToString();
 
-                    string value2 = string.Empty;
+                    string result = string.Empty;
 
                     try
                     {
 
-                        var myVal = double.Parse(value1);
+                        var number = double.Parse(value);
 
-                        value2 = Math.Round(myVal, 2).ToString();
+                        result = Math.Round(number, 2).ToString();
 
                     }
                     catch (Exception)
                     {
-                        value2 = value1;
+                        result = value;
                     }
 
 
 
-                    pos.AppendLine(String.Format("{0}={1}", propInfo.Name, value2));
+                    sb.AppendLine(String.Format("{0}={1}", propInfo.Name, result));
 
                 }
             }
 
 
 
-            return pos.ToString();
+            return sb.ToString();
         }
 
         private string PartialServiceUniqueSystemIDParamName = "ServiceUniqueSystemID_";

@@ -58,10 +58,10 @@ namespace MatrixController.Library.VBDCS
         {
             this.RaiseListChangedEvents = false;
 
-            SqlConnectionStringBuilder sqlBuilding = new SqlConnectionStringBuilder(crit.DictionaryConfiguration["VBMaster"]);
+            SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder(crit.DictionaryConfiguration["VBMaster"]);
             string connectionString = string.Format(Global.GetConnectionString("DCS_TESTEntities"),
-                                                            sqlBuilding.DataSource, sqlBuilding.InitialCatalog,
-                                                            sqlBuilding.UserID, sqlBuilding.Password);
+                                                            sqlBuilder.DataSource, sqlBuilder.InitialCatalog,
+                                                            sqlBuilder.UserID, sqlBuilder.Password);
 
             // Calculate the number of telemetry per inbound based on inboundtelemetry and number of profile(inbound)
             NumberOfTelemetryPerInbound = 0;

@@ -52,8 +52,7 @@ namespace MatrixController.Library.VBDCS
         public static List<TelemetryMessage> GetTelemetryMessage(Dictionary<string, string> configuration, int kLVStreamSourceID)
         {
             var tm = new TelemetryMessage();
-            SqlConnectionStringBuilder s = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            tm.SqlConnectionString = s;
+            tm.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
             tm.DataPortal_Fetch(new Criteria() { KLVStreamSourceID = kLVStreamSourceID });
             return tm.Result;
         }

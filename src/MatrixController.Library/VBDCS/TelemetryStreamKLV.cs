@@ -55,8 +55,8 @@ namespace MatrixController.Library.VBDCS
 	    {
 	        var result = new TelemetryStreamKLV();
             
-            var sb = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            result.SqlConnectionString = sb;
+            result.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
+
 	        return result;
 	    }
 

@@ -32,11 +32,11 @@ namespace MatrixController.Library.VBDCS
         public static TelemetryStreamSearchEditBase GetOneTelemetryStreamSearchEditBase(Dictionary<string, string> configuration, long id)
         {
             
-                var Object = new TelemetryStreamSearchEditBase();
-                SqlConnectionStringBuilder VBMaster = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-                Object.SqlConnectionString = VBMaster;
-                Object.DataPortal_Fetch(new Criteria() { id = id });
-                return Object;
+                var editBase = new TelemetryStreamSearchEditBase();
+                editBase.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
+                editBase.DataPortal_Fetch(new Criteria() { id = id });
+                return editBase;
+
             
         }
 

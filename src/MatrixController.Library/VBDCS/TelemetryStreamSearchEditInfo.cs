@@ -18,7 +18,7 @@ namespace MatrixController.Library.VBDCS
         private long _ID;
         private string _Isci;
         private string _SearchIsci;
-        private int _Number;
+        private int _EDLPosition;
         private string _RecIn;
         private int _RecInFrame;
         private string _RecOut;
@@ -56,8 +56,8 @@ namespace MatrixController.Library.VBDCS
 
         public int EDLPosition
         {
-            get { return _Number; }
-            set { _Number = value; }
+            get { return _EDLPosition; }
+            set { _EDLPosition = value; }
         }
         public string RecIn
         {

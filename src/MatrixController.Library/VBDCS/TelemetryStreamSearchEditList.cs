@@ -16,8 +16,8 @@ namespace MatrixController.Library.VBDCS
         public static TelemetryStreamSearchEditList GetTelemetryStreamSearchEditByOne(Dictionary<string, string> configuration)
         {
 
-            SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            var criteria = new Criteria() { SqlBuilder = sqlBuilder, };
+            var criteria = new Criteria() { SqlBuilder = new SqlConnectionStringBuilder(configuration["VBMaster"]), };
+
 
             return DataPortal.Fetch<TelemetryStreamSearchEditList>(criteria);
         }

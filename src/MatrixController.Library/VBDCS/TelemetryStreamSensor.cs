@@ -109,9 +109,8 @@ namespace MatrixController.Library.VBDCS
         public static TelemetryStreamSensor TelemetryStreamKLV_Create(Dictionary<string, string> configuration)
         {
             TelemetryStreamSensor telemetryStreamSensor = new TelemetryStreamSensor();
-            SqlConnectionStringBuilder sb =
-              new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            telemetryStreamSensor.SqlConnectionString = sb;
+            telemetryStreamSensor.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
+
 
             return telemetryStreamSensor;
         }

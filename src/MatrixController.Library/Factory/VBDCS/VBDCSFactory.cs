@@ -169,8 +169,7 @@ namespace MatrixController.Library.VBDCS
 
         public static Dictionary<string, string> GetAllConfiguration(ServiceType serviceType)
         {
-            var configuration = ConfigurationCommand.GetConfigurationsCommand(Server.GetLocalServer(), serviceType);
-            return configuration;
+            return ConfigurationCommand.GetConfigurationsCommand(Server.GetLocalServer(), serviceType);
         }
 
         public static StreamLogRawObject InsertStreamLogRaw(ServiceType serviceType, StreamLogRawObject streamLogRaw)
@@ -243,9 +242,9 @@ namespace MatrixController.Library.VBDCS
             var configuration = GetConfiguration(serviceType);
             if (configuration != null)
             {
-                var encodeProfileRawBase = EncodeProfileBase.GetOneEncodeProfileBase(configuration, encodeProfile.Channel);
-                encodeProfileRawBase.EncodeProfileObjectProperty.StreamStatus = encodeProfile.StreamStatus;
-                return encodeProfileRawBase.Save();
+                var encodeProfileBase = EncodeProfileBase.GetOneEncodeProfileBase(configuration, encodeProfile.Channel);
+                encodeProfileBase.EncodeProfileObjectProperty.StreamStatus = encodeProfile.StreamStatus;
+                return encodeProfileBase.Save();
             }
             return false;
         }
@@ -255,8 +254,8 @@ namespace MatrixController.Library.VBDCS
             var configuration = GetConfiguration(serviceType);
             if (configuration != null)
             {
-                var encodeProfileRawBase = EncodeProfileBase.GetOneEncodeProfileBase(configuration, channel);
-                return encodeProfileRawBase.EncodeProfileObjectProperty;
+                var encodeProfileBase = EncodeProfileBase.GetOneEncodeProfileBase(configuration, channel);
+                return encodeProfileBase.EncodeProfileObjectProperty;
             }
             return null;
         }
@@ -266,8 +265,8 @@ namespace MatrixController.Library.VBDCS
             var configuration = GetConfiguration(serviceType);
             if (configuration != null)
             {
-                CameraStreamSourceBase cameraStreamSourceBase = CameraStreamSourceBase.GetCameraStreamSourceBaseBase(configuration, sourceId);
-                return cameraStreamSourceBase;
+                return CameraStreamSourceBase.GetCameraStreamSourceBaseBase(configuration, sourceId);
+
             }
             return null;
         }
