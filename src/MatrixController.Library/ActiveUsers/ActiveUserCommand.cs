@@ -149,10 +149,10 @@ namespace MatrixController.Library.ActiveUsers
 
                         break;
                     case FactoryMethod.CommandLogOut:
-                        var result1 = ctx.ObjectContext.ActiveUsers.Where(r => r.ActiveUser_Id == Id).FirstOrDefault();
-                        if (result1 != null)
+                        var userToLogOut = ctx.ObjectContext.ActiveUsers.Where(r => r.ActiveUser_Id == Id).FirstOrDefault();
+                        if (userToLogOut != null)
                         {
-                            result1.ActiveUser_IsDeleted = true;
+                            userToLogOut.ActiveUser_IsDeleted = true;
                             ctx.ObjectContext.SaveChanges();
                         }
                         break;

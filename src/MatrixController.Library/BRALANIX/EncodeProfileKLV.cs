@@ -79,8 +79,8 @@ namespace MatrixController.Library.BRALANIX
         public static System.Collections.Generic.List<EncodeProfileKLV> GetEncodeProfileKLV(System.Collections.Generic.Dictionary<string, string> configuration, int encodeprofileID)
         {
             var cmd = new EncodeProfileKLV();
-            var sqlbuilder = new System.Data.SqlClient.SqlConnectionStringBuilder(configuration["VBMaster"]);
-            cmd.SqlConnectionString = sqlbuilder;
+            cmd.SqlConnectionString = new System.Data.SqlClient.SqlConnectionStringBuilder(configuration["VBMaster"]);
+
             cmd.DataPortal_Fetch(new Criteria() { EncodeProfileID = encodeprofileID });
             return cmd.Result;
 

@@ -29,9 +29,9 @@ namespace MatrixController.Library.CommonLibrary
         {
             lock (syncObject)
             {
-                using (FileStream tmpFilelstream = new FileStream(_logpath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                using (FileStream fileStream = new FileStream(_logpath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
-                    using (StreamWriter sw = new StreamWriter(tmpFilelstream))
+                    using (StreamWriter sw = new StreamWriter(fileStream))
                     {
                         sw.WriteLine(message);
                         sw.Flush();

@@ -40,7 +40,7 @@ namespace MatrixController.Library.Processes
                 if (server != null)
                 {
                     var runningProcesses = Process.GetProcesses();
-                    var rProcessExistOnDB = new Dictionary<int, bool>();
+                    var isRunningByPid = new Dictionary<int, bool>();
 
                     var filteredProcesses = ctxManager.ObjectContext.AppProcesses
                         .Where(r => r.ServerNameID == server.ServerNameID).ToList();
@@ -48,7 +48,7 @@ namespace MatrixController.Library.Processes
 
                     foreach (var item in filteredProcesses)
                     {
-                        rProcessExistOnDB.Add(item.AppProcess_PID, false);
+                        isRunningByPid.Add(item.AppProcess_PID, false);
                     }
 
 
@@ -78,14 +78,14 @@ namespace MatrixController.Library.Processes
                         }
                         else
                         {
-                            rProcessExistOnDB[runningProcess.Id] = true;
+                            isRunningByPid[runningProcess.Id] = true;
                         }
                     }
 
 
                     foreach (var item in filteredProcesses)
                     {
-                        if (rProcessExistOnDB[item.AppProcess_PID] == false)
+                        if (isRunningByPid[item.AppProcess_PID] == false)
                         {
                             ctxManager.ObjectContext.AppProcesses.DeleteObject(item);
                             ctxManager.ObjectContext.SaveChanges();

@@ -11,20 +11,17 @@ namespace MatrixController.Library.Processes
     {
         public static ProcessList GetVBDCSProcessesAll()
         {
-            var action = DataPortal.Fetch<ProcessList>(new Criteria() { CurrentObject = null });
-            return action;
+            return DataPortal.Fetch<ProcessList>(new Criteria() { CurrentObject = null });
         }
 
         public static ProcessList GetVBDCSProcessesBySystem(SystemObject.SystemObject system)
         {
-            var action = DataPortal.Fetch<ProcessList>(new Criteria() { CurrentObject = system, MethodTypeFactory = Criteria.MethodType.GetVBDCSProcessesBySystem });
-            return action;
+            return DataPortal.Fetch<ProcessList>(new Criteria() { CurrentObject = system, MethodTypeFactory = Criteria.MethodType.GetVBDCSProcessesBySystem });
         }
 
         public static ProcessList GetVBDCSProcessesByServer(Server server)
         {
-            var action = DataPortal.Fetch<ProcessList>(new Criteria() { CurrentObject = server, MethodTypeFactory = Criteria.MethodType.GetVBDCSProcessesByServer });
-            return action;
+            return DataPortal.Fetch<ProcessList>(new Criteria() { CurrentObject = server, MethodTypeFactory = Criteria.MethodType.GetVBDCSProcessesByServer });
         }
 
         private ProcessList() { }
@@ -81,22 +78,22 @@ namespace MatrixController.Library.Processes
                         var system = crit.CurrentObject as SystemObject.SystemObject;
                         try
                         {
-                            var result1 = from r in ctx.ObjectContext.SystemComponents
+                            var componentQuery = from r in ctx.ObjectContext.SystemComponents
                                           where r.System_Id == system.System_Id &&
                                                 r.Component.Component_IsInstalled == true &&
                                                 r.Component.ServerName.Server_IsDeleted == false &&
-                                                r.Component.ComponentClass.ComponentTypeID == 1
+                                                r.Component.ComponentClass.ComponentTypeID == (int)Enums.ComponentType.WINSERVICE
                                           select r.Component;
-                            var data1 = result1.ToList();
+                            var components = componentQuery.ToList();
                             var processes = ctx.ObjectContext.AppProcesses.ToList();
                             var appProcesses = new System.Collections.Generic.List<DataAccess.AppProcess>();
-                            foreach (var component in data1)
+                            foreach (var component in components)
                             {
                                 var applications = Enums.ServiceApplicationDictionary.DicServiceApplication[(Enums.ServiceType)component.ComponentClass.ComponentServiceType.Value];
                                 var serverProcesses = processes.Where(r => r.ServerNameID == component.ServerNameID);
-                                var shortLizedProcesses = serverProcesses.Where(p => applications.Any(q => p.AppProcess_Name.ToLower().StartsWith(q.ToLower())));
+                                var matchingProcesses = serverProcesses.Where(p => applications.Any(q => p.AppProcess_Name.ToLower().StartsWith(q.ToLower())));
 
-                                foreach (var p in shortLizedProcesses)
+                                foreach (var p in matchingProcesses)
                                 {
                                     Add(DataPortal.FetchChild<ProcessInfo>(p));
                                 }

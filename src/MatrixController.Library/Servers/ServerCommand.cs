@@ -103,11 +103,11 @@ namespace MatrixController.Library.Servers
             set { _datasource = value; }
         }
 
-        String _datashema;
+        String _databaseName;
         public String DatabaseName
         {
-            get { return _datashema; }
-            set { _datashema = value; }
+            get { return _databaseName; }
+            set { _databaseName = value; }
         }
         bool _isValid;
         public bool IsValid
@@ -150,8 +150,8 @@ namespace MatrixController.Library.Servers
         }
         public static ServerCommand CreateInstance()
         {
-            ServerCommand self = new ServerCommand();
-            return self;
+            return new ServerCommand();
+
 
         }
 

@@ -30,13 +30,14 @@ namespace MatrixController.Library.Servers
             if (!File.Exists(path))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-                var doc = XmlWriter.Create(path);
-                doc.WriteStartDocument();
-                doc.WriteStartElement("connections");
-                doc.WriteEndElement();
-                doc.WriteEndDocument();
-                doc.Flush();
-                doc.Close();
+                var writer = XmlWriter.Create(path);
+                writer.WriteStartDocument();
+                writer.WriteStartElement("connections");
+                writer.WriteEndElement();
+                writer.WriteEndDocument();
+                writer.Flush();
+                writer.Close();
+
             }
         }
 

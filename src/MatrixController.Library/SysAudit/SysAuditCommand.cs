@@ -52,31 +52,29 @@ namespace MatrixController.Library.SysAudit
         //Reports
         public static SysAuditCommand ExecuteCommandReportTrace(string className, string actionDescription)
         {
-            var action = Csla.DataPortal.Execute<SysAuditCommand>(new SysAuditCommand()
+            return Csla.DataPortal.Execute<SysAuditCommand>(new SysAuditCommand()
             {
                 SysAuditCommand_ClassName = className,
                 SysAuditCommand_Description = actionDescription,
                 SysAuditCommand_AuditResult = Enums.AuditResult.EXECUTE,
                 MethodTypeMethods = MethodType.ExecuteCommand
             });
-            return action;
         }
 
         public static SysAuditCommand ExecuteCommandReportError(string className, string actionDescription)
         {
-            var action = Csla.DataPortal.Execute<SysAuditCommand>(new SysAuditCommand()
+            return Csla.DataPortal.Execute<SysAuditCommand>(new SysAuditCommand()
             {
                 SysAuditCommand_ClassName = className,
                 SysAuditCommand_Description = actionDescription,
                 SysAuditCommand_AuditResult = Enums.AuditResult.FAILED,
                 MethodTypeMethods = MethodType.ExecuteCommand
             });
-            return action;
         }
 
         public static SysAuditCommand ExecuteCommand(string className, string actionSource, string actionName, string actionDescription, Enums.AuditResult auditResult)
         {
-            var action = Csla.DataPortal.Execute<SysAuditCommand>(new SysAuditCommand()
+            return Csla.DataPortal.Execute<SysAuditCommand>(new SysAuditCommand()
             {
                 SysAuditCommand_ClassName = className,
                 SysAuditCommand_Source = actionSource,
@@ -85,7 +83,6 @@ namespace MatrixController.Library.SysAudit
                 SysAuditCommand_AuditResult = auditResult,
                 MethodTypeMethods = MethodType.ExecuteCommand
             });
-            return action;
         }
 
         private SysAuditCommand() { }

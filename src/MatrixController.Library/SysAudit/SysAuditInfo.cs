@@ -20,7 +20,7 @@ namespace MatrixController.Library.SysAudit
 			this.SysAudit_Status = (AuditResult)data.SysAudit_Status.GetValueOrDefault();
 			this.SysAudit_Message = string.Format("ID:{0} - [{1}] [{2}] - {3}]->{4}-> {5}", data.SysAudit_Id, data.SysAudit_CrDate, data.SysAudit_CrBy, data.SysAudit_Action, data.SysAction_Description.Replace("Stopped", "Stop").Replace("Running", "Start"), ((AuditResult)data.SysAudit_Status.GetValueOrDefault()).ToString()).Replace("[]", "");
 
-		    if (data.SysAudit_Status.GetValueOrDefault() == 0)
+		    if (data.SysAudit_Status.GetValueOrDefault() == (int)AuditResult.EXECUTE)
                 this.SysAudit_Message = string.Format("{0}  {1}", this.SysAudit_Message, "Please wait...................................");
 		}
 	}

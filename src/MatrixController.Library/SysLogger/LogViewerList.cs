@@ -21,104 +21,104 @@ namespace MatrixController.Library.SysLogger
     [Serializable]
     public class LogViewerList : ReadOnlyListBase<LogViewerList, LogViewerInfo>
     {
-        private bool mr;
-        private string ms;
+        private bool _isValid;
+        private string _errorMessage;
 
         public bool IsValid
         {
-            get { return mr; }
-            set { mr = value; }
+            get { return _isValid; }
+            set { _isValid = value; }
         }
         public string ErrorMessage
         {
-            get { return ms; }
-            set { ms = value; }
+            get { return _errorMessage; }
+            set { _errorMessage = value; }
         }
 
         [Serializable()]
         public class Criteria
         {
-            SystemObject.SystemObject mt;
-            int mu;
-            Dictionary<string, bool> mv;
-            DateTime mw;
-            DateTime mx;
-            bool my;
-            List<FilterApplication> mz;
-            int na;
-            int nb;
-            int nc;
-            bool nd;
-            FactoryMethod ne;
+            SystemObject.SystemObject _systemObject;
+            int _id;
+            Dictionary<string, bool> _errorTypeParams;
+            DateTime _dateFrom;
+            DateTime _dateTo;
+            bool _isFilterByDate;
+            List<FilterApplication> _filterApplications;
+            int _numCount;
+            int _selID;
+            int _selRange;
+            bool _isNotification;
+            FactoryMethod _factoryMethodType;
 
             public MatrixController.Library.SystemObject.SystemObject SystemObject
             {
-                get { return mt; }
-                set { mt = value; }
+                get { return _systemObject; }
+                set { _systemObject = value; }
             }
 
             public int Id
             {
-                get { return mu; }
-                set { mu = value; }
+                get { return _id; }
+                set { _id = value; }
             }
 
             public Dictionary<string, bool> ErrorTypeParams
             {
-                get { return mv; }
-                set { mv = value; }
+                get { return _errorTypeParams; }
+                set { _errorTypeParams = value; }
             }
 
             public DateTime DateFrom
             {
-                get { return mw; }
-                set { mw = value; }
+                get { return _dateFrom; }
+                set { _dateFrom = value; }
             }
 
             public DateTime DateTo
             {
-                get { return mx; }
-                set { mx = value; }
+                get { return _dateTo; }
+                set { _dateTo = value; }
             }
 
             public bool IsFilterByDate
             {
-                get { return my; }
-                set { my = value; }
+                get { return _isFilterByDate; }
+                set { _isFilterByDate = value; }
             }
 
             public List<FilterApplication> FilterApplications
             {
-                get { return mz; }
-                set { mz = value; }
+                get { return _filterApplications; }
+                set { _filterApplications = value; }
             }
 
             public int NumCount
             {
-                get { return na; }
-                set { na = value; }
+                get { return _numCount; }
+                set { _numCount = value; }
             }
             public int selID
             {
-                get { return nb; }
-                set { nb = value; }
+                get { return _selID; }
+                set { _selID = value; }
             }
             public int selRange
             {
-                get { return nc; }
-                set { nc = value; }
+                get { return _selRange; }
+                set { _selRange = value; }
             }
 
             public bool IsNotification
             {
-                get { return nd; }
-                internal set { nd = value; }
+                get { return _isNotification; }
+                internal set { _isNotification = value; }
             }
 
             public FactoryMethod FactoryMethodType
             {
-                get { return ne; }
-                set { ne = value; }
+                get { return _factoryMethodType; }
+                set { _factoryMethodType = value; }
             }
 
             public Criteria(bool isNotification)
@@ -292,22 +292,22 @@ namespace MatrixController.Library.SysLogger
             {
                 List<LogViewerInfo> logs = new List<LogViewerInfo>();
 
-                string param = string.Empty;
+                string levels = string.Empty;
                 string servers = string.Empty;
-                string from = string.Empty;
+                string applications = string.Empty;
                 bool isErrorType = false;
                 
-                param += criteria.ErrorTypeParams["DEBUG"] ? ",'DEBUG'" : string.Empty;
-                param += criteria.ErrorTypeParams["ERROR"] ? ",'ERROR'" : string.Empty;
-                param += criteria.ErrorTypeParams["FATAL"] ? ",'FATAL'" : string.Empty;
-                param += criteria.ErrorTypeParams["WARN"] ? ",'WARN'" : string.Empty;
-                param += criteria.ErrorTypeParams["INFO"] ? ",'INFO'" : string.Empty;
-                param += criteria.ErrorTypeParams["TRACE"] ? ",'TRACE'" : string.Empty;
+                levels += criteria.ErrorTypeParams["DEBUG"] ? ",'DEBUG'" : string.Empty;
+                levels += criteria.ErrorTypeParams["ERROR"] ? ",'ERROR'" : string.Empty;
+                levels += criteria.ErrorTypeParams["FATAL"] ? ",'FATAL'" : string.Empty;
+                levels += criteria.ErrorTypeParams["WARN"] ? ",'WARN'" : string.Empty;
+                levels += criteria.ErrorTypeParams["INFO"] ? ",'INFO'" : string.Empty;
+                levels += criteria.ErrorTypeParams["TRACE"] ? ",'TRACE'" : string.Empty;
                                
-                if (string.IsNullOrEmpty(param))
+                if (string.IsNullOrEmpty(levels))
                     return logs; //empty...
 
-                param = param.Substring(1);
+                levels = levels.Substring(1);
 
                 try
                 {
@@ -328,7 +328,7 @@ namespace MatrixController.Library.SysLogger
                                             isErrorType = true;
 
                                         else
-                                            from = string.Format("{0},'{1}'", from, className);
+                                            applications = string.Format("{0},'{1}'", applications, className);
                                     }
 
                                     if (!serversList.Contains(app.Server_ID))
@@ -341,8 +341,8 @@ namespace MatrixController.Library.SysLogger
                             #endregion                            
                         }
 
-                        if (!string.IsNullOrEmpty(from))
-                            from = from.Substring(1);
+                        if (!string.IsNullOrEmpty(applications))
+                            applications = applications.Substring(1);
 
                         if (!string.IsNullOrEmpty(servers))
                             servers = servers.Substring(1);
@@ -357,16 +357,15 @@ namespace MatrixController.Library.SysLogger
                                 criteria.selRange,
                                 criteria.NumCount,
                                 isErrorType ? criteria.SystemObject.System_ErrorLogDB : -1,
-                                param,
-                                from,
+                                levels,
+                                applications,
                                 dateFrom,
                                 dateTo,
                                 criteria.IsNotification);
 
                             foreach (DataAccess.SysLogger log in result)
                             {
-                                DataAccess.SysLogger l = log;
-                                logs.Add(DataPortal.FetchChild<LogViewerInfo>(l, false));
+                                logs.Add(DataPortal.FetchChild<LogViewerInfo>(log, false));
                             }
                         }
                         else
@@ -376,8 +375,8 @@ namespace MatrixController.Library.SysLogger
                                 criteria.selRange,
                                 criteria.NumCount,
                                 -1,
-                                param,
-                                from,
+                                levels,
+                                applications,
                                 dateFrom,
                                 dateTo,
                                 criteria.IsNotification);
@@ -385,9 +384,9 @@ namespace MatrixController.Library.SysLogger
                             List<LogViewerInfo> logList = new List<LogViewerInfo>();
                             foreach (DataAccess.SysLogger log in result)
                             {
-                                DataAccess.SysLogger l = log;
-                                if (l.SysLogger_MarkRead == false)
-                                    logList.Add(DataPortal.FetchChild<LogViewerInfo>(l, true));
+                                if (log.SysLogger_MarkRead == false)
+                                    logList.Add(DataPortal.FetchChild<LogViewerInfo>(log, true));
+
                             }
 
                             foreach (LogViewerInfo si in logList.Where(i => i.System_ID > 0))

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.Objects;
 using Csla;
 using Csla.Data;
 using MatrixController.DataAccess;
@@ -57,8 +56,7 @@ namespace MatrixController.Library.VBMaster
 
         public static CameraStreamSource CreateNew(DBSchema db)
         {
-            CameraStreamSource vCamera = new CameraStreamSource(db);
-            return vCamera;
+            return new CameraStreamSource(db);
         }
 
         public static List<CameraStreamSource> GetList(DBSchema db)
@@ -68,9 +66,7 @@ namespace MatrixController.Library.VBMaster
             var connString = string.Format(Global.GetConnectionString("DCS_TESTEntities"), db.Server, db.DBName, db.Username, db.Password);
             using (var manager = ObjectContextManager<DCS_TESTEntities>.GetManager(connString))
             {
-                ObjectSet<MatrixController.DataAccess.CameraStreamSource> cameraStreamSources = manager.ObjectContext.CameraStreamSources;
-
-                var dt = cameraStreamSources.Select(item => item).ToList();
+                var dt = manager.ObjectContext.CameraStreamSources.Select(item => item).ToList();
                 foreach (var item in dt)
                 {
                     CameraStreamSource vCamera = new CameraStreamSource(db);

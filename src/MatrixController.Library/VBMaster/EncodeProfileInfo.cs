@@ -52,7 +52,7 @@ namespace MatrixController.Library.VBMaster
             this.DataPort1 = data.DataPort1 == null ? 0 : data.DataPort1.Value;
             this.CompleteStreamURL = data.AlternativeStreamURL;
 
-            bool processCompleted = false;
+            bool useLegacyMethod = false;
             #region video source method
             if (!string.IsNullOrEmpty(data.Setting10Val))
             {
@@ -76,28 +76,28 @@ namespace MatrixController.Library.VBMaster
                         }
                         else
                         {
-                            processCompleted = true;
+                            useLegacyMethod = true;
                         }
                     }
                     else
-                        processCompleted = true;
+                        useLegacyMethod = true;
                 }
                 catch(Exception ex)
                 {
                     // Apparently it fail to fetch video source
                     System.Diagnostics.Debug.WriteLine(ex.Message);
                     // It means it shoudl continue doing legacy method
-                    processCompleted = true;
+                    useLegacyMethod = true;
                 }
             }
             else
             {
-                processCompleted = true;
+                useLegacyMethod = true;
             }
             #endregion
 
             #region legacy
-            if (processCompleted)
+            if (useLegacyMethod)
             {
                 try
                 {

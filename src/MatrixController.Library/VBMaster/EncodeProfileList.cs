@@ -3,7 +3,6 @@ using Csla;
 using Csla.Data;
 using System.Linq;
 using MatrixController.DataAccess;
-using System.Data.Objects;
 
 namespace MatrixController.Library.VBMaster
 {
@@ -43,8 +42,7 @@ namespace MatrixController.Library.VBMaster
             {
                 try
                 {
-                    ObjectSet<EncodeProfile> objectSet = ctx.ObjectContext.EncodeProfiles;
-                    var r = from p in objectSet select p;
+                    var r = from p in ctx.ObjectContext.EncodeProfiles select p;
                     foreach (EncodeProfile ep in r)
                         this.Add(DataPortal.FetchChild<EncodeProfileInfo>(ep, ctx.ObjectContext.ExecuteStoreQuery<DateTime>("select getdate()").First(), ctx));
                 }

@@ -25,12 +25,12 @@ namespace MatrixController.Library.VBMaster
         public List<string> DirectoryFiles { get; set; }
         public static MissionCommand CheckConstrains(DBSchema db)
         {
-            return DataPortal.Execute(new MissionCommand() { FactoryType = FactoryTypeEnum.CheckConstrains, dbSchema = db}) as MissionCommand;
+            return DataPortal.Execute(new MissionCommand() { FactoryType = FactoryTypeEnum.CheckConstrains, dbSchema = db});
         }
 
         public static MissionCommand ExecuteFilesQueryCommand(DBSchema db, AssetEnum assetEnum, string productName)
         {
-            return DataPortal.Execute(new MissionCommand() { FactoryType = FactoryTypeEnum.FileQuery, Product_Name = productName, dbSchema = db, AssetEnum = assetEnum }) as MissionCommand;
+            return DataPortal.Execute(new MissionCommand() { FactoryType = FactoryTypeEnum.FileQuery, Product_Name = productName, dbSchema = db, AssetEnum = assetEnum });
         }
 
         public void ExecuteFileVerification()
@@ -160,7 +160,8 @@ namespace MatrixController.Library.VBMaster
             {
                 try
                 {
-                    ctx.ObjectContext.CommandTimeout = (30 * 60);
+                    ctx.ObjectContext.CommandTimeout = Global.SQLTimeout;
+
                     if (AssetEnum == AssetEnum.Mission) ctx.ObjectContext.MC_spMissionPurge(Product_Name, processNum);
                     if (AssetEnum == AssetEnum.TargetFolder) ctx.ObjectContext.MC_spTargetFolderPurge(Product_Name, processNum);
                 }

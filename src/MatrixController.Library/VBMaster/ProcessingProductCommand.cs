@@ -29,8 +29,8 @@ namespace MatrixController.Library.VBMaster
             {
                 if (remarks.Contains("Error ID:"))
                 {
-                    var parts = remarks.Split(new char[] { '-' })[0].Replace("Error ID:", "");
-                    var errorId = int.Parse(parts);
+                    var errorIdText = remarks.Split(new char[] { '-' })[0].Replace("Error ID:", "");
+                    var errorId = int.Parse(errorIdText);
                     if (errorId == 3) errorId = errorId - 2;
                     else errorId = errorId - 1;
                     return errorId;

@@ -38,8 +38,7 @@ namespace MatrixController.Library.VBMaster
         {
 
             StreamLogRawBase st = new StreamLogRawBase();
-            SqlConnectionStringBuilder connection = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            st.SqlConnectionString = connection;
+            st.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
             return st;
         }
 
@@ -48,8 +47,7 @@ namespace MatrixController.Library.VBMaster
         {
 
             StreamLogRawBase st = new StreamLogRawBase();
-            SqlConnectionStringBuilder connection = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            st.SqlConnectionString = connection;
+            st.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
             st.DataPortal_Fetch(new Criteria() { StreamLogRawID = streamLogRawID });
 
             return st;
@@ -59,8 +57,7 @@ namespace MatrixController.Library.VBMaster
         {
 
             StreamLogRawBase st = new StreamLogRawBase();
-            SqlConnectionStringBuilder connection = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-            st.SqlConnectionString = connection;
+            st.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
             st.DataPortal_Fetch(new Criteria() { ProcessStatus = processStatus, StreamLogRawID = -1 });
 
             return st.ListStreamLogRawProperty;
@@ -164,20 +161,19 @@ namespace MatrixController.Library.VBMaster
                         foreach (StreamLogRaw streamLogRaw in streamLogRaws)
                         {
 
-                            StreamLogRaw streamLogRawTmp = streamLogRaw as StreamLogRaw;
                             StreamLogRawObject streamLogRawObjectTmp = new StreamLogRawObject();
-                            streamLogRawObjectTmp.StreamLogRawID = streamLogRawTmp.StreamLogRawID;
-                            streamLogRawObjectTmp.ID = streamLogRawTmp.ID;
-                            streamLogRawObjectTmp.ISCI = streamLogRawTmp.ISCI;
-                            streamLogRawObjectTmp.USERNAME = streamLogRawTmp.USERNAME;
+                            streamLogRawObjectTmp.StreamLogRawID = streamLogRaw.StreamLogRawID;
+                            streamLogRawObjectTmp.ID = streamLogRaw.ID;
+                            streamLogRawObjectTmp.ISCI = streamLogRaw.ISCI;
+                            streamLogRawObjectTmp.USERNAME = streamLogRaw.USERNAME;
 
-                            streamLogRawObjectTmp.LOCATION = streamLogRawTmp.LOCATION;
-                            streamLogRawObjectTmp.MARKIN = streamLogRawTmp.MARKIN;
-                            streamLogRawObjectTmp.MARKOUT = streamLogRawTmp.MARKOUT;
-                            streamLogRawObjectTmp.OFFSET = streamLogRawTmp.OFFSET ?? -1;
-                            streamLogRawObjectTmp.PROCESSED = streamLogRawTmp.PROCESSED ?? -1;
-                            streamLogRawObjectTmp.FormatIDKey = streamLogRawTmp.FormatIDKey ?? -1;
-                            streamLogRawObjectTmp.PRODUCTDATE = streamLogRawTmp.PRODUCTDATE ?? DateTime.Now;
+                            streamLogRawObjectTmp.LOCATION = streamLogRaw.LOCATION;
+                            streamLogRawObjectTmp.MARKIN = streamLogRaw.MARKIN;
+                            streamLogRawObjectTmp.MARKOUT = streamLogRaw.MARKOUT;
+                            streamLogRawObjectTmp.OFFSET = streamLogRaw.OFFSET ?? -1;
+                            streamLogRawObjectTmp.PROCESSED = streamLogRaw.PROCESSED ?? -1;
+                            streamLogRawObjectTmp.FormatIDKey = streamLogRaw.FormatIDKey ?? -1;
+                            streamLogRawObjectTmp.PRODUCTDATE = streamLogRaw.PRODUCTDATE ?? DateTime.Now;
 
 
 
@@ -193,20 +189,19 @@ namespace MatrixController.Library.VBMaster
 
                         if (streamLogRaw != null)
                         {
-                            StreamLogRaw streamLogRawTmp = streamLogRaw as StreamLogRaw;
                             StreamLogRawObject streamLogRawObjectTmp = new StreamLogRawObject();
-                            streamLogRawObjectTmp.StreamLogRawID = streamLogRawTmp.StreamLogRawID;
-                            streamLogRawObjectTmp.ID = streamLogRawTmp.ID;
-                            streamLogRawObjectTmp.ISCI = streamLogRawTmp.ISCI;
-                            streamLogRawObjectTmp.USERNAME = streamLogRawTmp.USERNAME;
+                            streamLogRawObjectTmp.StreamLogRawID = streamLogRaw.StreamLogRawID;
+                            streamLogRawObjectTmp.ID = streamLogRaw.ID;
+                            streamLogRawObjectTmp.ISCI = streamLogRaw.ISCI;
+                            streamLogRawObjectTmp.USERNAME = streamLogRaw.USERNAME;
 
-                            streamLogRawObjectTmp.LOCATION = streamLogRawTmp.LOCATION;
-                            streamLogRawObjectTmp.MARKIN = streamLogRawTmp.MARKIN;
-                            streamLogRawObjectTmp.MARKOUT = streamLogRawTmp.MARKOUT;
-                            streamLogRawObjectTmp.OFFSET = streamLogRawTmp.OFFSET ?? -1;
-                            streamLogRawObjectTmp.PROCESSED = streamLogRawTmp.PROCESSED ?? -1;
-                            streamLogRawObjectTmp.FormatIDKey = streamLogRawTmp.FormatIDKey ?? -1;
-                            streamLogRawObjectTmp.PRODUCTDATE = streamLogRawTmp.PRODUCTDATE ?? DateTime.Now;
+                            streamLogRawObjectTmp.LOCATION = streamLogRaw.LOCATION;
+                            streamLogRawObjectTmp.MARKIN = streamLogRaw.MARKIN;
+                            streamLogRawObjectTmp.MARKOUT = streamLogRaw.MARKOUT;
+                            streamLogRawObjectTmp.OFFSET = streamLogRaw.OFFSET ?? -1;
+                            streamLogRawObjectTmp.PROCESSED = streamLogRaw.PROCESSED ?? -1;
+                            streamLogRawObjectTmp.FormatIDKey = streamLogRaw.FormatIDKey ?? -1;
+                            streamLogRawObjectTmp.PRODUCTDATE = streamLogRaw.PRODUCTDATE ?? DateTime.Now;
 
                             StreamLogRawProperty = streamLogRawObjectTmp; 
                         }
