@@ -135,8 +135,8 @@ namespace MatrixController.Library.SystemObject
                     data.System_Name = System_Name;
                     data.System_Description = System_Description;
                     data.System_ErrorLogDB = logErrorDB;
-                    data.System_LogFileLevel = (Int16)(int)System_LogFileLevel;
-                    data.System_LogViewerLevel = (Int16)(int)System_LogViewerLevel;
+                    data.System_LogFileLevel = (Int16)System_LogFileLevel;
+                    data.System_LogViewerLevel = (Int16)System_LogViewerLevel;
                     try
                     {
                         ctx.ObjectContext.SaveChanges();
@@ -164,8 +164,8 @@ namespace MatrixController.Library.SystemObject
                     System_Description = System_Description,
                     System_ErrorLogDB = logErrorDB,
                     System_IsDeleted = false,
-                    System_LogFileLevel = (Int16)(int)System_LogFileLevel,
-                    System_LogViewerLevel = (Int16)(int)System_LogViewerLevel,
+                    System_LogFileLevel = (Int16)System_LogFileLevel,
+                    System_LogViewerLevel = (Int16)System_LogViewerLevel,
                 };
                 try
                 {

@@ -52,14 +52,14 @@ namespace MatrixController.Library.VBMaster
                     {
                         ctx.ObjectContext.ExecuteStoreCommand("ALTER TABLE StreamLogProducts ADD PRIMARY KEY (StreamLogProductsIDKey)");
                     }
-                    catch (Exception ex0)
+                    catch (Exception ex)
                     { }
 
                     try
                     {
                         ctx.ObjectContext.ExecuteStoreCommand("ALTER TABLE StreamLogProductsData ADD PRIMARY KEY (StreamLogProductsDataIDKey)");
                     }
-                    catch (Exception ex0)
+                    catch (Exception ex)
                     { }
 
                 }
@@ -165,9 +165,9 @@ namespace MatrixController.Library.VBMaster
                     if (AssetEnum == AssetEnum.Mission) ctx.ObjectContext.MC_spMissionPurge(Product_Name, processNum);
                     if (AssetEnum == AssetEnum.TargetFolder) ctx.ObjectContext.MC_spTargetFolderPurge(Product_Name, processNum);
                 }
-                catch (Exception ex0)
+                catch (Exception ex)
                 {
-                    SysAuditCommand.ExecuteCommandReportError(this.GetType().FullName + this.AssetEnum.ToString(), ex0.Message);
+                    SysAuditCommand.ExecuteCommandReportError(this.GetType().FullName + this.AssetEnum.ToString(), ex.Message);
                 }
             }
         }
