@@ -692,7 +692,6 @@ namespace MatrixController.Library
                             state = Enums.StartupState.Enabled;
                     }
                     return state;
-
                 }
                 catch (System.Security.SecurityException)
                 {

@@ -307,7 +307,6 @@ namespace MatrixController.Library
             {
                 doc.LoadXml(templateXml);
                 var addNodes = doc.SelectNodes("configuration/appSettings/add");
-
                 foreach (XmlNode xmlNode in addNodes)
 
                 {
@@ -338,7 +337,6 @@ namespace MatrixController.Library
             var addNodes = doc.SelectNodes("configuration/appSettings/add");
             Config data;
             foreach (XmlNode xmlNode in addNodes)
-
             {
                 data = new Config();
                 data.IsEditable = false;

@@ -481,7 +481,6 @@ namespace MatrixController.Library.Agent
                     newComponent.ComponentClassID = componentClass.ComponentClassID;
                     newComponent.ServerNameID = server.ServerNameID;
 
-
                     ctx.ObjectContext.AddToComponents(newComponent);
                 }
                 else

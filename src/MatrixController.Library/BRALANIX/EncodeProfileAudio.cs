@@ -20,7 +20,6 @@ namespace MatrixController.Library.BRALANIX
         {
             var cmd = new EncodeProfileAudio();
             cmd.SqlConnectionString = new System.Data.SqlClient.SqlConnectionStringBuilder(configuration["VBMaster"]);
-
             cmd.DataPortal_Fetch(new Criteria() { EncodeProfileID = encodeprofileID });
             return cmd.Result;
         }

@@ -80,7 +80,6 @@ namespace MatrixController.Library.BRALANIX
         {
             var cmd = new EncodeProfileKLV();
             cmd.SqlConnectionString = new System.Data.SqlClient.SqlConnectionStringBuilder(configuration["VBMaster"]);
-
             cmd.DataPortal_Fetch(new Criteria() { EncodeProfileID = encodeprofileID });
             return cmd.Result;
 

@@ -86,7 +86,6 @@ namespace MatrixController.Library.Components
                 .Where(r => r.ComponentID == componentId && r.System_Id != exceptSystemId && r.System.System_IsDeleted == false)
                 .SingleOrDefault();
             return systemComponent == null ? false : true;
-
         }
 
         protected override void DataPortal_Update()

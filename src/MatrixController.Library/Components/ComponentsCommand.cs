@@ -135,7 +135,6 @@ namespace MatrixController.Library.Components
         {
             string newName;
             if (data.ComponentClass.ComponentServiceType.Value == (int)Enums.ServiceType.VideoEnhancement)
-
                 newName = string.Format("{0} ({1})", data.ComponentClass.ComponentClassDisplayName, (Enums.EnhancementPlatform)data.Component_Mode.GetValueOrDefault());
             else
                 newName = data.ComponentClass.ComponentClassDisplayName;

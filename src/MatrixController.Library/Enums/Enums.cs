@@ -59,7 +59,6 @@ namespace MatrixController.Library.Enums
         VideoEnhancement = 10,
         Processor = 12,
         None = 20
-
     }
 
     public enum ComponentType

@@ -73,7 +73,6 @@ namespace MatrixController.Library.PreloadData
 
                             componentClass.ComponentTypeID = node.Attributes["ComponentType"] == null ? (byte)Enums.ComponentType.WINSERVICE : byte.Parse(node.Attributes["ComponentType"].Value);
                             componentClass.ComponentServiceType = componentServiceType;
-
                             componentClass.ComponentClassName = node.Attributes["Executable"].Value;
                             componentClass.ComponentClassDisplayName = node.Attributes["DisplayName"].Value;
                         }

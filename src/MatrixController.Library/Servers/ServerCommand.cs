@@ -152,7 +152,6 @@ namespace MatrixController.Library.Servers
         {
             return new ServerCommand();
 
-
         }
 
         public static ServerCommand CheckAndGenerateDB(ServerCommand cmd)

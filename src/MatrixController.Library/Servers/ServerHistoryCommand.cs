@@ -37,7 +37,6 @@ namespace MatrixController.Library.Servers
                 writer.WriteEndDocument();
                 writer.Flush();
                 writer.Close();
-
             }
         }
 

@@ -386,7 +386,6 @@ namespace MatrixController.Library.SysLogger
                             {
                                 if (log.SysLogger_MarkRead == false)
                                     logList.Add(DataPortal.FetchChild<LogViewerInfo>(log, true));
-
                             }
 
                             foreach (LogViewerInfo si in logList.Where(i => i.System_ID > 0))

@@ -141,7 +141,6 @@ namespace MatrixController.Library.VBDCS
                     {
                         var component = ctx.ObjectContext.SystemComponents.Where(r => r.System_Id == sysComponent.System_Id
                             && r.Component.ComponentClass.ComponentServiceType == (int)Enums.ServiceType.Director).SingleOrDefault();
-
                         if (component != null)
                         {
                             if (!String.IsNullOrEmpty(component.Component.Component_Configuration))

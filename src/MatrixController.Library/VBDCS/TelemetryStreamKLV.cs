@@ -56,7 +56,6 @@ namespace MatrixController.Library.VBDCS
 	        var result = new TelemetryStreamKLV();
             
             result.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
-
 	        return result;
 	    }
 

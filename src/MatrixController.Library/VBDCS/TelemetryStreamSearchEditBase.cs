@@ -36,7 +36,6 @@ namespace MatrixController.Library.VBDCS
                 editBase.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
                 editBase.DataPortal_Fetch(new Criteria() { id = id });
                 return editBase;
-
             
         }
 

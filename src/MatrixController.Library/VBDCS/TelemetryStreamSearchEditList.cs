@@ -18,7 +18,6 @@ namespace MatrixController.Library.VBDCS
 
             var criteria = new Criteria() { SqlBuilder = new SqlConnectionStringBuilder(configuration["VBMaster"]), };
 
-
             return DataPortal.Fetch<TelemetryStreamSearchEditList>(criteria);
         }
 

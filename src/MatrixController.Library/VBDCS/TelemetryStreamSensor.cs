@@ -111,7 +111,6 @@ namespace MatrixController.Library.VBDCS
             TelemetryStreamSensor telemetryStreamSensor = new TelemetryStreamSensor();
             telemetryStreamSensor.SqlConnectionString = new SqlConnectionStringBuilder(configuration["VBMaster"]);
 
-
             return telemetryStreamSensor;
         }
         public bool Save()

@@ -161,7 +161,6 @@ namespace MatrixController.Library.VBMaster
                 try
                 {
                     ctx.ObjectContext.CommandTimeout = Global.SQLTimeout;
-
                     if (AssetEnum == AssetEnum.Mission) ctx.ObjectContext.MC_spMissionPurge(Product_Name, processNum);
                     if (AssetEnum == AssetEnum.TargetFolder) ctx.ObjectContext.MC_spTargetFolderPurge(Product_Name, processNum);
                 }

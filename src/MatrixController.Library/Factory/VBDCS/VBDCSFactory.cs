@@ -266,7 +266,6 @@ namespace MatrixController.Library.VBDCS
             if (configuration != null)
             {
                 return CameraStreamSourceBase.GetCameraStreamSourceBaseBase(configuration, sourceId);
-
             }
             return null;
         }
